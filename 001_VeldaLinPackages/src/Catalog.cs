@@ -15,6 +15,8 @@ namespace VeldaLin.Packages
         public string Author { get; set; }
         public Dictionary<string, string> Requires { get; set; } = new Dictionary<string, string>();
         public List<string> Permissions { get; set; } = new List<string>();
+        public PackageArtwork Artwork { get; set; }
+        public PackageChangelog Changelog { get; set; }
         public string Manifest { get; set; }
         public string ManifestSha256 { get; set; }
         public long Size { get; set; }

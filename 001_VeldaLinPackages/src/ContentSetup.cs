@@ -143,7 +143,7 @@ namespace VeldaLin.Packages
                     // Missing content is Unavailable when the catalog has nothing to offer, and
                     // Missing otherwise.
                     if (missing.Contains(id))
-                        state.Status = latest == null ? ContentStatus.Unavailable : ContentStatus.Missing;
+                        state.Status = latest == null ? ContentStatus.Unavailable : ContentStatus.NotInstalled;
                     else
                     {
                         // Content that is present but unrecorded is adopted here. If adoption
@@ -155,7 +155,7 @@ namespace VeldaLin.Packages
                         // example, installed 1.2.0 with latest 1.3.0 gives UpdateAvailable, and
                         // latest 1.2.0 gives UpToDate.
                         state.Status = latest == null ? ContentStatus.Unavailable
-                            : state.InstalledVersion == null ? ContentStatus.Unmanaged
+                            : state.InstalledVersion == null ? ContentStatus.Unrecognized
                             : SemanticVersion.Parse(latest.Version).CompareTo(SemanticVersion.Parse(state.InstalledVersion)) > 0 ? ContentStatus.UpdateAvailable
                             : ContentStatus.UpToDate;
                     }

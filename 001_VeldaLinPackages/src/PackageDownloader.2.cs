@@ -12,21 +12,6 @@ using System.Threading.Tasks;
 
 namespace VeldaLin.Packages
 {
-    public sealed class DownloadProgress
-    {
-        public long Received { get; internal set; }
-        public long Total { get; internal set; }
-        public int FilesDone { get; internal set; }
-        public int FilesTotal { get; internal set; }
-        public double BytesPerSecond { get; internal set; }
-    }
-
-    sealed class SignedDocument
-    {
-        internal Catalog Catalog { get; set; }
-        internal byte[] Bytes { get; set; }
-    }
-
     public sealed class PackageDownloader : IDisposable
     {
         /// <summary>

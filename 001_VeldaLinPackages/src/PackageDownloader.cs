@@ -23,6 +23,21 @@ namespace VeldaLin.Packages
     using System.Threading;
     using System.Threading.Tasks;
 
+    public sealed class DownloadProgress
+    {
+        public long Received { get; internal set; }
+        public long Total { get; internal set; }
+        public int FilesDone { get; internal set; }
+        public int FilesTotal { get; internal set; }
+        public double BytesPerSecond { get; internal set; }
+    }
+
+    sealed class SignedDocument
+    {
+        internal Catalog Catalog { get; set; }
+        internal byte[] Bytes { get; set; }
+    }
+
     public sealed class PackageDownloader : IDisposable
     {
         /// <summary>
@@ -174,10 +189,10 @@ namespace VeldaLin.Packages
         /// </summary>
         public Task DownloadAsync(
             IReadOnlyCollection<PackageFile> files, string stagingFolder,
-            IProgress<DownloadProgress> progress = null, int parallel = 4,
+            IProgress<DownloadProgress> progress = null, int maximumParallel = 4,
             CancellationToken cancel = default(CancellationToken))
         {
-            return DownloadFilesAsync(files, stagingFolder, progress, parallel, cancel, null);
+            return DownloadFilesAsync(files, stagingFolder, progress, maximumParallel, cancel, null);
         }
 
         /// <summary>
@@ -563,7 +578,7 @@ namespace VeldaLin.Packages
             IReadOnlyCollection<PackageFile> files,
             string stagingFolder,
             IProgress<DownloadProgress> progress = null,
-            int parallel = 4,
+            int maximumParallel = 4,
             CancellationToken cancel = default(CancellationToken))
         {
             int started = 0;
@@ -577,7 +592,7 @@ namespace VeldaLin.Packages
             });
             try
             {
-                await DownloadFilesAsync(files, stagingFolder, progress, parallel, cancel, onStarted)
+                await DownloadFilesAsync(files, stagingFolder, progress, maximumParallel, cancel, onStarted)
                     .ConfigureAwait(false);
             }
             finally

@@ -50,6 +50,8 @@ namespace VeldaLin.Packages
         public string Author { get; set; }
         public Dictionary<string, string> Requires { get; set; } = new Dictionary<string, string>();
         public List<string> Permissions { get; set; } = new List<string>();
+        public PackageArtwork Artwork { get; set; }
+        public PackageChangelog Changelog { get; set; }
         public List<PackageFile> Files { get; set; } = new List<PackageFile>();
 
         /// <summary>Structural checks plus the path rules for every file.</summary>

@@ -129,6 +129,7 @@ namespace VeldaLin.Packages
         public string Author { get; set; }
         public Dictionary<string, string> Requires { get; set; } = new Dictionary<string, string>();
         public List<string> Permissions { get; set; } = new List<string>();
+        public PackageArtwork Artwork { get; set; }
         public List<PackSource> Files { get; set; } = new List<PackSource>();
     }
 }

@@ -296,14 +296,4 @@ namespace VeldaLin.Packages
             if (File.Exists(path)) File.Replace(path + ".tmp", path, null); else File.Move(path + ".tmp", path);
         }
     }
-
-    public sealed class PackResult
-    {
-        public PackageManifest Manifest { get; internal set; }
-        public string PreviousVersion { get; internal set; }
-        public long NewBlobBytes { get; internal set; }
-        public List<string> Added { get; } = new List<string>();
-        public List<string> Changed { get; } = new List<string>();
-        public List<string> Removed { get; } = new List<string>();
-    }
 }

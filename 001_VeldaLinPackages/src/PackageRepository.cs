@@ -231,4 +231,13 @@ public sealed class PackageRepository {
  /// </summary>
  void Write(string relative,byte[] bytes){var path=PackagePaths.Resolve(_folder,relative);Directory.CreateDirectory(Path.GetDirectoryName(path));File.WriteAllBytes(path+".tmp",bytes);if(File.Exists(path))File.Replace(path+".tmp",path,null);else File.Move(path+".tmp",path);}
 }
+    public sealed class PackResult
+    {
+        public PackageManifest Manifest { get; internal set; }
+        public string PreviousVersion { get; internal set; }
+        public long NewBlobBytes { get; internal set; }
+        public List<string> Added { get; } = new List<string>();
+        public List<string> Changed { get; } = new List<string>();
+        public List<string> Removed { get; } = new List<string>();
+    }
 }

@@ -839,12 +839,12 @@ namespace VeldaLin.Infrastructure {
 			// Modified. Otherwise the versions decide. Example: installed 4.2.1 and latest 4.3.0
 			// give UpdateAvailable.
 			if (latest == null) {
-				state.Status = ContentStatus.Unknown;
+				state.Status = ContentStatus.Unavailable;
 			} else if (module == null) {
 				// No recognized renderer. Files present mean an update is available; none mean it was never downloaded.
-				state.Status = Controls.World3D.Godot.GodotRuntime.AnyInstalled ? ContentStatus.UpdateAvailable : ContentStatus.NotDownloaded;
+				state.Status = Controls.World3D.Godot.GodotRuntime.AnyInstalled ? ContentStatus.UpdateAvailable : ContentStatus.NotInstalled;
 			} else if (state.InstalledVersion == null) {
-				state.Status = ContentStatus.Modified;
+				state.Status = ContentStatus.Unrecognized;
 			} else {
 				state.Status = SemanticVersion.Parse(latest.Version).CompareTo(SemanticVersion.Parse(state.InstalledVersion)) > 0
 					? ContentStatus.UpdateAvailable

@@ -141,17 +141,17 @@ namespace VeldaLin.Packages
                     states.Add(state);
 
                     // Missing content is Unavailable when the catalog has nothing to offer, and
-                    // Missing otherwise.
+                    // NotInstalled otherwise.
                     if (missing.Contains(id))
                         state.Status = latest == null ? ContentStatus.Unavailable : ContentStatus.NotInstalled;
                     else
                     {
                         // Content that is present but unrecorded is adopted here. If adoption
-                        // matches nothing, the record is null and the status becomes Unmanaged,
+                        // matches nothing, the record is null and the status becomes Unrecognized,
                         // unless latest is also null.
                         InstalledPackage record = _installer.LoadState().Find(id) ?? await AdoptAsync(catalog, id, cancel).ConfigureAwait(false);
                         state.InstalledVersion = record?.Version == "0.0.0" ? null : record?.Version;
-                        // Unavailable takes precedence over everything, then Unmanaged. For
+                        // Unavailable takes precedence over everything, then Unrecognized. For
                         // example, installed 1.2.0 with latest 1.3.0 gives UpdateAvailable, and
                         // latest 1.2.0 gives UpToDate.
                         state.Status = latest == null ? ContentStatus.Unavailable

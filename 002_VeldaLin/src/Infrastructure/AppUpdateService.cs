@@ -835,8 +835,8 @@ namespace VeldaLin.Infrastructure {
 				InstalledVersion = module?.Version?.ToString(3)
 			};
 
-			// No catalog entry gives Unknown, and a recognized module without a version gives
-			// Modified. Otherwise the versions decide. Example: installed 4.2.1 and latest 4.3.0
+			// No catalog entry gives Unavailable, and a recognized module without a version gives
+			// Unrecognized. Otherwise the versions decide. Example: installed 4.2.1 and latest 4.3.0
 			// give UpdateAvailable.
 			if (latest == null) {
 				state.Status = ContentStatus.Unavailable;

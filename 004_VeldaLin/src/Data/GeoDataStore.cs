@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
-using VeldaLin.Core.Utils;
 using VeldaLin.External;
 
 namespace VeldaLin.Data

@@ -1,0 +1,10 @@
+/*
+ * The account lifecycle service (AccountService) by its contract name. No caller uses a member
+ * through it yet.
+ */
+namespace VeldaLin
+{
+    public interface IAccountService
+    {
+    }
+}

@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using VeldaLin.Events;
+using VeldaLin.Network;
+using VeldaLin.Services;
+
+namespace VeldaLin.Tests.Accounts
+{
+    public sealed class TestOptions : OptionModel { }
+
+    // In place of Connect (it comes with the network code): records logins and lets the test answer them;
+    // a logout ends the session as Connect does, publishing AccountLoggedOut.
+    public sealed class FakeConnection : INetworkConnect
+    {
+        private readonly AccountRuntime _account;
+        public Action<AccountRuntime> Answer;
+        public readonly List<string> Logins = new List<string>();
+        public int Logouts;
+
+        public FakeConnection(AccountRuntime account) => _account = account;
+
+        public void LSLogin(string username, string password)
+        {
+            Logins.Add(username + ":" + password);
+            _account.isLogutManual = false;
+            Answer?.Invoke(_account);
+        }
+
+        public void OnLogout()
+        {
+            Logouts++;
+            _account.isInGame = false;
+            _account.EventBus.Publish(new AccountLoggedOut());
+        }
+    }
+
+    // The program's host is WPF; this one builds plain runtimes with credentials and runs work inline.
+    public sealed class TestHost : IAccountHost
+    {
+        public TaskCompletionSource<bool> Gate;
+        public bool FailRegistration;
+        public readonly List<string> Log = new List<string>();
+
+        public async Task<AccountRuntime> CreateAsync(AccountConfigSource source)
+        {
+            if (Gate != null)
+                await Gate.Task;
+            var account = new AccountRuntime { options = new TestOptions { LoginName = "hero", Password = "pw" } };
+            account.ConfigPath = source.ConfigPath == null ? null : Path.GetFullPath(source.ConfigPath);
+            account.Connection = new FakeConnection(account);
+            return account;
+        }
+
+        public Task InvokeAsync(AccountRuntime account, Action action)
+        {
+            try { action(); return Task.CompletedTask; }
+            catch (Exception ex) { return Task.FromException(ex); }
+        }
+
+        public void Registered(AccountRuntime account)
+        {
+            Log.Add("registered");
+            if (FailRegistration)
+                throw new InvalidOperationException("registration failed");
+        }
+
+        public void Release(AccountRuntime account) => Log.Add("released");
+    }
+
+    // A UI thread whose posted work runs when the test says so.
+    public sealed class QueuedUiThread : IUiThread
+    {
+        public readonly Queue<Action> Posted = new Queue<Action>();
+        public bool CheckAccess() => true;
+        public void Invoke(Action action) => action();
+        public void Post(Action action) => Posted.Enqueue(action);
+        public void Send(Action action) => action();
+        public void RunPosted() { while (Posted.Count > 0) Posted.Dequeue()(); }
+    }
+}

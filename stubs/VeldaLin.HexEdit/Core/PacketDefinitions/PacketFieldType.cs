@@ -1,0 +1,18 @@
+/*
+ * The kinds of field a packet format names; PacketDefinitionParser gives the letter of each.
+ */
+namespace VeldaLin.HexEdit.Core.PacketDefinitions
+{
+    public enum PacketFieldType
+    {
+        Byte,
+        UInt16,
+        Int32,
+        Int64,
+        Double,
+        String,
+        Bytes,
+        Position,
+        LookPosition
+    }
+}

@@ -100,7 +100,7 @@ namespace VeldaLin.Services
         public GlobalUpdateSettings Updates { get; set; } = new GlobalUpdateSettings();
 
         // --- Logging ---
-        public LogLevel MinimumLogLevel { get; set; } = LogLevel.Info;
+        public LogLevel MinimumLogLevel { get; set; } = LogLevel.INFO;
 
         private int _logMaxFileSizeMb = 10;
         private int _logMaxArchives = 10;
@@ -258,6 +258,10 @@ namespace VeldaLin.Services
                 GlobalScripts = persisted.GlobalScripts ?? new GlobalScriptsSettings();
                 AutoStartLoginSpacingSeconds = persisted.AutoStartLoginSpacingSeconds;
                 DisabledPlugins = persisted.DisabledPlugins ?? new List<string>();
+                SharedNetworkWorkers = persisted.SharedNetworkWorkers; SharedWaitWorkers = persisted.SharedWaitWorkers;
+                SharedQueueWorkers = persisted.SharedQueueWorkers; SharedSupportWorker = persisted.SharedSupportWorker;
+                SharedCombatWorker = persisted.SharedCombatWorker; SharedWorkersRevision = persisted.SharedWorkersRevision;
+                SharedSchedulerMaxThreads = persisted.SharedSchedulerMaxThreads;
                 // The snapshot is updated last and inside the lock, so the next Save merges
                 // against exactly what this one wrote.
                 _savedSnapshot = persistedSnapshot;
@@ -317,6 +321,7 @@ namespace VeldaLin.Services
                 // single values like leaves.
                 if (child.Name.LocalName != "AutoStartEntries" && child.Name.LocalName != "DisabledPlugins"
                     && child.Name.LocalName != "HiddenChatTabs" && child.Name.LocalName != "ChatTabOrder"
+                    && child.Name.LocalName != "RecipeBookDockAnchors"
                     && child.HasElements && baselineChild != null && diskChild != null && target != null)
                     MergeChanges(target, baselineChild, child, diskChild);
                 else if (XNode.DeepEquals(diskChild, baselineChild))

@@ -94,6 +94,19 @@ namespace VeldaLin
                 StopCombat();
         }
 
+        /// <summary>
+        /// Creates the account's connection and sender. Both are the game connection's
+        /// (Network/Connect.cs, not in the build yet): until it is in, there is nothing to create.
+        /// </summary>
+        public void Initialize()
+        {
+        }
+
+        /// <summary>Starts the connection's packet sender and reader; see Initialize.</summary>
+        public void StartPacketThreads()
+        {
+        }
+
         public void Logout()
         {
             isLogutManual = true;

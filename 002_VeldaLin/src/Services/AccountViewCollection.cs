@@ -45,10 +45,11 @@ namespace VeldaLin.Services
         /// <summary>Append a new account to both the UI collection and registry.</summary>
         protected override void InsertItem(int index, AccountContext item)
         {
-            // The registry is updated before the list, so if Add throws, the item never appears in
-            // the UI list.
-            ChangeRegistry(item, () => _registry.Add(item));
-            base.InsertItem(index, item);
+            // The registry is updated before the list, so if Add throws or refuses a duplicate, the
+            // item never appears in the UI list.
+            bool added = false;
+            ChangeRegistry(item, () => added = _registry.Add(item));
+            if (added) base.InsertItem(index, item);
         }
 
         /// <summary>Remove accounts through the registry so headless wrappers stay in sync.</summary>

@@ -1,0 +1,137 @@
+/*
+ * The main window: the list of loaded accounts, which follows the account registry, and a tool bar
+ * that loads an account config file and starts, stops or closes the selected account through the
+ * account service. The status bar shows the selected account's state as the service publishes it,
+ * or the error of the last action. A tray icon stands for the program, shows balloon notices and
+ * brings the window back on a double click. The statics tell the account host whose config a file
+ * is and whether that account is already loaded.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Xml;
+using System.Xml.Linq;
+using Microsoft.Win32;
+using VeldaLin.Events;
+using VeldaLin.Platform;
+using VeldaLin.Services;
+using Forms = System.Windows.Forms;
+
+namespace VeldaLin.Views.Main
+{
+    public partial class MainWindow : Window
+    {
+        private readonly Forms.NotifyIcon _trayIcon;
+        private readonly IDisposable _stateSubscription;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            AccountList.ItemsSource = AccountManager.Instance.Contexts;
+            _stateSubscription = App.EventBus.SubscribeOnUiThread<AccountStateChanged>(e =>
+            {
+                if (e.UniqueId == Selected?.UniqueId)
+                    ShowState();
+            });
+            _trayIcon = new Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Application, Text = Title, Visible = true };
+            _trayIcon.DoubleClick += (s, e) =>
+            {
+                WindowState = WindowState.Normal;
+                Activate();
+            };
+        }
+
+        private AccountContext Selected => AccountList.SelectedItem as AccountContext;
+
+        /// <summary>
+        /// The login name in an account config file, or null when the file has none or cannot be
+        /// read.
+        /// </summary>
+        public static string GetAccountNameFromConfig(string path)
+        {
+            try
+            {
+                return (string)XDocument.Load(path).Root?.Element(nameof(OptionModel.LoginName));
+            }
+            catch (Exception ex) when (ex is IOException || ex is XmlException || ex is UnauthorizedAccessException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>True when a loaded account other than except has this login name (any case).</summary>
+        public static bool IsAccountAlreadyLoaded(string name, AccountContext except)
+        {
+            return AccountManager.Instance.Contexts.Any(account => !ReferenceEquals(account, except)
+                && String.Equals(account.LoginName, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public void ShowBaloonTip(string title, string text, int timeoutMs)
+        {
+            _trayIcon.ShowBalloonTip(timeoutMs, title, text, Forms.ToolTipIcon.Info);
+        }
+
+        private async void Load_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new OpenFileDialog { Filter = "Account config (*.xml)|*.xml|All files (*.*)|*.*" };
+            if (WindowFocusHelper.ShowDialog(dialog, this) != true)
+                return;
+            AccountRuntime account = null;
+            await Run(async () => account = await App.Accounts.LoadAsync(new AccountConfigSource(dialog.FileName)));
+            // The list already follows the registry the account was added to.
+            if (account != null)
+                AccountList.SelectedItem = account;
+        }
+
+        private async void Start_Click(object sender, RoutedEventArgs e)
+        {
+            if (Selected != null)
+                await Run(() => App.Accounts.StartAsync(Selected.UniqueId, manual: true));
+        }
+
+        private async void Stop_Click(object sender, RoutedEventArgs e)
+        {
+            if (Selected != null)
+                await Run(() => App.Accounts.StopAsync(Selected.UniqueId));
+        }
+
+        private async void Close_Click(object sender, RoutedEventArgs e)
+        {
+            if (Selected != null)
+                await Run(() => App.Accounts.CloseAsync(Selected.UniqueId));
+        }
+
+        /// <summary>Runs an account action; a failure is shown in the status bar.</summary>
+        private async Task Run(Func<Task> action)
+        {
+            try
+            {
+                await action();
+            }
+            catch (Exception ex)
+            {
+                Logger.Warning(ex.Message);
+                StatusText.Text = ex.Message;
+            }
+        }
+
+        private void AccountList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        {
+            ShowState();
+        }
+
+        private void ShowState()
+        {
+            AccountContext account = Selected;
+            StatusText.Text = account == null ? "" : account.LoginName + ": " + App.Accounts.GetState(account.UniqueId);
+        }
+
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            _stateSubscription.Dispose();
+            _trayIcon.Dispose();
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using System.IO;
+using System.Xml.Serialization;
+using VeldaLin.Platform;
+using VeldaLin.Services;
+using Xunit;
+
+namespace VeldaLin.Tests.App
+{
+    public class AppStartTests
+    {
+        [Fact]
+        public void TheCommandLineSetsNoUiAndTheLogLevelAndLeavesOtherArgumentsAlone()
+        {
+            AppArguments parsed = AppArguments.Parse(new[] { "--updated-from", "1.0", "/noui", "/LogLevel", "debug" });
+            Assert.Equal((true, LogLevel.DEBUG, null), (parsed.NoUi, parsed.MinimumLevel, parsed.Error));
+
+            parsed = AppArguments.Parse(new[] { "/LogLevel=loud" });
+            Assert.Equal((false, (LogLevel?)null), (parsed.NoUi, parsed.MinimumLevel));
+            Assert.NotNull(parsed.Error);
+        }
+
+        // An account loads the config file its options were saved to (XmlSerializer, as Option is saved).
+        [Fact]
+        public void AnAccountConfigLoadsItsCredentialsAndGroupAndABrokenOneGivesTheReason()
+        {
+            string path = Path.GetTempFileName();
+            using (var file = File.Create(path))
+                new XmlSerializer(typeof(OptionModel)).Serialize(file, new OptionModel { LoginName = "alice", Password = "pw", Group = "farm" });
+
+            var account = new AccountContext();
+            Assert.True(account.options.Load(path));
+            Assert.Equal(("alice", "pw", "farm", true), (account.LoginName, account.DecryptedPassword, account.options.Group, account.HasLoginCredentials));
+
+            File.WriteAllText(path, "<Option><LoginName>bob");
+            Assert.False(account.options.Load(path));
+            Assert.NotNull(account.options.LastLoadError);
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void AGapBetweenFramesIsAFreezeAndTheWarningStaysForTheRecoveryWindow()
+        {
+            var guard = new UiHangGuard(0, hangThresholdMs: 2000, recoveryWindowMs: 15000);
+            guard.Beat(1000);
+            Assert.False(guard.IsRecoveringFromHang(1500));
+            Assert.True(guard.IsRecoveringFromHang(3000));
+
+            guard.Beat(4000);
+            for (long now = 4500; now <= 19000; now += 500)
+                guard.Beat(now);
+            Assert.True(guard.IsRecoveringFromHang(18999));
+            Assert.False(guard.IsRecoveringFromHang(19000));
+        }
+    }
+}

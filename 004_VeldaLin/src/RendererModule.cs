@@ -146,6 +146,9 @@ namespace VeldaLin
                 // rejects the module.
                 if (!Version.TryParse((string)manifest[BooleanParsing.p()], out var version))
                     return null;
+                // A two-part "x.y" reads as x.y.0, so callers can always ask for three parts.
+                if (version.Build < 0)
+                    version = new Version(version.Major, version.Minor, 0);
 
                 // A missing token casts to null and becomes 0; a token that is not a number
                 // throws, which the catch below turns into null.

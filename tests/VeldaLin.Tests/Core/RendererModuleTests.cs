@@ -21,6 +21,7 @@ namespace VeldaLin.Tests.Core
                 Module(root, "b", "1.10", 2, "r.exe");
                 Module(root, "c", "9.0", 3, "../r.exe");    // a path, not a file name
                 Assert.Equal(Path.Combine(root, "b"), RendererModule.Find(app, 2).Folder);
+                Assert.Equal("1.10.0", RendererModule.Find(app, 2).Version.ToString(3));   // a two-part version reads as three
                 Assert.Null(RendererModule.Find(app, 3));
                 Assert.Null(RendererModule.Find(app, 1));
 

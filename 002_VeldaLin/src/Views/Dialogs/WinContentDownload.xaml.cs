@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -9,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
 using System.Windows.Threading;
 using VeldaLin.Controls.World3D.Godot;
 using VeldaLin.Infrastructure;
@@ -20,7 +18,7 @@ using TextBlock = System.Windows.Controls.TextBlock;
 
 namespace VeldaLin.Views.Dialogs;
 
-public class WinContentDownload : FluentWindow, IComponentConnector
+public partial class WinContentDownload : FluentWindow
 {
 	private sealed class ContentItem : INotifyPropertyChanged
 	{
@@ -176,20 +174,6 @@ public class WinContentDownload : FluentWindow, IComponentConnector
 	private volatile ContentItem _active;
 
 	private volatile DownloadProgress _progress;
-
-	internal TitleBar titleBar;
-
-	internal TextBlock txtIntro;
-
-	internal ItemsControl lstItems;
-
-	internal TextBlock txtMessage;
-
-	internal Button btnDownload;
-
-	internal Button btnClose;
-
-	private bool _contentLoaded;
 
 	public WinContentDownload(IEnumerable<string> missing, IEnumerable<string> optional = null)
 	{
@@ -447,49 +431,5 @@ public class WinContentDownload : FluentWindow, IComponentConnector
 			return ((double)bytes / 1073741824.0).ToString("0.00") + " GB";
 		}
 		return ((double)bytes / 1048576.0).ToString("0.0") + " MB";
-	}
-
-	[DebuggerNonUserCode]
-	[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-	public void InitializeComponent()
-	{
-		if (!_contentLoaded)
-		{
-			_contentLoaded = true;
-			Application.LoadComponent(this, new Uri("/VeldaLin;component/views/dialogs/wincontentdownload.xaml", UriKind.Relative));
-		}
-	}
-
-	[DebuggerNonUserCode]
-	[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-	[EditorBrowsable(EditorBrowsableState.Never)]
-	void IComponentConnector.Connect(int connectionId, object target)
-	{
-		switch (connectionId)
-		{
-		case 1:
-			titleBar = (TitleBar)target;
-			break;
-		case 2:
-			txtIntro = (TextBlock)target;
-			break;
-		case 3:
-			lstItems = (ItemsControl)target;
-			break;
-		case 4:
-			txtMessage = (TextBlock)target;
-			break;
-		case 5:
-			btnDownload = (Button)target;
-			btnDownload.Click += Download_Click;
-			break;
-		case 6:
-			btnClose = (Button)target;
-			btnClose.Click += Close_Click;
-			break;
-		default:
-			_contentLoaded = true;
-			break;
-		}
 	}
 }

@@ -470,10 +470,13 @@ namespace VeldaLin.Views.Dialogs
 
             // Remembered for the next start; it is persisted by the Save call inside
             // SavePreference.
+            int previousPresetId = GlobalConfig.Instance.Window.StartupServerPresetId;
             GlobalConfig.Instance.Window.StartupServerPresetId = preset.Id;
-            // Nothing else happens if the settings cannot be saved; the error is already shown.
+            // Nothing else happens if the settings cannot be saved; the error is already shown and
+            // the remembered preset is restored like the splash setting.
             if (!SavePreference())
             {
+                GlobalConfig.Instance.Window.StartupServerPresetId = previousPresetId;
                 return;
             }
 

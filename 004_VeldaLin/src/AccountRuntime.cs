@@ -32,6 +32,7 @@ namespace VeldaLin
 
         public bool isInGame { get; set; }
         public bool isGSConnected { get; set; }
+        public bool isInCharacterCreation { get; set; }
         public bool isEnabled { get; set; }
         public bool isInCombat { get; set; }
         public bool isLoginManual { get; set; }

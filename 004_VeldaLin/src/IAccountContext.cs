@@ -26,6 +26,8 @@ namespace VeldaLin
 
         bool isInGame { get; set; }
         bool isGSConnected { get; set; }
+        /// <summary>True while the game server waits for a new character (no character to choose).</summary>
+        bool isInCharacterCreation { get; set; }
         bool isEnabled { get; set; }
         bool isInCombat { get; set; }
         bool isLoginManual { get; set; }

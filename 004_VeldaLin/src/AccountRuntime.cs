@@ -4,11 +4,22 @@
  * party-invite tasks. Logout is a manual logout: no reconnect follows it, and the connection tears
  * the session down and publishes AccountLoggedOut. The combat members only set the state and the
  * timer that the rest of the program reads; there is no combat engine behind timerCombat.
+ * Initialize gives the account its Connect, its NetworkSend, a socket transport and a bot-to-bot
+ * mailbox, and makes the reconnect timer start a login; StartPacketThreads starts the sender,
+ * reader and mailbox threads (PacketThreads) unless they run, StopThreads stops them. The game
+ * client hook (IG mode) is a host this program does not have, so StartHook refuses.
  */
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Timers;
 using VeldaLin.Core.Threads;
+using VeldaLin.Crypt;
+using VeldaLin.Entities;
+using VeldaLin.Enums;
 using VeldaLin.Network;
 using VeldaLin.Platform;
 using VeldaLin.Services;
@@ -17,6 +28,15 @@ namespace VeldaLin
 {
     public class AccountRuntime : IAccountContext, IDisposable
     {
+        private readonly object _threadsLock = new object();
+        private PacketThreads _packetThreads;
+        private BroadcastMailbox _mailbox;
+
+        public AccountRuntime()
+        {
+            FriendService = new FriendService(this);
+        }
+
         public string UniqueId { get; set; } = Guid.NewGuid().ToString("N");
         public string ConfigPath { get; set; }
         public string TenantId { get; set; }
@@ -27,6 +47,7 @@ namespace VeldaLin
         public OptionModel options { get; set; }
         public INetworkConnect Connection { get; set; }
         public INetworkSend Send { get; set; }
+        public IFriendService FriendService { get; }
         /// <summary>Null for an account without a user interface.</summary>
         public IUiThread UiThread { get; set; }
 
@@ -34,6 +55,10 @@ namespace VeldaLin
         public bool isGSConnected { get; set; }
         public bool isEnabled { get; set; }
         public bool isInCombat { get; set; }
+        public bool isAttacking { get; set; }
+        public bool isInParty { get; set; }
+        public bool isPartyLeader { get; set; }
+        public bool isWaitingPl { get; set; }
         public bool isLoginManual { get; set; }
         public bool isLogutManual { get; set; }
 
@@ -43,13 +68,127 @@ namespace VeldaLin
         public Timer timerCombat { get; } = new Timer();
         public Timer timerFollow { get; } = new Timer();
 
+        public AccountConnectionMode ConnectionMode { get; set; }
+        public SocketPacketTransport Transport { get; set; }
+        public Socket lsSock { get; set; }
+        public Socket gsSock { get; set; }
+        public BinaryReader binReader { get; set; }
+        public BinaryWriter binWriter { get; set; }
+        public LoginCrypt LoginCrypt { get; set; } = new LoginCrypt();
+        public GameCrypt GameCrypt { get; set; } = new GameCrypt();
+        public ProtocolProfile ProtocolProfile { get; set; } = new ProtocolProfile();
+        public Session Session { get; set; }
+        public bool IsLoginServerStage { get; set; } = true;
+        public long TotalBytesReceived { get; set; }
+        public long TotalBytesSent { get; set; }
+        public SendQueue sendQueue { get; } = new SendQueue();
+        /// <summary>Null: Core carries out no skill itself.</summary>
+        public ISyntheticSkills SyntheticSkills { get; set; }
+
+        public L2User User { get; } = new L2User();
+        public L2Entity targetCrt { get; set; }
+        public string lastBBSHtml { get; set; }
+        public string lastNPCHtml { get; set; }
+        public string tradePartnerName { get; set; }
+        public CombatState combat { get; } = new CombatState();
+        public MapState map { get; } = new MapState();
+        public PetState pet { get; } = new PetState();
+
+        public SafeList<GameServerEntry> ServersList { get; } = new SafeList<GameServerEntry>();
+        public L2EntityCollection<L2Entity> CharactersList { get; } = new L2EntityCollection<L2Entity>();
+        /// <summary>The characters of the other bots, from their BotObject packets.</summary>
+        public L2EntityCollection<L2Entity> BotsList { get; } = new L2EntityCollection<L2Entity>();
+        public L2EntityCollection<L2Item> Inventory { get; } = new L2EntityCollection<L2Item>();
+        public L2EntityCollection<L2Item> PetInventory { get; } = new L2EntityCollection<L2Item>();
+        public L2EntityCollection<L2Skill> SkillsList { get; } = new L2EntityCollection<L2Skill>();
+        /// <summary>The members of the account's party (by name).</summary>
+        public L2EntityCollection<L2Entity> PartyList { get; } = new L2EntityCollection<L2Entity>();
+        public L2EntityCollection<L2Entity> MultiParty { get; } = new L2EntityCollection<L2Entity>();
+        public L2EntityCollection<L2Entity> PetList { get; } = new L2EntityCollection<L2Entity>();
+        public L2EntityCollection<L2Entity> CreaturesList { get; } = new L2EntityCollection<L2Entity>();
+        public L2EntityCollection<L2Entity> DroppedItemsList { get; } = new L2EntityCollection<L2Entity>();
+        public L2EntityCollection<L2Entity> CombatAtkersList { get; } = new L2EntityCollection<L2Entity>();
+        public L2EntityCollection<L2Entity> CombatBlackList { get; } = new L2EntityCollection<L2Entity>();
+        public L2EntityCollection<L2Item> BuyList { get; } = new L2EntityCollection<L2Item>();
+        public L2EntityCollection<L2Item> PrivateStoreList { get; } = new L2EntityCollection<L2Item>();
+        public L2EntityCollection<L2Item> PublishedItemCache { get; } = new L2EntityCollection<L2Item>();
+        public SafeList<object> MailList { get; } = new SafeList<object>();
+        public SafeList<object> SentMailList { get; } = new SafeList<object>();
+        public SafeList<object> ItemRequestList { get; } = new SafeList<object>();
+        public SafeList<object> MRequestList { get; } = new SafeList<object>();
+        public SafeList<object> PRequestList { get; } = new SafeList<object>();
+        public FriendRequestList FRequestList { get; } = new FriendRequestList();
+        /// <summary>Map objects by object id.</summary>
+        public ConcurrentDictionary<int, object> CreaturesSpatial { get; } = new ConcurrentDictionary<int, object>();
+        public ConcurrentDictionary<int, object> DroppedItemsSpatial { get; } = new ConcurrentDictionary<int, object>();
+        public ConcurrentDictionary<int, object> MapObjectsList { get; } = new ConcurrentDictionary<int, object>();
+        public ConcurrentDictionary<int, object> MovingObjectsList { get; } = new ConcurrentDictionary<int, object>();
+
         public ITasksSendPartyDictionary TasksSendPartyList { get; } = new TasksSendPartyDictionary();
-        /// <summary>Names of the characters in the account's party (case-insensitive).</summary>
-        public HashSet<string> PartyMemberNames { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public bool HasLoginCredentials => !string.IsNullOrEmpty(LoginName) && !string.IsNullOrEmpty(DecryptedPassword);
         /// <summary>The password as the options hold it, in plain text.</summary>
         public string DecryptedPassword => options?.Password;
+
+        /// <summary>
+        /// Gives the account its connection and sender. The reconnect timer, when Connect starts
+        /// it, logs in again as an automatic login (so the retry count goes on).
+        /// </summary>
+        public virtual void Initialize()
+        {
+            Connect connect = new Connect(this);
+            Connection = connect;
+            Send = new NetworkSend(connect);
+            Transport = new SocketPacketTransport();
+            _mailbox = BroadcastHub.Register(this);
+            timerReconnect.Elapsed += (sender, e) =>
+            {
+                isLoginManual = false;
+                Connection.LSLogin(LoginName, DecryptedPassword);
+            };
+        }
+
+        public void StartPacketThreads()
+        {
+            lock (_threadsLock)
+            {
+                if (IsDisposed || (_packetThreads != null && !_packetThreads.IsStopped))
+                    return;
+                _packetThreads = new PacketThreads(this, _mailbox);
+                _packetThreads.Start();
+            }
+        }
+
+        /// <summary>Core has no helper threads of its own; the program's account adds them.</summary>
+        public virtual void StartHelperThreads()
+        {
+        }
+
+        public void StopThreads()
+        {
+            lock (_threadsLock)
+            {
+                _packetThreads?.Stop();
+                _packetThreads = null;
+            }
+        }
+
+        public void StartHook(string username, string password)
+        {
+            throw new NotSupportedException("The game client hook is not available.");
+        }
+
+        /// <summary>The machine's identity for a server that asks for one: SHA-256 of the prefix and the machine name.</summary>
+        public byte[] GetServerMachineGuard(string prefix)
+        {
+            return SHA256.HashData(Encoding.UTF8.GetBytes(prefix + ":" + Environment.MachineName));
+        }
+
+        public void ClearTargetInfo()
+        {
+            targetCrt = null;
+            combat.ResetBothTargets();
+        }
 
         public object CreateThreadSendParty(string name)
         {
@@ -58,8 +197,7 @@ namespace VeldaLin
 
         public bool HasPartyMember(string name)
         {
-            lock (PartyMemberNames)
-                return PartyMemberNames.Contains(name);
+            return PartyList.ContainsName(name);
         }
 
         /// <summary>
@@ -102,7 +240,8 @@ namespace VeldaLin
         }
 
         /// <summary>
-        /// Runs once: stops the party-invite tasks, disposes the connection and the timers.
+        /// Runs once: stops the party-invite tasks and the packet threads, leaves the bot-to-bot
+        /// hub, disposes the connection and the timers.
         /// </summary>
         public virtual void Dispose()
         {
@@ -110,6 +249,8 @@ namespace VeldaLin
                 return;
             IsDisposed = true;
             TasksSendPartyList.Clear();
+            StopThreads();
+            BroadcastHub.Unregister(_mailbox);
             (Connection as IDisposable)?.Dispose();
             timerLogin.Dispose();
             timerReconnect.Dispose();

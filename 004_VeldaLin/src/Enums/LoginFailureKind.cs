@@ -1,5 +1,6 @@
 /*
- * Why a login did not reach the game world. None means it did.
+ * Why a login did not reach the game world. None means it did; Rejected is a refusal of the login
+ * or game server (wrong credentials, an unauthorised step).
  */
 namespace VeldaLin.Enums
 {
@@ -13,6 +14,7 @@ namespace VeldaLin.Enums
         Timeout,
         ServerSelectionRequired,
         CharacterSelectionRequired,
-        NoCharacter
+        NoCharacter,
+        Rejected
     }
 }

@@ -148,7 +148,7 @@ namespace VeldaLin.Network
             foreach (Registration registration in Volatile.Read(ref registrations))
             {
                 IAccountContext context = registration.Context;
-                IOption options = context.options;
+                Services.OptionModel options = context.options;
                 if (!context.IsDisposed && options != null && options.EnableBotToBotComm && options.BotToBotNetworkBroadcast)
                 {
                     return true;

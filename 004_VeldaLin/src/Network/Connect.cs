@@ -515,7 +515,7 @@ namespace VeldaLin.Network
 
             Logger.Debug(string.Format(
                 "[SEND] Packet 0x{0} queued ({1} bytes).",
-                wrapped.Data != null && wrapped.Data.Length != 0 ? wrapped.Data[0].ToString("X2") : "--",
+                wrapped.Data != null && wrapped.Data.Length > 2 ? wrapped.Data[2].ToString("X2") : "--",
                 wrapped.Data?.Length ?? 0));
             // Only enqueues; ResetRuntimeState and a successful game connect empty this queue
             // again.

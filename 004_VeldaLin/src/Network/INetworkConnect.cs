@@ -10,5 +10,7 @@ namespace VeldaLin.Network
         void LSLogin(string username, string password);
         /// <summary>Ends the session; AccountLoggedOut is published once it is torn down.</summary>
         void OnLogout();
+        /// <summary>Sends a bot-to-bot packet (opcode first, no header) to the other bots.</summary>
+        void SendBroadcast(Packet packet);
     }
 }

@@ -17,6 +17,7 @@ namespace VeldaLin.Network
     public class SocketPacketTransport : IDisposable
     {
         public const int HeaderSize = 2;
+        public const int PollMilliseconds = 250;
 
         private readonly object _sync = new object();
         private BinaryReader _reader;
@@ -74,7 +75,10 @@ namespace VeldaLin.Network
             return new BinaryReader(new NetworkStream(sock, false));
         }
 
-        /// <summary>Reads the next frame of the attached socket; null when none is attached.</summary>
+        /// <summary>
+        /// Reads the next frame of the attached socket; null when none is attached or no frame
+        /// starts within PollMilliseconds (a quiet server is no error).
+        /// </summary>
         public byte[] ReadFrame()
         {
             BinaryReader reader;
@@ -82,7 +86,16 @@ namespace VeldaLin.Network
             {
                 reader = _reader;
             }
-            return reader == null ? null : ReadFrame(reader);
+            return reader == null || !WaitForData(reader, PollMilliseconds) ? null : ReadFrame(reader);
+        }
+
+        /// <summary>
+        /// Waits up to milliseconds for the reader's socket to have data or to be closed, so the
+        /// caller reads only then and the socket's receive timeout counts only inside a frame.
+        /// </summary>
+        public static bool WaitForData(BinaryReader reader, int milliseconds)
+        {
+            return !(reader.BaseStream is NetworkStream stream) || stream.Socket.Poll(milliseconds * 1000, SelectMode.SelectRead);
         }
 
         /// <summary>

@@ -3,12 +3,25 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using VeldaLin.Events;
+using VeldaLin.JavaScript;
 using VeldaLin.Network;
 using VeldaLin.Services;
 
 namespace VeldaLin.Tests.Accounts
 {
-    public sealed class TestOptions : OptionModel { }
+    // Options with a script list that records what it is told.
+    public sealed class TestOptions : OptionModel
+    {
+        public readonly TestScripts Scripts = new TestScripts();
+        protected override IScriptsCollection HostScripts => Scripts;
+    }
+
+    public sealed class TestScripts : IScriptsCollection
+    {
+        public readonly List<string> Notified = new List<string>();
+        public void notify(string name) { lock (Notified) Notified.Add(name); }
+        public void notify(string name, object[] args) => notify(name);
+    }
 
     // In place of Connect (it comes with the network code): records logins and lets the test answer them;
     // a logout ends the session as Connect does, publishing AccountLoggedOut.
@@ -34,6 +47,8 @@ namespace VeldaLin.Tests.Accounts
             _account.isInGame = false;
             _account.EventBus.Publish(new AccountLoggedOut());
         }
+
+        public void SendBroadcast(Packet packet) { }
     }
 
     // The program's host is WPF; this one builds plain runtimes with credentials and runs work inline.

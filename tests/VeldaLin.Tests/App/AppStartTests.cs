@@ -1,5 +1,4 @@
 using System.IO;
-using System.Xml.Serialization;
 using VeldaLin.Platform;
 using VeldaLin.Services;
 using Xunit;
@@ -19,13 +18,12 @@ namespace VeldaLin.Tests.App
             Assert.NotNull(parsed.Error);
         }
 
-        // An account loads the config file its options were saved to (XmlSerializer, as Option is saved).
+        // An account loads the config file its options were saved to (one element a property, as Option is saved).
         [Fact]
         public void AnAccountConfigLoadsItsCredentialsAndGroupAndABrokenOneGivesTheReason()
         {
             string path = Path.GetTempFileName();
-            using (var file = File.Create(path))
-                new XmlSerializer(typeof(OptionModel)).Serialize(file, new OptionModel { LoginName = "alice", Password = "pw", Group = "farm" });
+            File.WriteAllText(path, "<Option><LoginName>alice</LoginName><Password>pw</Password><Group>farm</Group></Option>");
 
             var account = new AccountContext();
             Assert.True(account.options.Load(path));

@@ -1,15 +1,24 @@
 /*
  * The program's start. It reads the command line (/NoUi runs without a window, /LogLevel x sets
- * the log level for this run), loads the global settings and applies what they hold for logging
- * and rendering, and routes collection synchronization to WPF. It then creates the program's event
- * bus, the account registry, the account list the windows show and the account service over the
- * WPF account host, and shows the main window unless it runs without one. On exit the log is
- * written out.
+ * the log level for this run; a process started with --apply-update is an update copy, which
+ * installs the pending update, starts the program again and ends), loads the global settings and
+ * applies what they hold for logging and rendering, and routes collection synchronization to WPF.
+ * It then creates the program's event bus, the account registry, the account list the windows
+ * show and the account service over the WPF account host, and starts the update checks of the
+ * program and of its game data. With a window it offers missing game data for download, shows the
+ * sign-in dialog when the settings ask for it (a sign-in there loads an account with those
+ * credentials and logs it in; closing the dialog ends the program), and shows the main window. On
+ * exit a downloaded update is handed to an update copy, and the log is written out.
  */
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Windows;
+using VeldaLin.Infrastructure;
+using VeldaLin.Packages;
 using VeldaLin.Platform;
 using VeldaLin.Services;
+using VeldaLin.Views.Dialogs;
 using VeldaLin.Views.Main;
 
 namespace VeldaLin
@@ -31,9 +40,26 @@ namespace VeldaLin
         /// </summary>
         public static IAccountRouter Router { get; set; }
 
+        /// <summary>Checks the game data and the 3D viewer for updates; null in an update copy.</summary>
+        internal static ContentUpdateService ContentUpdates { get; private set; }
+
+        /// <summary>How long a sign-in from the startup dialog may take to reach the world.</summary>
+        private static readonly TimeSpan LoginTimeout = TimeSpan.FromMinutes(1);
+
+        private UpdateArguments _updateArguments;
+        private AppUpdateService _updates;
+        private MainWindow _mainWindow;
+
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+            _updateArguments = UpdateArguments.Parse(e.Args);
+            if (_updateArguments.Apply)
+            {
+                AppUpdateStartup.Apply(_updateArguments, StartProgram);
+                Shutdown();
+                return;
+            }
             AppArguments arguments = AppArguments.Parse(e.Args);
             IsHeadless = arguments.NoUi;
             if (arguments.Error != null)
@@ -53,14 +79,83 @@ namespace VeldaLin
             AccountManager.Instance = new AccountManager(registry, Dispatcher);
             Accounts = new AccountService(registry, new WpfAccountHost(), EventBus);
 
+            _updates = new AppUpdateService(Dispatcher);
+            _updates.Start(_updateArguments);
+            ContentUpdates = new ContentUpdateService(Dispatcher);
+            ContentUpdates.Start();
+
             if (IsHeadless)
                 return;
-            MainWindow = new MainWindow();
+            // The dialogs come before the main window, and the first window WPF sees becomes
+            // MainWindow: closing one must not end the program.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            List<string> missing = RequiredContent.Missing(AppDomain.CurrentDomain.BaseDirectory);
+            if (missing.Count > 0)
+                new WinContentDownload(missing).ShowDialog();
+            if (GlobalConfig.Instance.Window.ShowStartupSplash)
+            {
+                var startup = new WinStartup { PrepareWorkspace = PrepareWorkspace };
+                startup.ShowDialog();
+                if (startup.LoginRequest == null && !startup.OpenWorkspaceRequested)
+                {
+                    Shutdown();
+                    return;
+                }
+                if (startup.LoginRequest != null)
+                    LogIn(startup.LoginRequest);
+            }
+            PrepareWorkspace();
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
             MainWindow.Show();
+        }
+
+        /// <summary>Builds the main window once; the sign-in dialog calls it while it waits.</summary>
+        private void PrepareWorkspace()
+        {
+            _mainWindow = _mainWindow ?? new MainWindow();
+            MainWindow = _mainWindow;
+        }
+
+        /// <summary>
+        /// Loads an account without a config file, gives it the dialog's credentials and server,
+        /// and logs it in; the outcome goes to the log, the account's state to the main window.
+        /// </summary>
+        private static async void LogIn(StartupLoginRequest request)
+        {
+            try
+            {
+                AccountRuntime account = await Accounts.LoadAsync(new AccountConfigSource());
+                request.ApplyTo(account.options);
+                LoginResult result = await Accounts.LoginAsync(account.UniqueId, LoginTimeout);
+                if (!result.Succeeded)
+                    Logger.Warning(request.Username + ": " + result);
+            }
+            catch (Exception ex)
+            {
+                Logger.Warning(request.Username + ": " + ex.Message);
+            }
+        }
+
+        /// <summary>Starts this program's executable with these arguments.</summary>
+        private static void StartProgram(string[] args)
+        {
+            var start = new ProcessStartInfo(Environment.ProcessPath) { UseShellExecute = false };
+            foreach (string arg in args)
+                start.ArgumentList.Add(arg);
+            Process.Start(start)?.Dispose();
         }
 
         protected override void OnExit(ExitEventArgs e)
         {
+            if (_updates != null)
+            {
+                // A downloaded update or a requested rollback is installed by an update copy once
+                // this process has ended (AppUpdateStartup).
+                if (_updates.Status.State == AppUpdateState.Ready)
+                    StartProgram(_updateArguments.ForApply(Environment.ProcessId));
+                _updates.Dispose();
+                ContentUpdates.Dispose();
+            }
             // The log writer is a background thread: entries still queued would be lost.
             Logger.Shutdown(TimeSpan.FromSeconds(2));
             base.OnExit(e);

@@ -1,6 +1,7 @@
 using System.IO;
 using VeldaLin.Platform;
 using VeldaLin.Services;
+using VeldaLin.Views.Dialogs;
 using Xunit;
 
 namespace VeldaLin.Tests.App
@@ -33,6 +34,18 @@ namespace VeldaLin.Tests.App
             Assert.False(account.options.Load(path));
             Assert.NotNull(account.options.LastLoadError);
             File.Delete(path);
+        }
+
+        // The sign-in dialog's request becomes the options Connect reads: a login host and port only for Custom.
+        [Fact]
+        public void ASignInGivesTheAccountItsCredentialsAndServer()
+        {
+            var options = new OptionModel { LoginServerIP = "kept" };
+            new StartupLoginRequest(3, "alice", "pw", null, null, 0).ApplyTo(options);
+            Assert.Equal(("alice", "pw", 3, "kept", 2106), (options.LoginName, options.Password, options.ServerPresetId, options.LoginServerIP, options.LoginServerPort));
+
+            new StartupLoginRequest(0, "bob", "pw", "L2.exe", "127.0.0.1", 7777).ApplyTo(options);
+            Assert.Equal(("bob", 0, "127.0.0.1", 7777), (options.LoginName, options.ServerPresetId, options.LoginServerIP, options.LoginServerPort));
         }
 
         [Fact]

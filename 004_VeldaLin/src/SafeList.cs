@@ -1,7 +1,8 @@
 /*
  * A list that the packet threads fill and the interface reads at the same time. Every member takes
  * _lock (public, so a reader can hold it across several calls), and enumeration walks a copy.
- * Changed is raised only through OnChanged, by the code that finished a batch of changes.
+ * Changed is raised only through OnChanged, by the code that finished a batch of changes. Add is
+ * AddSafe under the name XmlSerializer looks for, so a saved list reads back.
  */
 using System;
 using System.Collections;
@@ -12,7 +13,7 @@ namespace VeldaLin
     public class SafeList<T> : IEnumerable<T>
     {
         public readonly object _lock = new object();
-        private readonly List<T> _items = new List<T>();
+        protected readonly List<T> _items = new List<T>();
 
         public event EventHandler Changed;
 
@@ -21,10 +22,25 @@ namespace VeldaLin
             get { lock (_lock) return _items.Count; }
         }
 
-        public void AddSafe(T item)
+        public virtual void AddSafe(T item)
         {
             lock (_lock)
                 _items.Add(item);
+        }
+
+        public void Add(T item)
+        {
+            AddSafe(item);
+        }
+
+        /// <summary>Puts the items in place of the list's contents at once.</summary>
+        public void ReplaceSafe(IEnumerable<T> items)
+        {
+            lock (_lock)
+            {
+                _items.Clear();
+                _items.AddRange(items);
+            }
         }
 
         public void ClearSafe()

@@ -1,6 +1,7 @@
 /*
  * One account as the WPF program holds it: the core runtime plus the name the program's windows
- * give it. Its options start empty and are filled when an account config is loaded into them.
+ * give it. Its options (Option) are bound to it from the start and filled when an account config
+ * is loaded into them.
  */
 namespace VeldaLin.Services
 {
@@ -8,7 +9,7 @@ namespace VeldaLin.Services
     {
         public AccountContext()
         {
-            options = new OptionModel();
+            options = new Option(this);
         }
 
         /// <summary>The name the account list and the account's windows show for this account.</summary>

@@ -22,7 +22,6 @@ using VeldaLin.Options;
 using VeldaLin.Platform;
 using VeldaLin.Queues;
 using VeldaLin.WatchBars;
-using VeldaLin.Extensions;
 
 namespace VeldaLin.Services
 {
@@ -1376,6 +1375,8 @@ namespace VeldaLin.Services
 
         #region File saving
 
+        private static readonly XmlSerializer ZoneSerializer = new XmlSerializer(typeof(WorldCombatZone), new XmlRootAttribute("CustomCombatZone"));
+
         /// <summary>
         /// Replaces the &lt;CustomCombatZone&gt; node (adding it when missing) and flips
         /// CombatZoneType to Custom. Returns false on parse or write error.
@@ -1400,7 +1401,7 @@ namespace VeldaLin.Services
                 XElement newZoneElement;
                 // The root name CustomCombatZone lets the serialized zone drop straight into the
                 // profile and be found again under the same name.
-                var zoneSerializer = new XmlSerializer(typeof(WorldCombatZone), new XmlRootAttribute("CustomCombatZone"));
+                var zoneSerializer = ZoneSerializer;
                 using (var sw = new System.IO.StringWriter())
                 {
                     zoneSerializer.Serialize(sw, zone);

@@ -1,6 +1,6 @@
 /*
  * A thread-safe list of game entities (SafeList) that can also be searched by name, ignoring case
- * as character names do in the game.
+ * as character names do in the game, or by id.
  */
 using System;
 
@@ -16,6 +16,17 @@ namespace VeldaLin.Entities
                     return true;
             }
             return false;
+        }
+
+        /// <summary>The first entity with that id, or null.</summary>
+        public T GetItemByID(int id)
+        {
+            foreach (T entity in this)
+            {
+                if (entity.Id == id)
+                    return entity;
+            }
+            return null;
         }
     }
 }

@@ -1,9 +1,13 @@
 /*
- * An item: of the character's or the pet's inventory, a shop or a store.
+ * An item: of the character's or the pet's inventory, a shop or a store. IsEquiped, EnchantLvl and
+ * AugmentBonus keep worn, enchanted and augmented gear out of the pickers of usable items.
  */
 namespace VeldaLin.Entities
 {
     public class L2Item : L2Entity
     {
+        public bool IsEquiped { get; set; }
+        public int EnchantLvl { get; set; }
+        public int AugmentBonus { get; set; }
     }
 }

@@ -10,7 +10,7 @@ using VeldaLin.Services;
 namespace VeldaLin.Tests.Accounts
 {
     // Options with a script list that records what it is told.
-    public sealed class TestOptions : OptionModel
+    public sealed class TestOptions : Options.TestConfig
     {
         public readonly TestScripts Scripts = new TestScripts();
         protected override IScriptsCollection HostScripts => Scripts;

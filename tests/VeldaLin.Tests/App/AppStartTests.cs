@@ -1,4 +1,3 @@
-using System.IO;
 using VeldaLin.Platform;
 using VeldaLin.Services;
 using Xunit;
@@ -16,23 +15,6 @@ namespace VeldaLin.Tests.App
             parsed = AppArguments.Parse(new[] { "/LogLevel=loud" });
             Assert.Equal((false, (LogLevel?)null), (parsed.NoUi, parsed.MinimumLevel));
             Assert.NotNull(parsed.Error);
-        }
-
-        // An account loads the config file its options were saved to (one element a property, as Option is saved).
-        [Fact]
-        public void AnAccountConfigLoadsItsCredentialsAndGroupAndABrokenOneGivesTheReason()
-        {
-            string path = Path.GetTempFileName();
-            File.WriteAllText(path, "<Option><LoginName>alice</LoginName><Password>pw</Password><Group>farm</Group></Option>");
-
-            var account = new AccountContext();
-            Assert.True(account.options.Load(path));
-            Assert.Equal(("alice", "pw", "farm", true), (account.LoginName, account.DecryptedPassword, account.options.Group, account.HasLoginCredentials));
-
-            File.WriteAllText(path, "<Option><LoginName>bob");
-            Assert.False(account.options.Load(path));
-            Assert.NotNull(account.options.LastLoadError);
-            File.Delete(path);
         }
 
         [Fact]

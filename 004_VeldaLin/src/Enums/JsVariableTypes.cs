@@ -1,0 +1,11 @@
+/*
+ * The kind of a script variable: a whole number, or a location in the world (a Point3D).
+ */
+namespace VeldaLin.Enums
+{
+    public enum JsVariableTypes
+    {
+        Integer,
+        Location
+    }
+}

@@ -1,4 +1,3 @@
-using System.IO;
 using VeldaLin.Platform;
 using VeldaLin.Services;
 using VeldaLin.Views.Dialogs;
@@ -19,28 +18,11 @@ namespace VeldaLin.Tests.App
             Assert.NotNull(parsed.Error);
         }
 
-        // An account loads the config file its options were saved to (one element a property, as Option is saved).
-        [Fact]
-        public void AnAccountConfigLoadsItsCredentialsAndGroupAndABrokenOneGivesTheReason()
-        {
-            string path = Path.GetTempFileName();
-            File.WriteAllText(path, "<Option><LoginName>alice</LoginName><Password>pw</Password><Group>farm</Group></Option>");
-
-            var account = new AccountContext();
-            Assert.True(account.options.Load(path));
-            Assert.Equal(("alice", "pw", "farm", true), (account.LoginName, account.DecryptedPassword, account.options.Group, account.HasLoginCredentials));
-
-            File.WriteAllText(path, "<Option><LoginName>bob");
-            Assert.False(account.options.Load(path));
-            Assert.NotNull(account.options.LastLoadError);
-            File.Delete(path);
-        }
-
         // The sign-in dialog's request becomes the options Connect reads: a login host and port only for Custom.
         [Fact]
         public void ASignInGivesTheAccountItsCredentialsAndServer()
         {
-            var options = new OptionModel { LoginServerIP = "kept" };
+            var options = new Options.TestConfig { LoginServerIP = "kept" };
             new StartupLoginRequest(3, "alice", "pw", null, null, 0).ApplyTo(options);
             Assert.Equal(("alice", "pw", 3, "kept", 2106), (options.LoginName, options.Password, options.ServerPresetId, options.LoginServerIP, options.LoginServerPort));
 

@@ -1,10 +1,10 @@
 /*
  * The program's start. It reads the command line (/NoUi runs without a window, /LogLevel x sets
  * the log level for this run), loads the global settings and applies what they hold for logging
- * and rendering, and routes collection synchronization to WPF. It then creates the program's event
- * bus, the account registry, the account list the windows show and the account service over the
- * WPF account host, and shows the main window unless it runs without one. On exit the log is
- * written out.
+ * and rendering, routes collection synchronization to WPF and gives the packet debugger's hex
+ * editor the theme's colours. It then creates the program's event bus, the account registry, the
+ * account list the windows show and the account service over the WPF account host, and shows the
+ * main window unless it runs without one. On exit the log is written out.
  */
 using System;
 using System.Windows;
@@ -47,6 +47,7 @@ namespace VeldaLin
             config.ApplyLogRotation();
             GraphicsRenderingManager.Apply(config.Appearance.UseGpuAcceleration);
             WpfCollectionSynchronization.Configure();
+            HexEditThemeBridge.Initialize();
 
             EventBus = new EventBus();
             var registry = new AccountRegistry();

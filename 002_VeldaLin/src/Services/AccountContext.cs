@@ -1,7 +1,14 @@
 /*
  * One account as the WPF program holds it: the core runtime plus the name the program's windows
- * give it. Its options start empty and are filled when an account config is loaded into them.
+ * give it. Its options start empty and are filled when an account config is loaded into them. When
+ * the game server tells the item auction's next lot, the account shows it (WinItemAuctionNext),
+ * unless the program runs without windows.
  */
+using System.Windows;
+using VeldaLin.Events;
+using VeldaLin.Platform;
+using VeldaLin.Views.Dialogs;
+
 namespace VeldaLin.Services
 {
     public class AccountContext : AccountRuntime
@@ -9,14 +16,31 @@ namespace VeldaLin.Services
         public AccountContext()
         {
             options = new OptionModel();
+            EventBus.SubscribeOnUiThread<ItemAuctionInfo>(ShowItemAuction);
         }
 
         /// <summary>The name the account list and the account's windows show for this account.</summary>
         public string Title { get; private set; }
 
+        /// <summary>
+        /// The account's own window, owner of the dialogs its views open; null lets them take the
+        /// program's active window.
+        /// </summary>
+        public Window win { get; set; }
+
         public void SetAccountTitle(string title)
         {
             Title = title;
+        }
+
+        private void ShowItemAuction(ItemAuctionInfo info)
+        {
+            if (App.IsHeadless)
+                return;
+            var dialog = new WinItemAuctionNext();
+            dialog.SetInfo(info);
+            WindowFocusHelper.SetOwnerAndRestoreFocus(dialog, win);
+            dialog.Show();
         }
     }
 }

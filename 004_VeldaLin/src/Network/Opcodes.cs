@@ -23,7 +23,9 @@
  *   client CharacterSelect(D slot) -> CharSelected(character)
  *   client EnterWorld -> UserInfo(character): the account is in the world
  *   in the world: server FriendInvite(S requester); client RequestAnswerFriendInvite(D answer),
- *     RequestAutoSoulShot(D itemId, D on), RequestJoinParty(S name)
+ *     RequestAutoSoulShot(D itemId, D on), RequestJoinParty(S name); server ItemAuctionInfo
+ *     (Q startingBid, Q startSeconds (0 = not scheduled), D itemId, D enchant, S name, S icon,
+ *     S description), the item auction's next lot; Q = i64 LE
  *   client Logout -> LogoutOk; either end may close the socket at any time
  * Bot-to-bot frames (BRParser) use 0xA0-0xA3.
  */
@@ -67,6 +69,7 @@ namespace VeldaLin.Network
         public const byte UserInfo = 0x47;
         public const byte LogoutOk = 0x48;
         public const byte FriendInvite = 0x49;
+        public const byte ItemAuctionInfo = 0x4A;
 
         // Reasons of LoginFail, PlayFail, AuthLoginFail and CharCreateFail.
         public const int ReasonWrongCredentials = 1;

@@ -93,6 +93,9 @@ namespace VeldaLin.Network
                 case Opcodes.FriendInvite:
                     x49_FriendInvite.handle(frame, context);
                     break;
+                case Opcodes.ItemAuctionInfo:
+                    x4A_ItemAuctionInfo.handle(frame, context);
+                    break;
             }
         }
     }

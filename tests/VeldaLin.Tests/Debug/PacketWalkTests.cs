@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using VeldaLin.HexEdit.Core.PacketDefinitions;
+using VeldaLin.Network;
+using VeldaLin.Views.Debug;
 using Xunit;
 
 namespace VeldaLin.Tests.Debug
@@ -50,6 +53,19 @@ namespace VeldaLin.Tests.Debug
         public void WalkRules(string format, string body, string expected)
         {
             Assert.Equal(expected, Walk(format, Convert.FromHexString(body.Replace(" ", ""))));
+        }
+
+        [Fact]
+        public void EveryTableFormatParsesWhole()
+        {
+            var tables = new[] { Vars.PacketsLSServer, Vars.PacketsLSClient, Vars.PacketsGSServer, Vars.PacketsGSClient };
+            // Every opcode the program speaks has its entry.
+            var opcodes = typeof(Opcodes).GetFields().Where(f => f.FieldType == typeof(byte)).Select(f => ((byte)f.GetValue(null)).ToString("X2"));
+            Assert.Equal(opcodes.OrderBy(o => o), tables.SelectMany(table => table.Keys).OrderBy(o => o));
+            var infos = tables.SelectMany(table => table.Values).Concat(new byte[] { 0xA0, 0xA1, 0xA2, 0xA3 }.Select(BotPacketDefinitions.GetInfo));
+            foreach (var info in infos.Where(i => i.Format != null))
+                Assert.True(PacketDefinitionParser.ParseFormat(info.Format).Count == Regex.Replace(info.Format, @"\([^)]*\)", "").Length, info.Label);
+            Assert.Null(BotPacketDefinitions.GetInfo(0xA4));
         }
 
         [Fact]

@@ -544,6 +544,7 @@ namespace VeldaLin.Views.Debug
             var fields = VeldaLin.HexEdit.Core.PacketDefinitions.PacketDefinitionParser.ParseFormat(info.Format);
             if (fields.Count == 0)
             {
+                _currentHighlights.Clear();
                 this.hxEditor.ClearPacketHighlighting();
                 return;
             }
@@ -650,7 +651,7 @@ namespace VeldaLin.Views.Debug
             int index = 2;
             string key = $"{Utils.ReadC(data, ref index):X2}";
             if (packets.ContainsKey(key)) return index;
-            if (index + 1 <= data.Length)
+            if (index + 2 <= data.Length)
             {
                 int sub = Utils.ReadH(data, ref index);
                 // Swaps the two bytes of the 16-bit value before building the key: 0x0123 becomes
@@ -883,20 +884,17 @@ namespace VeldaLin.Views.Debug
         }
 
         /// <summary>
-        /// Writes everything through WritePcapngBlock: a block of type 0x0A0D0D0A with no body, a
-        /// block typed 0x1A2B3C4D holding the value 1, an interface block with link type 147 and
-        /// name and description options, then one packet block per entry. Timestamps are measured
-        /// from the Unix epoch in UTC, and entries without data are skipped.
+        /// Writes everything through WritePcapngBlock: a section header (byte-order magic
+        /// 0x1A2B3C4D, version 1.0, section length -1 for unknown), an interface block with link
+        /// type 147 and name and description options, then one packet block per entry. Timestamps
+        /// are microseconds since the Unix epoch in UTC, and entries without data are skipped.
         /// </summary>
         private static void WritePcapng(BinaryWriter bw, List<PacketLogEntry> entries)
         {
             DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
-            // Section Header Block
-            WritePcapngBlock(bw, 0x0A0D0D0A, null);
-
-            // Byte-order magic
-            WritePcapngBlock(bw, 0x1A2B3C4D, new byte[] { 0x01, 0x00, 0x00, 0x00 });
+            // Section Header Block: byte-order magic, version 1.0, section length -1
+            WritePcapngBlock(bw, 0x0A0D0D0A, new byte[] { 0x4D, 0x3C, 0x2B, 0x1A, 0x01, 0x00, 0x00, 0x00, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
 
             // Interface options: if_name + if_description
             byte[] ifNameVal = Encoding.ASCII.GetBytes("VeldaLin Capture" + '\0');
@@ -904,17 +902,15 @@ namespace VeldaLin.Views.Debug
             var idbOpts = new List<byte>();
             AddPcapngOpt(idbOpts, 0x0002, ifNameVal);
             AddPcapngOpt(idbOpts, 0x0003, ifDescVal);
-            // Each option already pads itself, so this padding adds nothing for these two options.
+            AddPcapngOpt(idbOpts, 0x0000, new byte[0]);
+            // Each option already pads itself, so this padding adds nothing for these options.
             idbOpts = new List<byte>(PadPcapng(idbOpts));
 
-            // Interface Description Block (DLT_USER0 = 147)
+            // Interface Description Block (DLT_USER0 = 147): link type, reserved, snap length
             var idbData = new List<byte>();
-            idbData.AddRange(BitConverter.GetBytes(147));
-            idbData.AddRange(BitConverter.GetBytes(0));
-            idbData.AddRange(BitConverter.GetBytes(0));
-            idbData.AddRange(BitConverter.GetBytes(0));
+            idbData.AddRange(BitConverter.GetBytes((ushort)147));
+            idbData.AddRange(BitConverter.GetBytes((ushort)0));
             idbData.AddRange(BitConverter.GetBytes((uint)65536));
-            idbData.AddRange(BitConverter.GetBytes(0));
             idbData.AddRange(idbOpts);
             WritePcapngBlock(bw, 0x00000001, idbData.ToArray());
 
@@ -927,15 +923,15 @@ namespace VeldaLin.Views.Debug
 
                 DateTime time = p.Time;
                 TimeSpan ts = time.ToUniversalTime() - epoch;
-                ulong sec = (ulong)ts.TotalSeconds;
-                ulong nsec = (ulong)(ts.TotalMilliseconds * 1000) % 1000000000UL;
+                ulong usec = (ulong)ts.Ticks / 10;
 
-                // Packet block body: interface 0, two eight-byte timestamp values, captured and
-                // original length set to the data length, then the data padded to four bytes.
+                // Packet block body: interface 0, the 64-bit microsecond timestamp as its high and
+                // low halves, captured and original length set to the data length, then the data
+                // padded to four bytes.
                 var body = new List<byte>();
                 body.AddRange(BitConverter.GetBytes(0));
-                body.AddRange(BitConverter.GetBytes(sec));
-                body.AddRange(BitConverter.GetBytes(nsec));
+                body.AddRange(BitConverter.GetBytes((uint)(usec >> 32)));
+                body.AddRange(BitConverter.GetBytes((uint)usec));
                 body.AddRange(BitConverter.GetBytes((uint)data.Length));
                 body.AddRange(BitConverter.GetBytes((uint)data.Length));
                 body.AddRange(data);
@@ -1095,7 +1091,7 @@ namespace VeldaLin.Views.Debug
             string code = $"{Utils.ReadC(packet.Data, ref index):X2}";
             if (packets.ContainsKey(code)) return packets[code];
 
-            if (index + 1 <= packet.Data.Length)
+            if (index + 2 <= packet.Data.Length)
             {
                 // Sub-opcode is byte-swapped before the lookup.
                 int subOpcode = Utils.ReadH(packet.Data, ref index);

@@ -2,7 +2,8 @@
  * The program's start. It reads the command line (/NoUi runs without a window, /LogLevel x sets
  * the log level for this run; a process started with --apply-update is an update copy, which
  * installs the pending update, starts the program again and ends), loads the global settings and
- * applies what they hold for logging and rendering, and routes collection synchronization to WPF.
+ * applies what they hold for logging and rendering, routes collection synchronization to WPF and
+ * gives the packet debugger's hex editor the theme's colours.
  * It then creates the program's event bus, the account registry, the account list the windows
  * show and the account service over the WPF account host, and starts the update checks of the
  * program and of its game data. With a window it offers missing game data for download, shows the
@@ -73,6 +74,7 @@ namespace VeldaLin
             config.ApplyLogRotation();
             GraphicsRenderingManager.Apply(config.Appearance.UseGpuAcceleration);
             WpfCollectionSynchronization.Configure();
+            HexEditThemeBridge.Initialize();
 
             EventBus = new EventBus();
             var registry = new AccountRegistry();

@@ -56,15 +56,24 @@ namespace VeldaLin.Tests.Accounts
     {
         public TaskCompletionSource<bool> Gate;
         public bool FailRegistration;
+        public Action<TestOptions> Network;
         public readonly List<string> Log = new List<string>();
 
         public async Task<AccountRuntime> CreateAsync(AccountConfigSource source)
         {
             if (Gate != null)
                 await Gate.Task;
-            var account = new AccountRuntime { options = new TestOptions { LoginName = "hero", Password = "pw" } };
+            var options = new TestOptions { LoginName = "hero", Password = "pw" };
+            var account = new AccountRuntime { options = options };
             account.ConfigPath = source.ConfigPath == null ? null : Path.GetFullPath(source.ConfigPath);
-            account.Connection = new FakeConnection(account);
+            if (Network == null)
+            {
+                account.Connection = new FakeConnection(account);
+                return account;
+            }
+            Network(options);                           // the real connection, started as WpfAccountHost does
+            account.Initialize();
+            account.StartPacketThreads();
             return account;
         }
 

@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using VeldaLin;          // IMapObjectRenderer
-using VeldaLin.Files;
 
 namespace VeldaLin.Platform
 {

@@ -1,7 +1,7 @@
 /*
  * Turns a square row-major byte mask, where nonzero means walkable, into a zone in world
  * coordinates. TraceRings walks the edges between walkable and other cells into closed rings, and
- * SignedArea splits them into the largest positive ring and negative holes of at least
+ * SignedArea splits them into the largest positive ring and its negative holes of at least
  * minHoleCells cells. The outer ring is simplified first, and the tolerance it settles on becomes
  * the floor for every hole, which draws on whatever vertex budget the outer ring left. AddRing
  * moves cell corners by the origin and the fixed region offset, then scales them to world units.
@@ -66,6 +66,9 @@ namespace VeldaLin.Core.Utils {
 
             if (outer == null)
                 return null;
+            // A hole of a smaller island lies outside the outer ring. Rings share no side, so the
+            // middle of a hole's first side is inside outer just when the hole is outer's own.
+            holes.RemoveAll(hole => !Contains(outer, (hole.Value[0].X + hole.Value[1].X) / 2.0, (hole.Value[0].Y + hole.Value[1].Y) / 2.0));
 
             holes.Sort((a, b) => b.Key.CompareTo(a.Key));
             // Reserve part of the vertex budget for inner rings, while leaving
@@ -151,6 +154,17 @@ namespace VeldaLin.Core.Utils {
                 X = x;
                 Y = y;
             }
+        }
+
+        // Even-odd test for a point on no side of the ring.
+        private static bool Contains(List<Vertex> ring, double x, double y) {
+            var inside = false;
+            for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++) {
+                if ((ring[i].Y > y) != (ring[j].Y > y)
+                    && x < ring[j].X + (y - ring[j].Y) * (ring[i].X - ring[j].X) / (double)(ring[i].Y - ring[j].Y))
+                    inside = !inside;
+            }
+            return inside;
         }
 
         // Twice the signed area; positive for the outer boundary, negative for holes.

@@ -105,7 +105,7 @@ namespace VeldaLin
         /// <summary>The members of the account's party (by name).</summary>
         public L2EntityCollection<L2Entity> PartyList { get; } = new L2EntityCollection<L2Entity>();
         public L2EntityCollection<L2Entity> MultiParty { get; } = new L2EntityCollection<L2Entity>();
-        public L2EntityCollection<L2Entity> PetList { get; } = new L2EntityCollection<L2Entity>();
+        public L2PetCollection PetList { get; } = new L2PetCollection();
         public L2EntityCollection<L2Entity> CreaturesList { get; } = new L2EntityCollection<L2Entity>();
         public L2EntityCollection<L2Entity> DroppedItemsList { get; } = new L2EntityCollection<L2Entity>();
         public L2EntityCollection<L2Entity> CombatAtkersList { get; } = new L2EntityCollection<L2Entity>();

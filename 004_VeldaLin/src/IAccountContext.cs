@@ -84,7 +84,7 @@ namespace VeldaLin
         L2EntityCollection<L2Skill> SkillsList { get; }
         L2EntityCollection<L2Entity> PartyList { get; }
         L2EntityCollection<L2Entity> MultiParty { get; }
-        L2EntityCollection<L2Entity> PetList { get; }
+        L2PetCollection PetList { get; }
         L2EntityCollection<L2Entity> CreaturesList { get; }
         L2EntityCollection<L2Entity> DroppedItemsList { get; }
         L2EntityCollection<L2Entity> CombatAtkersList { get; }

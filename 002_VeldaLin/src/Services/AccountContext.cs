@@ -1,8 +1,10 @@
 /*
  * One account as the WPF program holds it: the core runtime plus the name the program's windows
- * give it. Its options (Option) are bound to it from the start and filled when an account config
- * is loaded into them.
+ * give it and the attack log its alert page shows. Its options (Option) are bound to it from the
+ * start and filled when an account config is loaded into them.
  */
+using System.Collections.ObjectModel;
+
 namespace VeldaLin.Services
 {
     public class AccountContext : AccountRuntime
@@ -14,6 +16,9 @@ namespace VeldaLin.Services
 
         /// <summary>The name the account list and the account's windows show for this account.</summary>
         public string Title { get; private set; }
+
+        /// <summary>Who attacked the character and when, changed on the interface thread; the combat code that adds to it is not here.</summary>
+        public ObservableCollection<AttackLogEntry> AttackLog { get; } = new ObservableCollection<AttackLogEntry>();
 
         public void SetAccountTitle(string title)
         {

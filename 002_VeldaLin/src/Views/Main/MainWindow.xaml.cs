@@ -1,10 +1,11 @@
 /*
  * The main window: the list of loaded accounts, which follows the account registry, and a tool bar
  * that loads an account config file and starts, stops or closes the selected account through the
- * account service. The status bar shows the selected account's state as the service publishes it,
- * or the error of the last action. A tray icon stands for the program, shows balloon notices and
- * brings the window back on a double click. The statics tell the account host whose config a file
- * is and whether that account is already loaded.
+ * account service, and opens the selected account's options window. The status bar shows the
+ * selected account's state as the service publishes it, or the error of the last action. A tray
+ * icon stands for the program, shows balloon notices and brings the window back on a double click.
+ * The statics tell the account host whose config a file is and whether that account is already
+ * loaded.
  */
 using System;
 using System.IO;
@@ -17,6 +18,7 @@ using Microsoft.Win32;
 using VeldaLin.Events;
 using VeldaLin.Platform;
 using VeldaLin.Services;
+using VeldaLin.Views.Settings;
 using Forms = System.Windows.Forms;
 
 namespace VeldaLin.Views.Main
@@ -101,6 +103,12 @@ namespace VeldaLin.Views.Main
         {
             if (Selected != null)
                 await Run(() => App.Accounts.CloseAsync(Selected.UniqueId));
+        }
+
+        private void Options_Click(object sender, RoutedEventArgs e)
+        {
+            if (Selected != null)
+                new WinOptions { Owner = this, Context = Selected }.Show();
         }
 
         /// <summary>Runs an account action; a failure is shown in the status bar.</summary>

@@ -61,7 +61,8 @@ namespace VeldaLin.Views.Settings
         {
             DrawingCanvas.Children.Clear();
 
-            if (combatZone == null || combatZone.IsEmpty())
+            // The bounds of the outer zone place every zone, so a zone without one is not drawn.
+            if (combatZone?.OuterZone == null || combatZone.OuterZone.Points.Count == 0)
                 return;
 
             // This call must come before CreatePolygon because it sets _minX and _minY.
@@ -126,8 +127,9 @@ namespace VeldaLin.Views.Settings
             if (canvasWidth == 0 || canvasHeight == 0)
                 return 1;
 
-            double scaleX = canvasWidth / polygonWidth;
-            double scaleY = canvasHeight / polygonHeight;
+            // A side under one world unit (a line or a point) counts as one.
+            double scaleX = canvasWidth / System.Math.Max(polygonWidth, 1);
+            double scaleY = canvasHeight / System.Math.Max(polygonHeight, 1);
 
             // Taking the smaller factor keeps the aspect ratio while fitting both dimensions.
             return System.Math.Min(scaleX, scaleY);

@@ -196,9 +196,9 @@ namespace VeldaLin.Views.Settings
                 foreach (string[] rowItems in rows)
                 {
                     DataRow row = table.NewRow();
-                    // Cells past a short row's end keep their DBNull default, and null cells
-                    // become empty strings.
-                    for (int i = 0; i < rowItems.Length && i < table.Columns.Count; i++)
+                    // Cells past a short row's end keep their DBNull default, a null row is
+                    // an empty one, and null cells become empty strings.
+                    for (int i = 0; rowItems != null && i < rowItems.Length && i < table.Columns.Count; i++)
                     {
                         row[i] = rowItems[i] ?? string.Empty;
                     }

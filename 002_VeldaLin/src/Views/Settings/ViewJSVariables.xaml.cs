@@ -36,11 +36,13 @@ namespace VeldaLin.Views.Settings
         private void addButton_Click(object sender, RoutedEventArgs e)
         {
             Option opt = Context.options as Option;
-            // The name comes from the current count: with three variables present, the new one is
-            // "Var3".
+            // The name comes from the current count, counted on past names in use: with three
+            // variables present, the new one is "Var3", or "Var4" when "Var3" is taken.
+            int number = opt.JsVariablesList.Count;
+            while (opt.JsVariablesList.Exists(variable => variable.Name == $"Var{number}")) number++;
             opt.JsVariablesList.Add(new JsVariable()
             {
-                Name = $"Var{opt.JsVariablesList.Count}",
+                Name = $"Var{number}",
                 Type = JsVariableTypes.Integer,
                 Value = string.Empty,
             });

@@ -1,9 +1,11 @@
 /*
  * One account as the WPF program holds it: the core runtime plus the name the program's windows
- * give it. Its options (Option) are bound to it from the start and filled when an account config
- * is loaded into them. When the game server tells the item auction's next lot, the account shows
- * it (WinItemAuctionNext), unless the program runs without windows.
+ * give it and the attack log its alert page shows. Its options (Option) are bound to it from the
+ * start and filled when an account config is loaded into them. When the game server tells the item
+ * auction's next lot, the account shows it (WinItemAuctionNext), unless the program runs without
+ * windows.
  */
+using System.Collections.ObjectModel;
 using System.Windows;
 using VeldaLin.Events;
 using VeldaLin.Platform;
@@ -27,6 +29,9 @@ namespace VeldaLin.Services
         /// program's active window.
         /// </summary>
         public Window win { get; set; }
+
+        /// <summary>Who attacked the character and when, changed on the interface thread; the combat code that adds to it is not here.</summary>
+        public ObservableCollection<AttackLogEntry> AttackLog { get; } = new ObservableCollection<AttackLogEntry>();
 
         public void SetAccountTitle(string title)
         {

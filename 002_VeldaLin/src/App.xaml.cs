@@ -6,16 +6,22 @@
  * gives the packet debugger's hex editor the theme's colours.
  * It then creates the program's event bus, the account registry, the account list the windows
  * show and the account service over the WPF account host, and starts the update checks of the
- * program and of its game data. With a window it offers missing game data for download, shows the
+ * program and of its game data; when the settings turn the MCP server on, it serves the MCP tools
+ * (with or without a window). With a window it offers missing game data for download, shows the
  * sign-in dialog when the settings ask for it (a sign-in there loads an account with those
  * credentials and logs it in; closing the dialog ends the program), and shows the main window. On
- * exit a downloaded update is handed to an update copy, and the log is written out.
+ * exit a downloaded update is handed to an update copy, the MCP server stops, and the log is
+ * written out.
  */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Net.Sockets;
 using System.Windows;
+using VeldaLin.Core.Mcp;
+using VeldaLin.Core.Mcp.Tools;
 using VeldaLin.Infrastructure;
+using VeldaLin.Mcp.Tools;
 using VeldaLin.Packages;
 using VeldaLin.Platform;
 using VeldaLin.Services;
@@ -50,6 +56,7 @@ namespace VeldaLin
         private UpdateArguments _updateArguments;
         private AppUpdateService _updates;
         private MainWindow _mainWindow;
+        private McpServer _mcp;
 
         protected override void OnStartup(StartupEventArgs e)
         {
@@ -78,6 +85,7 @@ namespace VeldaLin
 
             EventBus = new EventBus();
             var registry = new AccountRegistry();
+            McpServiceLocator.UseRegistry(registry);
             AccountManager.Instance = new AccountManager(registry, Dispatcher);
             Accounts = new AccountService(registry, new WpfAccountHost(), EventBus);
 
@@ -85,6 +93,8 @@ namespace VeldaLin
             _updates.Start(_updateArguments);
             ContentUpdates = new ContentUpdateService(Dispatcher);
             ContentUpdates.Start();
+            if (config.Mcp.Enabled)
+                StartMcpServer(config.Mcp.Port);
 
             if (IsHeadless)
                 return;
@@ -109,6 +119,26 @@ namespace VeldaLin
             PrepareWorkspace();
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             MainWindow.Show();
+        }
+
+        /// <summary>Serves the MCP tools on 127.0.0.1; a port that cannot be had is logged and the program goes on without it.</summary>
+        private void StartMcpServer(int port)
+        {
+            McpServiceLocator.Accounts = Accounts;
+            _mcp = new McpServer();
+            _mcp.Register(new CreateCharacterTool());
+            _mcp.Register(new RunBotAutomationTool());
+            _mcp.Register(new OpenAccountTool());
+            _mcp.Register(new ManageAccountConfigTool());
+            _mcp.Register(new ManageAccountScriptsTool());
+            try
+            {
+                _mcp.Start(port);
+            }
+            catch (SocketException ex)
+            {
+                Logger.Warning("MCP server on port " + port + ": " + ex.Message);
+            }
         }
 
         /// <summary>Builds the main window once; the sign-in dialog calls it while it waits.</summary>
@@ -158,6 +188,7 @@ namespace VeldaLin
                 _updates.Dispose();
                 ContentUpdates.Dispose();
             }
+            _mcp?.Dispose();
             // The log writer is a background thread: entries still queued would be lost.
             Logger.Shutdown(TimeSpan.FromSeconds(2));
             base.OnExit(e);

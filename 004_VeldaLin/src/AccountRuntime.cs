@@ -4,6 +4,7 @@
  * party-invite tasks. Logout is a manual logout: no reconnect follows it, and the connection tears
  * the session down and publishes AccountLoggedOut. The combat members only set the state and the
  * timer that the rest of the program reads; there is no combat engine behind timerCombat.
+ * ProcessInternalClientCommands runs the program's own commands (/startcombat, /target name).
  * Initialize gives the account its Connect, its NetworkSend, a socket transport and a bot-to-bot
  * mailbox, and makes the reconnect timer start a login; StartPacketThreads starts the sender,
  * reader and mailbox threads (PacketThreads) unless they run, StopThreads stops them. The game
@@ -12,6 +13,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -231,6 +233,28 @@ namespace VeldaLin
             isEnabled = enabled;
             if (!enabled)
                 StopCombat();
+        }
+
+        /// <summary>
+        /// Runs one of the program's own commands: "/startcombat" starts combat, "/target name"
+        /// makes the creature of that name in sight the target. Any other command, and a name not
+        /// in sight, is refused with an exception that says so.
+        /// </summary>
+        public void ProcessInternalClientCommands(string command)
+        {
+            string text = (command ?? string.Empty).Trim();
+            int space = text.IndexOf(' ');
+            string verb = space < 0 ? text : text.Substring(0, space);
+            string name = space < 0 ? string.Empty : text.Substring(space + 1).Trim();
+            if (string.Equals(verb, "/startcombat", StringComparison.OrdinalIgnoreCase) && name.Length == 0)
+            {
+                StartCombat();
+                return;
+            }
+            if (!string.Equals(verb, "/target", StringComparison.OrdinalIgnoreCase) || name.Length == 0)
+                throw new ArgumentException("Unknown command: " + text);
+            L2Entity target = CreaturesList.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
+            targetCrt = target ?? throw new InvalidOperationException("No creature named '" + name + "' is in sight.");
         }
 
         public void Logout()

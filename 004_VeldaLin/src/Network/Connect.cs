@@ -643,6 +643,7 @@ namespace VeldaLin.Network
             context.EventBus?.Publish(new ConnectionStateChanged(false, null));
             context.isInGame = false;
             context.isGSConnected = false;
+            context.isInCharacterCreation = false;
             context.IsLoginServerStage = true;
             context.LoginCrypt = new LoginCrypt();
             context.GameCrypt = new GameCrypt();

@@ -1,7 +1,8 @@
 /*
  * Holds replaceable delegates that tool code uses to list and find accounts. UseRegistry sets two
  * of them from one registry, so it must run before tools call GetAccounts or FindAccount.
- * GetAccountAlias keeps whatever value a caller assigns.
+ * GetAccountAlias keeps whatever value a caller assigns. Accounts is the program's account service,
+ * which tools open accounts through; the program sets it when it starts the MCP server.
  */
 namespace VeldaLin.Core.Mcp
 {
@@ -20,6 +21,8 @@ namespace VeldaLin.Core.Mcp
         public static Func<string, IAccountContext> FindAccount { get; set; }
 
         public static Func<IEnumerable<IAccountContext>> GetAccounts { get; set; }
+
+        public static AccountService Accounts { get; set; }
 
         public static void UseRegistry(IAccountRegistry registry)
         {

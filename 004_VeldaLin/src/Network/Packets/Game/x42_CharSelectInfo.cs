@@ -1,6 +1,7 @@
 /*
  * CharSelectInfo: the account's characters, kept in CharactersList (Id is the object id). With
- * none a character must be made (CharacterCreationRequested); the character the options name
+ * none a character must be made (CharacterCreationRequested, and isInCharacterCreation is set
+ * until the next list or the end of the session); the character the options name
  * (CharacterName), or else the only one, is selected; otherwise a person must choose
  * (CharacterSelectionReceived).
  */
@@ -32,6 +33,7 @@ namespace VeldaLin.Network.Packets.Game
                     slot = i;
             }
 
+            context.isInCharacterCreation = count == 0;
             if (count == 0)
                 context.EventBus?.Publish(new CharacterCreationRequested());
             else if (slot < 0)

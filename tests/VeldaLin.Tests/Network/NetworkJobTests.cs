@@ -62,7 +62,7 @@ namespace VeldaLin.Tests.Network
 
             var result = await service.LoginAsync(account.UniqueId, Wait);
 
-            Assert.True(result.Succeeded, result.Reason);
+            Assert.True(result.Succeeded, result.Failure + " " + result.Reason);
             Assert.Equal(AccountState.InGame, service.GetState(account.UniqueId));
             Assert.Equal(("Ayla", true, false), (account.User.Name, account.isGSConnected, account.IsLoginServerStage));
             Assert.Equal(new byte[] { Opcodes.RequestAuthLogin, Opcodes.RequestServerList, Opcodes.RequestServerLogin }, server.Connections[0].Opcodes);
@@ -107,10 +107,13 @@ namespace VeldaLin.Tests.Network
             using var server = new GameServer();
             server.AddAccount("hero", "pw");
             var (service, account) = await Load(server.LoginPort);
+            int loggedOut = 0;
+            account.EventBus.Subscribe<AccountLoggedOut>(e => loggedOut++);
             using (UnattendedLogin.Attach(account))
             {
                 var result = await service.LoginAsync(account.UniqueId, Wait);
                 Assert.Equal((LoginFailureKind.NoCharacter, false), (result.Failure, result.Retryable));
+                await Until(() => loggedOut == 1);                          // the rejection comes before the logout
             }
 
             // A person (here the test) creates one, as the create-character tool does; the new list selects it.
@@ -127,8 +130,13 @@ namespace VeldaLin.Tests.Network
 
             server.AddAccount("duo", "pw", "Ayla", "Bryn");
             (service, account) = await Load(server.LoginPort, o => o.LoginName = "duo");
+            loggedOut = 0;
+            account.EventBus.Subscribe<AccountLoggedOut>(e => loggedOut++);
             using (UnattendedLogin.Attach(account))
+            {
                 Assert.Equal(LoginFailureKind.CharacterSelectionRequired, (await service.LoginAsync(account.UniqueId, Wait)).Failure);
+                await Until(() => loggedOut == 1);
+            }
             account.options.CharacterName = "bryn";
             Assert.True((await service.LoginAsync(account.UniqueId, Wait)).Succeeded);
             Assert.Equal(new[] { "Ayla", "Bryn" }, account.CharactersList.Select(c => c.Name));

@@ -101,6 +101,10 @@ namespace VeldaLin.Network
                 BinaryReader reader = _context.binReader;
                 SocketPacketTransport transport = _context.Transport;
                 bool loginStage = _context.IsLoginServerStage;
+                // A reset stops the threads before the next connect attaches its socket, so a
+                // stopped reader never reads the new one.
+                if (stop.IsCancellationRequested)
+                    return;
                 byte[] frame;
                 try
                 {

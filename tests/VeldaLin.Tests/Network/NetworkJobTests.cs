@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using VeldaLin.Core.Coordinators;
+using VeldaLin.Core.Threads;
 using VeldaLin.Enums;
 using VeldaLin.Events;
 using VeldaLin.Network;
@@ -146,6 +147,13 @@ namespace VeldaLin.Tests.Network
 
         [Fact]
         public async Task ADroppedGameConnectionReconnectsWhenTheTimerFires()
+        {
+            ThreadManager.SharedNetworkWorkers = true;                      // here the transport reads the sockets
+            try { await DropAndReconnect(); }
+            finally { ThreadManager.SharedNetworkWorkers = false; }
+        }
+
+        private static async Task DropAndReconnect()
         {
             using var server = new GameServer();
             server.AddAccount("hero", "pw", "Ayla");

@@ -95,7 +95,7 @@ namespace VeldaLin.Tests.Network
 
             result = await service.LoginAsync(account.UniqueId, Wait);
             Assert.Equal((LoginFailureKind.Network, true), (result.Failure, result.Retryable));
-            await Until(() => account.timerReconnect.Enabled);
+            await Until(() => chat.Any(l => l.Contains("Reconectando (1)")));  // the timer is set
             Assert.InRange(account.timerReconnect.Interval, 1000, 2000);   // 1 s, plus up to 1 s of jitter
             await Until(() => attempts == 2 && chat.Any(l => l.Contains("esgotada")));
             Assert.False(account.timerReconnect.Enabled);

@@ -34,6 +34,9 @@ namespace VeldaLin.Network
         private static UdpClient sendClient = null;
         private static int sendClientPort = 0;
 
+        /// <summary>Where network broadcasts go: the LAN broadcast address, or another address a run points it at.</summary>
+        public static IPAddress NetworkBroadcastAddress { get; set; } = IPAddress.Broadcast;
+
         /// <summary>Bounded per-account inbox: oldest drops when full.</summary>
         private const int MAILBOX_CAPACITY = 2048;
 
@@ -117,7 +120,7 @@ namespace VeldaLin.Network
                     }
                     client = sendClient;
                 }
-                client.Send(framedPacket, framedPacket.Length, IPAddress.Broadcast.ToString(), Connect.BROADCAST_PORT);
+                client.Send(framedPacket, framedPacket.Length, NetworkBroadcastAddress.ToString(), Connect.BROADCAST_PORT);
             }
             catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
             {

@@ -203,6 +203,7 @@ namespace VeldaLin.Tests.Network
         [Fact]
         public async Task BotsTalkThroughTheHubInProcessAndOverUdp()
         {
+            BroadcastHub.NetworkBroadcastAddress = IPAddress.Loopback;           // no broadcast beyond this machine
             var (service, a) = await Load(1, o => o.EnableBotToBotComm = true);
             var b = await service.LoadAsync(null);
             b.options.EnableBotToBotComm = b.options.BotToBotNetworkBroadcast = true;

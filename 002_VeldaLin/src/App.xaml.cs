@@ -6,12 +6,12 @@
  * gives the packet debugger's hex editor the theme's colours.
  * It then creates the program's event bus, the account registry, the account list the windows
  * show and the account service over the WPF account host, and starts the update checks of the
- * program and of its game data; when the settings turn the MCP server on, it serves the MCP tools
- * (with or without a window). With a window it offers missing game data for download, shows the
+ * program and of its game data. With a window it offers missing game data for download, shows the
  * sign-in dialog when the settings ask for it (a sign-in there loads an account with those
- * credentials and logs it in; closing the dialog ends the program), and shows the main window. On
- * exit a downloaded update is handed to an update copy, the MCP server stops, and the log is
- * written out.
+ * credentials and logs it in; closing the dialog ends the program), and shows the main window.
+ * Last, when the settings turn the MCP server on, it serves the MCP tools (with or without a
+ * window). On exit a downloaded update is handed to an update copy, the MCP server stops, and
+ * the log is written out.
  */
 using System;
 using System.Collections.Generic;
@@ -93,11 +93,12 @@ namespace VeldaLin
             _updates.Start(_updateArguments);
             ContentUpdates = new ContentUpdateService(Dispatcher);
             ContentUpdates.Start();
-            if (config.Mcp.Enabled)
-                StartMcpServer(config.Mcp.Port);
 
             if (IsHeadless)
+            {
+                StartMcpServer(config.Mcp);
                 return;
+            }
             // The dialogs come before the main window, and the first window WPF sees becomes
             // MainWindow: closing one must not end the program.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
@@ -119,11 +120,18 @@ namespace VeldaLin
             PrepareWorkspace();
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             MainWindow.Show();
+            StartMcpServer(config.Mcp);
         }
 
-        /// <summary>Serves the MCP tools on 127.0.0.1; a port that cannot be had is logged and the program goes on without it.</summary>
-        private void StartMcpServer(int port)
+        /// <summary>
+        /// When the settings turn it on, serves the MCP tools on 127.0.0.1; a port that cannot be
+        /// had is logged and the program goes on without it.
+        /// </summary>
+        private void StartMcpServer(GlobalMcpSettings settings)
         {
+            if (!settings.Enabled)
+                return;
+            int port = settings.Port;
             McpServiceLocator.Accounts = Accounts;
             _mcp = new McpServer();
             _mcp.Register(new CreateCharacterTool());

@@ -1,8 +1,8 @@
 /*
  * The MCP server: JSON-RPC 2.0 over HTTP POST on 127.0.0.1 (the streamable HTTP transport, plain
  * JSON replies, no event streams). It answers initialize, ping, tools/list (each registered tool's
- * definition) and tools/call (the arguments are checked against the tool's input schema, then the
- * tool runs and its content dictionary is the result; a refused or failed call is error content).
+ * definition) and tools/call (the tool runs with the arguments, checking them against its own input
+ * schema, and its content dictionary is the result; a refused or failed call is error content).
  * Notifications such as notifications/initialized get 202 and no body. Bad JSON, a malformed
  * request, an unknown method and an unknown tool are JSON-RPC errors. A request from a web page of
  * another host (an Origin header that is not loopback) is refused with 403.
@@ -263,9 +263,6 @@ namespace VeldaLin.Core.Mcp
 
         private static async Task<Dictionary<string, object>> CallAsync(IMcpTool tool, Dictionary<string, object> args)
         {
-            string fault = McpToolContract.Validate(tool.GetDefinition(), args);
-            if (fault != null)
-                return McpToolHelpers.ErrorContent(fault);
             try
             {
                 return await tool.ExecuteAsync(args).ConfigureAwait(false) ?? McpToolHelpers.ErrorContent("The tool returned no result.");

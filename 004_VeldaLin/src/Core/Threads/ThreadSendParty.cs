@@ -23,7 +23,7 @@ namespace VeldaLin.Core.Threads
             _name = name;
         }
 
-        public int InviteIntervalMs { get; set; } = 5000;
+        private const int InviteIntervalMs = 5000;
 
         public bool IsThreadRunning()
         {

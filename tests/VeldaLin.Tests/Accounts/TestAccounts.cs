@@ -23,7 +23,7 @@ namespace VeldaLin.Tests.Accounts
         public void notify(string name, object[] args) => notify(name);
     }
 
-    // In place of Connect (it comes with the network code): records logins and lets the test answer them;
+    // In place of Connect: records logins and lets the test answer them;
     // a logout ends the session as Connect does, publishing AccountLoggedOut.
     public sealed class FakeConnection : INetworkConnect
     {

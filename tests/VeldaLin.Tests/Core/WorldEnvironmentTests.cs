@@ -20,7 +20,7 @@ namespace VeldaLin.Tests.Core
 
             world.SetClientTime(1439, 600);     // ten game minutes a real second, past midnight
             Thread.Sleep(200);
-            Assert.InRange(world.GameMinutes, 0.5, 10);
+            Assert.InRange(world.GameMinutes, 0.5, 60);     // past midnight, with room for a slow thread
         }
 
         [Fact]

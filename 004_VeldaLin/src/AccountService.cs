@@ -6,7 +6,8 @@
  * dispatch; a failed registration closes or releases it. Start, stop and close run their work
  * through host.InvokeAsync for the account, guarded by the entry's SyncRoot, while state reads and
  * writes use the separate StateLock. Per-account event subscriptions drive later transitions until
- * the entry is closed.
+ * the entry is closed. A loaded account's password is masked in the log until it closes; starting
+ * an account starts its enabled scripts, and stopping or closing it ends them.
  */
 using System;
 using System.Collections.Generic;
@@ -15,6 +16,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using VeldaLin.Enums;
 using VeldaLin.Events;
+using VeldaLin.JavaScript;
 using VeldaLin.Platform;
 
 namespace VeldaLin
@@ -115,6 +117,8 @@ namespace VeldaLin
 					throw new InvalidOperationException(baa.bkn.avS());
 				}
 				AccountRuntime account2 = await host.CreateAsync(source).ConfigureAwait(continueOnCapturedContext: false);
+				// The password is masked in the log, under the account's log scope, until the account closes.
+				LogRedactor.AddSecret(account2.UniqueId, account2.options?.Password);
 				try
 				{
 					await host.InvokeAsync(account2, delegate
@@ -152,6 +156,15 @@ namespace VeldaLin
 					}
 				}
 			}
+		}
+
+		/// <summary>
+		/// Gives the account another config file through the host, which holds the files in use;
+		/// false when another account holds it.
+		/// </summary>
+		public bool TryMoveConfig(AccountRuntime account, string path)
+		{
+			return host.TryMoveConfig(account, path);
 		}
 
 		/// <summary>
@@ -251,6 +264,7 @@ namespace VeldaLin
 						{
 							SetState(targetState, AccountState.Connecting);
 						}
+						runtime.options?.StartEnabledScripts();
 						runtime.Connection.LSLogin(runtime.LoginName, runtime.DecryptedPassword);
 						return;
 					}
@@ -279,6 +293,7 @@ namespace VeldaLin
 						}
 						finally
 						{
+							StopScripts(closingState.Account);
 							SetState(closingState, AccountState.Loaded);
 						}
 					}
@@ -365,6 +380,8 @@ namespace VeldaLin
 			{
 				Logger.Error(baa.bkn.abx() + ex, baa.bkn.abY(), baa.bkn.aby(), 267);
 			}
+			StopScripts(account);
+			LogRedactor.ReleaseScope(account.UniqueId);
 			try
 			{
 				account.Dispose();
@@ -381,6 +398,18 @@ namespace VeldaLin
 			catch (Exception ex3)
 			{
 				Logger.Error(baa.bkn.abz() + ex3, baa.bkn.abY(), baa.bkn.aby(), 287);
+			}
+		}
+
+		/// <summary>
+		/// The account's scripts run while it is started: StartAsync starts the enabled ones, and
+		/// stopping or closing the account ends them all, after the logout has told them.
+		/// </summary>
+		private static void StopScripts(AccountRuntime account)
+		{
+			foreach (Script script in account.options?.ScriptsList as IEnumerable<Script> ?? Enumerable.Empty<Script>())
+			{
+				script.Stop();
 			}
 		}
 

@@ -3,7 +3,8 @@
  * resolves the configuration path, then on the WPF dispatcher checks that the file exists and is
  * not already loaded and reserves it with AccountManager. It then builds and starts an
  * AccountContext and loads the configuration into it. Any failure after the reservation disposes
- * the partly built account and releases the path before rethrowing. InvokeAsync runs an action on
+ * the partly built account and releases the path before rethrowing. TryMoveConfig moves the
+ * reservation when an account is given another config file. InvokeAsync runs an action on
  * the dispatcher, and Registered and Release announce lifetime changes on the application event
  * bus, with Release also dropping the reservation.
  */
@@ -95,6 +96,18 @@ namespace VeldaLin.Services
             // account is assigned inside the dispatcher callback and read only after the await
             // completes.
             return account;
+        }
+
+        public bool TryMoveConfig(AccountRuntime account, string path)
+        {
+            // The new file is reserved before the old one is released; the account's own file
+            // stays reserved.
+            AccountManager manager = AccountManager.Instance;
+            if (path == account.ConfigPath) return true;
+            if (!string.IsNullOrEmpty(path) && !manager.TryRegisterConfig(path)) return false;
+            if (!string.IsNullOrEmpty(account.ConfigPath)) manager.UnregisterConfig(account.ConfigPath);
+            account.ConfigPath = path;
+            return true;
         }
 
         public Task InvokeAsync(AccountRuntime account, Action action)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using VeldaLin.Events;
 using VeldaLin.JavaScript;
@@ -9,18 +10,19 @@ using VeldaLin.Services;
 
 namespace VeldaLin.Tests.Accounts
 {
-    // Options with a script list that records what it is told.
+    // Options with a script list that records what it is told, started as Option starts its enabled scripts.
     public sealed class TestOptions : Options.TestConfig
     {
         public readonly TestScripts Scripts = new TestScripts();
         protected override IScriptsCollection HostScripts => Scripts;
+        public override void StartEnabledScripts() { foreach (Script script in Scripts.Where(s => s.IsEnabled)) script.Start(); }
     }
 
-    public sealed class TestScripts : IScriptsCollection
+    public sealed class TestScripts : ScriptsCollection<Script>, IScriptsCollection
     {
         public readonly List<string> Notified = new List<string>();
-        public void notify(string name) { lock (Notified) Notified.Add(name); }
-        public void notify(string name, object[] args) => notify(name);
+        void IScriptsCollection.notify(string name) => ((IScriptsCollection)this).notify(name, Array.Empty<object>());
+        void IScriptsCollection.notify(string name, object[] args) { lock (Notified) Notified.Add(name); notify(name, args); }
     }
 
     // In place of Connect: records logins and lets the test answer them;
@@ -66,6 +68,8 @@ namespace VeldaLin.Tests.Accounts
             var options = new TestOptions { LoginName = "hero", Password = "pw" };
             var account = new AccountRuntime { options = options };
             account.ConfigPath = source.ConfigPath == null ? null : Path.GetFullPath(source.ConfigPath);
+            if (account.ConfigPath != null && !Configs.Add(account.ConfigPath))
+                throw new InvalidOperationException("Account configuration is already loaded.");
             if (Network == null)
             {
                 account.Connection = new FakeConnection(account);
@@ -75,6 +79,20 @@ namespace VeldaLin.Tests.Accounts
             account.Initialize();
             account.StartPacketThreads();
             return account;
+        }
+
+        // The config files in use, held as the program's host holds them.
+        public readonly HashSet<string> Configs = new HashSet<string>();
+
+        public bool TryMoveConfig(AccountRuntime account, string path)
+        {
+            if (path == account.ConfigPath)
+                return true;
+            if (path != null && !Configs.Add(path))
+                return false;
+            Configs.Remove(account.ConfigPath ?? "");
+            account.ConfigPath = path;
+            return true;
         }
 
         public Task InvokeAsync(AccountRuntime account, Action action)
@@ -90,7 +108,11 @@ namespace VeldaLin.Tests.Accounts
                 throw new InvalidOperationException("registration failed");
         }
 
-        public void Release(AccountRuntime account) => Log.Add("released");
+        public void Release(AccountRuntime account)
+        {
+            Log.Add("released");
+            Configs.Remove(account.ConfigPath ?? "");
+        }
     }
 
     // A UI thread whose posted work runs when the test says so.

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using VeldaLin.Core.Logging;
 using VeldaLin.Platform;
+using VeldaLin.Tests.Accounts;
 using Xunit;
 
 namespace VeldaLin.Tests.Core
@@ -78,6 +80,20 @@ namespace VeldaLin.Tests.Core
             string shared = Read("VeldaLin.log");
             Assert.Contains(id + " login with ***", shared);
             Assert.DoesNotContain(secret, shared);
+        }
+
+        [Fact]
+        public async Task AnAccountsPasswordIsMaskedInItsLogScopeOnceItIsLoaded()
+        {
+            string id = Guid.NewGuid().ToString("N"), secret = "pw-" + id;
+            var service = new AccountService(new AccountRegistry(), new TestHost { Network = o => o.Password = secret }, new EventBus());
+            AccountRuntime account = await service.LoadAsync(null);
+            using (Logger.BeginAccountScope(account.UniqueId))
+                Logger.Warning(id + " login with " + secret);
+            Settle();
+
+            Assert.Contains(id + " login with ***", Read("VeldaLin.log"));
+            await service.CloseAsync(account.UniqueId);
         }
 
         [Fact]

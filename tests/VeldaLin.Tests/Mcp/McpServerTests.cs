@@ -170,6 +170,25 @@ namespace VeldaLin.Tests.Mcp
             await service.CloseAsync(id);
         }
 
+        [Fact]
+        public async Task LoadingAnotherConfigMovesTheAccountsHoldOnTheFile()
+        {
+            string hero = Path.Combine(_dir, "hero.xml"), alt = Path.Combine(_dir, "hero-alt.xml");
+            new TestConfig { LoginName = "hero" }.Save(hero);
+            new TestConfig { LoginName = "alt" }.Save(alt);
+            var service = Service(new TestHost());
+            string id = (string)(await ResultAsync("open_account", new { config_path = hero }))["structuredContent"]["account_id"];
+            string other = (string)(await ResultAsync("open_account", new { config_path = alt }))["structuredContent"]["account_id"];
+
+            Assert.Equal((true, "Another account has " + alt + " loaded."), await ToolAsync("manage_account_config", new { account_id = id, action = "load", config_path = alt }));
+            await service.CloseAsync(other);
+            Assert.False((await ToolAsync("manage_account_config", new { account_id = id, action = "load", config_path = alt })).IsError);
+            Assert.True((await ToolAsync("open_account", new { config_path = alt })).IsError);
+            await service.CloseAsync(id);
+            Assert.False((await ToolAsync("open_account", new { config_path = hero })).IsError);
+            Assert.False((await ToolAsync("open_account", new { config_path = alt })).IsError);
+        }
+
         // Options with a real script list, as Option has.
         private sealed class ScriptedConfig : TestConfig
         {

@@ -10,6 +10,7 @@ using VeldaLin.Core.Coordinators;
 using VeldaLin.Core.Threads;
 using VeldaLin.Enums;
 using VeldaLin.Events;
+using VeldaLin.JavaScript;
 using VeldaLin.Network;
 using VeldaLin.Network.Packets.Bot;
 using VeldaLin.Options;
@@ -70,6 +71,25 @@ namespace VeldaLin.Tests.Network
             Assert.Equal(new byte[] { Opcodes.ProtocolVersion, Opcodes.AuthLogin, Opcodes.CharacterSelect, Opcodes.EnterWorld }, server.Connections[1].Opcodes);
             Assert.Contains("OnEnter", ((TestOptions)account.options).Scripts.Notified);
             Assert.True(await service.CloseAsync(account.UniqueId));
+        }
+
+        [Fact]
+        public async Task StartingAnAccountRunsItsEnabledScriptsUntilItIsStopped()
+        {
+            using var server = new GameServer();
+            server.AddAccount("hero", "pw", "Ayla");
+            var (service, account) = await Load(server.LoginPort);
+            var scripts = ((TestOptions)account.options).Scripts;
+            scripts.AddSafe(new Script { Name = "on", IsEnabled = true, context = account, Source = "function OnEnter() { context.TenantId += 'on'; }" });
+            scripts.AddSafe(new Script { Name = "off", context = account, Source = "function OnEnter() { context.TenantId += 'off'; }" });
+            account.TenantId = "";
+
+            Assert.True((await service.LoginAsync(account.UniqueId, Wait)).Succeeded);
+            await Until(() => account.TenantId == "on");
+            await service.StopAsync(account.UniqueId);
+            ((IScriptsCollection)scripts).notify("OnEnter");
+            Assert.Equal("on", account.TenantId);
+            await service.CloseAsync(account.UniqueId);
         }
 
         [Fact]

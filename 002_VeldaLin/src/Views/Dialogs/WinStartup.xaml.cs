@@ -799,7 +799,7 @@ namespace VeldaLin.Views.Dialogs
                 storyboard.Begin(AtmosphereCanvas, true);
                 // A random start offset keeps the embers out of step, so they do not all rise
                 // together.
-                storyboard.Seek(TimeSpan.FromSeconds(atmosphereRandom.NextDouble() * duration), TimeSeekOrigin.BeginTime);
+                storyboard.Seek(AtmosphereCanvas, TimeSpan.FromSeconds(atmosphereRandom.NextDouble() * duration), TimeSeekOrigin.BeginTime);
                 atmosphereAnimations.Add(storyboard);
             }
         }

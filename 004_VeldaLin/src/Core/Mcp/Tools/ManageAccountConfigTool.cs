@@ -1,6 +1,7 @@
 /*
  * Loads, changes and saves an account's options. load reads a config file into the options, and
- * that file becomes the account's config path; modify sets options by the names of their public
+ * that file becomes the account's config path (the program's hold on the file moves with it, and
+ * its password is masked in the log); modify sets options by the names of their public
  * properties or fields (ignoring case), each value converted from its JSON form to the member's
  * type, and sets none when any name or value does not fit; save writes the options to config_path,
  * else to the account's config path. Loading, setting and saving run on the account's UI thread
@@ -106,16 +107,25 @@ namespace VeldaLin.Core.Mcp.Tools
             {
                 return McpToolHelpers.ErrorContent("Another account has " + path + " loaded.");
             }
+            // The file becomes the account's config file: its hold moves there before the load,
+            // and back when the load fails.
+            AccountRuntime runtime = account as AccountRuntime;
+            string previous = account.ConfigPath;
+            if (runtime != null && McpServiceLocator.Accounts?.TryMoveConfig(runtime, path) == false)
+            {
+                return McpToolHelpers.ErrorContent("Another account has " + path + " loaded.");
+            }
             bool loaded = false;
             account.InvokeOnUiThread(() => loaded = account.options.Load(path));
             if (!loaded)
             {
+                if (runtime != null)
+                {
+                    McpServiceLocator.Accounts?.TryMoveConfig(runtime, previous);
+                }
                 return McpToolHelpers.ErrorContent("Could not load " + path + ": " + account.options.LastLoadError);
             }
-            if (account is AccountRuntime runtime)
-            {
-                runtime.ConfigPath = path;
-            }
+            LogRedactor.AddSecret(account.UniqueId, account.options.Password);
             return McpToolHelpers.OkContent("Loaded " + path + ".");
         }
 

@@ -358,6 +358,7 @@ namespace VeldaLin.Packages
                 RecoverLocked();
                 var state = LoadState();
                 if (state.Find(package.Id) != null) throw new InvalidOperationException(package.Id + " is already installed.");
+                package.Files.RemoveAll(f => state.Packages.Any(p => p.Files.Any(o => o.Path.Equals(f.Path, StringComparison.OrdinalIgnoreCase))));
                 state.Packages.Add(package);
                 Save(StatePath, state);
             }

@@ -132,6 +132,31 @@ namespace VeldaLin.Tests.Packages
             }
         }
 
+        [Fact]
+        public async Task AdoptedPackagesLeaveTheAppsFilesToTheAppAndItStillUpdates()
+        {
+            using (var repo = new TestRepository())
+            {
+                var shared = new[] { ("Packages/renderer-godot/1.0.0/viewer.pck", "pck"), ("Plugins/alpha/main.js", "js") };
+                foreach (var version in new[] { "1.0.0", "1.1.0" })
+                    repo.Publish(AppUpdate.PackageId, "app", version, App(version).Concat(shared).ToArray());
+                TestRepository.Write(repo.App, App("1.0.0").Concat(shared).ToArray());
+                var update = repo.Update();
+                await update.CheckAsync("1.0.0", TestRepository.Environment);
+
+                var installer = new PackageInstaller(repo.App);
+                installer.Register(installer.Examine(new[] { repo.Publish("renderer-godot", "renderer3d", "1.0.0", new[] { shared[0] }).Manifest }).Package);
+                repo.Publish("alpha", "plugin", "1.0.0", new[] { shared[1] });
+                var setup = repo.Setup();
+                await Assert.ThrowsAsync<InvalidDataException>(async () => await setup.PlanAsync((await setup.FindPluginsAsync(TestRepository.Environment))[0]));
+
+                var offer = await update.CheckAsync("1.0.0", TestRepository.Environment);
+                Assert.Equal("1.1.0", offer.Version);
+                await update.DownloadAsync(offer);
+                Assert.True(update.ApplyPending().Success);
+            }
+        }
+
         // Also the README's example: publish content, serve it, check and install it with ContentSetup.
         [Fact]
         public async Task ContentIsFoundInstalledAndReported()

@@ -358,6 +358,8 @@ namespace VeldaLin.Packages
                 RecoverLocked();
                 var state = LoadState();
                 if (state.Find(package.Id) != null) throw new InvalidOperationException(package.Id + " is already installed.");
+                // A file that another recorded package owns stays its own: Plan keeps one owner a
+                // file, so an adopted record never claims it.
                 package.Files.RemoveAll(f => state.Packages.Any(p => p.Files.Any(o => o.Path.Equals(f.Path, StringComparison.OrdinalIgnoreCase))));
                 state.Packages.Add(package);
                 Save(StatePath, state);

@@ -11,17 +11,13 @@ namespace VeldaLin.Entities
         public Polygon OuterZone { get; set; } = new Polygon();
         public List<Polygon> InnerZones { get; set; } = new List<Polygon>();
 
-        /// <summary>True when no outline has a point.</summary>
+        /// <summary>
+        /// True when the outer zone is missing or has no point: the bounds of the outer zone
+        /// place every zone, so without one there is nothing to place the inner ones in.
+        /// </summary>
         public bool IsEmpty()
         {
-            if (OuterZone != null && OuterZone.Points.Count > 0)
-                return false;
-            foreach (Polygon zone in InnerZones)
-            {
-                if (zone.Points.Count > 0)
-                    return false;
-            }
-            return true;
+            return OuterZone == null || OuterZone.Points.Count == 0;
         }
     }
 }

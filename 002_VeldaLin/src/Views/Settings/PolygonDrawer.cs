@@ -61,8 +61,7 @@ namespace VeldaLin.Views.Settings
         {
             DrawingCanvas.Children.Clear();
 
-            // The bounds of the outer zone place every zone, so a zone without one is not drawn.
-            if (combatZone?.OuterZone == null || combatZone.OuterZone.Points.Count == 0)
+            if (combatZone == null || combatZone.IsEmpty())
                 return;
 
             // This call must come before CreatePolygon because it sets _minX and _minY.

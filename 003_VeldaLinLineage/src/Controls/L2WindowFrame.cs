@@ -597,7 +597,7 @@ namespace VeldaLin.Lineage.Controls
         private void CloseImage_MouseUp(object sender, MouseButtonEventArgs e)
         {
             Window owner = Window.GetWindow(this);
-            if (owner != null && e.ChangedButton == MouseButton.Left)
+            if (owner != null)
             {
                 owner.Close();
             }

@@ -258,9 +258,12 @@ namespace VeldaLin.Services
                 GlobalScripts = persisted.GlobalScripts ?? new GlobalScriptsSettings();
                 AutoStartLoginSpacingSeconds = persisted.AutoStartLoginSpacingSeconds;
                 DisabledPlugins = persisted.DisabledPlugins ?? new List<string>();
-                SharedNetworkWorkers = persisted.SharedNetworkWorkers; SharedWaitWorkers = persisted.SharedWaitWorkers;
-                SharedQueueWorkers = persisted.SharedQueueWorkers; SharedSupportWorker = persisted.SharedSupportWorker;
-                SharedCombatWorker = persisted.SharedCombatWorker; SharedWorkersRevision = persisted.SharedWorkersRevision;
+                SharedNetworkWorkers = persisted.SharedNetworkWorkers;
+                SharedWaitWorkers = persisted.SharedWaitWorkers;
+                SharedQueueWorkers = persisted.SharedQueueWorkers;
+                SharedSupportWorker = persisted.SharedSupportWorker;
+                SharedCombatWorker = persisted.SharedCombatWorker;
+                SharedWorkersRevision = persisted.SharedWorkersRevision;
                 SharedSchedulerMaxThreads = persisted.SharedSchedulerMaxThreads;
                 // The snapshot is updated last and inside the lock, so the next Save merges
                 // against exactly what this one wrote.

@@ -1,4 +1,5 @@
 /*
+ * Part of the hex editor stand-in (see HexEditor.cs).
  * Holds the hex editor's current colours. The application hands a full theme to Apply whenever its
  * own theme changes; until then Current is the light default.
  */

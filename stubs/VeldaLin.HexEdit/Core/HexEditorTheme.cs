@@ -1,4 +1,5 @@
 /*
+ * Part of the hex editor stand-in (see HexEditor.cs).
  * One full set of hex editor colours. The application builds one per theme change (see
  * HexEditThemeManager.Apply); a new instance holds light defaults for the brushes the stand-in
  * view draws with. The view draws offsets, hex bytes, text, selection, caret, border and packet

@@ -1,4 +1,5 @@
 /*
+ * Part of the packet-format logic that the packet debugger calls (SubDebugPackets.xaml.cs).
  * A packet's opcode, name and fields in wire order, as PacketWalker walks them.
  */
 using System.Collections.Generic;

@@ -1,4 +1,5 @@
 /*
+ * Part of the packet-format logic that the packet debugger calls (SubDebugPackets.xaml.cs).
  * Reads the Format of a packet table entry (PacketInfo.Format) into its fields. A format is a row
  * of type letters, each optionally followed by the field's name in parentheses, for example
  * "C(Count)S(Ip)D(Port)". The letters are the field encodings of the network's PacketWriter and

@@ -1,4 +1,5 @@
 /*
+ * Part of the packet-format logic that the packet debugger calls (SubDebugPackets.xaml.cs).
  * The kinds of field a packet format names; PacketDefinitionParser gives the letter of each.
  */
 namespace VeldaLin.HexEdit.Core.PacketDefinitions

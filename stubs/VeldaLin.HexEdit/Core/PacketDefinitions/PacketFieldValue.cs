@@ -1,4 +1,5 @@
 /*
+ * Part of the packet-format logic that the packet debugger calls (SubDebugPackets.xaml.cs).
  * Reads the value of one walked field as text: numbers in invariant culture, text without its
  * 0 char, bytes as upper-case hex pairs ("0A FF"), a position as "X: .. Y: .. Z: .." on three
  * lines. A field that does not lie inside the data, or a fixed-size field cut short by the end of

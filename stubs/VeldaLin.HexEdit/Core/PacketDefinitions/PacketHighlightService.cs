@@ -1,4 +1,5 @@
 /*
+ * Part of the packet-format logic that the packet debugger calls (SubDebugPackets.xaml.cs).
  * Turns walked packet fields into the hex editor's background blocks, each in the current theme's
  * colour for its field type. Fields with no bytes get no block.
  */

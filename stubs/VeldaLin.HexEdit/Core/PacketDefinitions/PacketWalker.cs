@@ -1,4 +1,5 @@
 /*
+ * Part of the packet-format logic that the packet debugger calls (SubDebugPackets.xaml.cs).
  * Lays a packet definition over a packet's bytes: from a start offset (after the opcode) each field
  * takes its size in turn and becomes a highlight at its offset in the data. A text field runs to
  * and including its 0 char; a B field is walked as two highlights, its u16 length and then the

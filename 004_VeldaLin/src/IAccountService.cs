@@ -1,6 +1,6 @@
 /*
  * The account lifecycle service (AccountService) by its contract name. No caller uses a member
- * through it yet.
+ * through it.
  */
 namespace VeldaLin
 {

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the game's login server and game server, which the program reaches over the
- * network and which are not rebuilt here. It listens on 127.0.0.1 only (ports from the caller,
+ * network and are not in this source. It listens on 127.0.0.1 only (ports from the caller,
  * 0 for any free port; LoginPort and GamePort tell the bound ones), keeps accounts and characters
  * in memory and answers the client's own login sequence as VeldaLin.Network.Opcodes describes it,
  * nothing more: a wrong password is refused, NewCharacter/CharacterCreate add a character and

@@ -1,7 +1,7 @@
 /*
  * The items that summon a servitor, valued as their item ids; the auto-summon picker offers only
  * these. The ids come with the game's item data, which is not in the repository, so none is listed
- * yet and the picker offers no item.
+ * and the picker offers no item.
  */
 namespace VeldaLin.Enums
 {

@@ -1,6 +1,6 @@
 /*
  * The settings of the native geodata and pathfinding library. That library is not part of this
- * source and is not on these machines, so nothing here calls into it; GraphicsRenderingManager sets
+ * source, so nothing here calls into it; GraphicsRenderingManager sets
  * the GPU choice that the library is to read.
  */
 namespace VeldaLin.External

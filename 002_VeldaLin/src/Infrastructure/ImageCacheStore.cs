@@ -1,7 +1,7 @@
 /*
  * The shared store of images drawn for the screen. GraphicsRenderingManager clears it when the GPU
  * choice changes, so no image drawn under the old setting is shown again. No screen in the build
- * stores an image here yet; one that caches images adds them under its own keys.
+ * stores an image here; one that caches images adds them under its own keys.
  */
 using System.Collections.Concurrent;
 using System.Windows.Media;

@@ -3,7 +3,7 @@
  * a solid brush) from the application's resources by key, or gives the fallback when the key is
  * not there; IsDark tells whether the surface colour (L2ColorSurface, white without a palette) is
  * dark. Changed is for a theme switch, which swaps the palette: the program has no palettes to
- * switch between yet, so nothing raises it.
+ * switch between, so nothing raises it.
  */
 using System;
 using System.Windows;
@@ -13,7 +13,7 @@ namespace VeldaLin.Services
 {
     public static class ThemeManager
     {
-#pragma warning disable CS0067 // raised by a theme switch, which the program does not have yet
+#pragma warning disable CS0067 // raised by a theme switch, which the program does not have
         public static event EventHandler Changed;
 #pragma warning restore CS0067
 

@@ -3,8 +3,8 @@
  * experience, load or shots, an inventory item, a skill or a macro. The default bars are Readonly
  * (they cannot be removed); IsEnabled tells whether a bar shows. A bar made for an account is
  * enabled and initialised at once; a bar read from a saved config gets its Context and Init when
- * the options take it over. The toolbar that draws the bars is not here, so Init has nothing to
- * set up yet.
+ * the options take it over. The toolbar that draws the bars is not in this source, so Init has
+ * nothing to set up.
  */
 using System.Xml.Serialization;
 

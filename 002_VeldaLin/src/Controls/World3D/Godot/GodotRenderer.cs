@@ -1,7 +1,6 @@
 /*
  * Stand-in for the 3D map viewer's process handling. The viewer is an outside program that is not in
- * this build, so nothing here starts it and Processes stays empty; a build that starts the viewer
- * adds each process it starts to Processes.
+ * this build, so nothing here starts it and Processes stays empty.
  */
 using System;
 using System.Collections.Generic;

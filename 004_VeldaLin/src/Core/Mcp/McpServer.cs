@@ -30,9 +30,6 @@ namespace VeldaLin.Core.Mcp
     {
         /// <summary>Answered when the client names no protocol version.</summary>
         public const string ProtocolVersion = "2025-06-18";
-        private const int MaxHeaderBytes = 64 * 1024;
-        private const int MaxBodyBytes = 8 * 1024 * 1024;
-        private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(30);
 
         private readonly List<IMcpTool> _tools = new List<IMcpTool>();
         private TcpListener _listener;
@@ -102,21 +99,20 @@ namespace VeldaLin.Core.Mcp
         private async Task ServeAsync(TcpClient client)
         {
             using (client)
-            using (var timeout = new CancellationTokenSource(RequestTimeout))
             {
                 try
                 {
                     NetworkStream stream = client.GetStream();
-                    await ServeRequestAsync(stream, timeout.Token).ConfigureAwait(false);
+                    await ServeRequestAsync(stream).ConfigureAwait(false);
                 }
-                catch (Exception ex) when (ex is IOException || ex is SocketException || ex is OperationCanceledException || ex is ObjectDisposedException)
+                catch (Exception ex) when (ex is IOException || ex is SocketException || ex is ObjectDisposedException)
                 {
-                    // The client went away or took too long; there is no one to answer.
+                    // The client went away; there is no one to answer.
                 }
             }
         }
 
-        private async Task ServeRequestAsync(NetworkStream stream, CancellationToken token)
+        private async Task ServeRequestAsync(NetworkStream stream)
         {
             // The head: read until the blank line; what follows it is the start of the body.
             var received = new MemoryStream();
@@ -124,12 +120,7 @@ namespace VeldaLin.Core.Mcp
             int headEnd;
             while ((headEnd = IndexOfBlankLine(received)) < 0)
             {
-                if (received.Length > MaxHeaderBytes)
-                {
-                    await RespondAsync(stream, 431, "Request Header Fields Too Large", null, token).ConfigureAwait(false);
-                    return;
-                }
-                int read = await stream.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false);
+                int read = await stream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false);
                 if (read == 0)
                     return;
                 received.Write(buffer, 0, read);
@@ -148,36 +139,31 @@ namespace VeldaLin.Core.Mcp
             string origin;
             if (headers.TryGetValue("Origin", out origin) && !(Uri.TryCreate(origin, UriKind.Absolute, out Uri originUri) && originUri.IsLoopback))
             {
-                await RespondAsync(stream, 403, "Forbidden", null, token).ConfigureAwait(false);
+                await RespondAsync(stream, 403, "Forbidden", null).ConfigureAwait(false);
                 return;
             }
             if (method != "POST")
             {
-                await RespondAsync(stream, 405, "Method Not Allowed", null, token).ConfigureAwait(false);
+                await RespondAsync(stream, 405, "Method Not Allowed", null).ConfigureAwait(false);
                 return;
             }
             string lengthText;
             int length;
             if (!headers.TryGetValue("Content-Length", out lengthText) || !int.TryParse(lengthText, out length) || length < 0)
             {
-                await RespondAsync(stream, 411, "Length Required", null, token).ConfigureAwait(false);
-                return;
-            }
-            if (length > MaxBodyBytes)
-            {
-                await RespondAsync(stream, 413, "Content Too Large", null, token).ConfigureAwait(false);
+                await RespondAsync(stream, 411, "Length Required", null).ConfigureAwait(false);
                 return;
             }
             string expect;
             if (headers.TryGetValue("Expect", out expect) && string.Equals(expect, "100-continue", StringComparison.OrdinalIgnoreCase))
-                await WriteAsync(stream, "HTTP/1.1 100 Continue\r\n\r\n", token).ConfigureAwait(false);
+                await WriteAsync(stream, "HTTP/1.1 100 Continue\r\n\r\n").ConfigureAwait(false);
 
             var body = new byte[length];
             int have = Math.Min(length, (int)received.Length - headEnd - 4);
             Array.Copy(received.GetBuffer(), headEnd + 4, body, 0, have);
             while (have < length)
             {
-                int read = await stream.ReadAsync(body, have, length - have, token).ConfigureAwait(false);
+                int read = await stream.ReadAsync(body, have, length - have).ConfigureAwait(false);
                 if (read == 0)
                     return;
                 have += read;
@@ -185,9 +171,9 @@ namespace VeldaLin.Core.Mcp
 
             string reply = await HandleAsync(Encoding.UTF8.GetString(body)).ConfigureAwait(false);
             if (reply == null)
-                await RespondAsync(stream, 202, "Accepted", null, token).ConfigureAwait(false);
+                await RespondAsync(stream, 202, "Accepted", null).ConfigureAwait(false);
             else
-                await RespondAsync(stream, 200, "OK", reply, token).ConfigureAwait(false);
+                await RespondAsync(stream, 200, "OK", reply).ConfigureAwait(false);
         }
 
         /// <summary>One JSON-RPC message in, the reply out; null for a notification.</summary>
@@ -317,20 +303,20 @@ namespace VeldaLin.Core.Mcp
             return -1;
         }
 
-        private static async Task RespondAsync(NetworkStream stream, int status, string reason, string json, CancellationToken token)
+        private static async Task RespondAsync(NetworkStream stream, int status, string reason, string json)
         {
             byte[] body = json == null ? new byte[0] : Encoding.UTF8.GetBytes(json);
             string head = "HTTP/1.1 " + status + " " + reason + "\r\n"
                 + (json == null ? string.Empty : "Content-Type: application/json\r\n")
                 + "Content-Length: " + body.Length + "\r\nConnection: close\r\n\r\n";
-            await WriteAsync(stream, head, token).ConfigureAwait(false);
-            await stream.WriteAsync(body, 0, body.Length, token).ConfigureAwait(false);
+            await WriteAsync(stream, head).ConfigureAwait(false);
+            await stream.WriteAsync(body, 0, body.Length).ConfigureAwait(false);
         }
 
-        private static Task WriteAsync(NetworkStream stream, string text, CancellationToken token)
+        private static Task WriteAsync(NetworkStream stream, string text)
         {
             byte[] data = Encoding.ASCII.GetBytes(text);
-            return stream.WriteAsync(data, 0, data.Length, token);
+            return stream.WriteAsync(data, 0, data.Length);
         }
     }
 }

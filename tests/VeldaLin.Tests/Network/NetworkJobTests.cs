@@ -203,37 +203,45 @@ namespace VeldaLin.Tests.Network
         [Fact]
         public async Task BotsTalkThroughTheHubInProcessAndOverUdp()
         {
+            var previous = BroadcastHub.NetworkBroadcastAddress;
             BroadcastHub.NetworkBroadcastAddress = IPAddress.Loopback;           // no broadcast beyond this machine
-            var (service, a) = await Load(1, o => o.EnableBotToBotComm = true);
-            var b = await service.LoadAsync(null);
-            b.options.EnableBotToBotComm = b.options.BotToBotNetworkBroadcast = true;
-            var chatA = Chat(a);
-            var chatB = Chat(b);
-            a.User.Name = "Ayla";
-
-            a.Connection.SendBroadcast(BotPacket.Create(0xA1, a, new JObject { ["Sender"] = "Ayla", ["Text"] = "hi" }));
-            await Until(() => chatB.Contains("Ayla:hi"));
-            Assert.DoesNotContain("Ayla:hi", chatA);                        // the hub hands it back; its own is ignored
-
-            b.Connection.SendBroadcast(BotPacket.Create(0xA0, b, new JObject()));
-            await Until(() => b.BotsList.ContainsName("Ayla"));               // a answered with its character
-            a.Connection.SendBroadcast(BotPacket.Create(0xA3, a, new JObject { ["Leader"] = "Ayla", ["Follow"] = true }));
-            await Until(() => FollowModeService.GetLeader(b) == "Ayla" && b.timerFollow.Enabled);
-            a.Connection.SendBroadcast(BotPacket.Create(0xA3, a, new JObject { ["Leader"] = "Ayla", ["Follow"] = false }));
-            await Until(() => FollowModeService.GetLeader(b) == null && !b.timerFollow.Enabled);
-
-            // Another program on this machine: a datagram from another port to the hub's port. The hub
-            // binds only while an account broadcasts, so it is sent until it arrives.
-            byte[] body = BotPacket.Create(0xA1, new AccountRuntime(), new JObject { ["Sender"] = "Far", ["Text"] = "far" }).Data;
-            byte[] frame = new byte[] { (byte)(body.Length + 2), 0 }.Concat(body).ToArray();
-            using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            try
             {
-                for (var end = DateTime.UtcNow + Wait; !chatB.Contains("Far:far") && DateTime.UtcNow < end; await Task.Delay(200))
-                    udp.Send(frame, frame.Length, new IPEndPoint(IPAddress.Loopback, Connect.BROADCAST_PORT));
+                var (service, a) = await Load(1, o => o.EnableBotToBotComm = true);
+                var b = await service.LoadAsync(null);
+                b.options.EnableBotToBotComm = b.options.BotToBotNetworkBroadcast = true;
+                var chatA = Chat(a);
+                var chatB = Chat(b);
+                a.User.Name = "Ayla";
+
+                a.Connection.SendBroadcast(BotPacket.Create(0xA1, a, new JObject { ["Sender"] = "Ayla", ["Text"] = "hi" }));
+                await Until(() => chatB.Contains("Ayla:hi"));
+                Assert.DoesNotContain("Ayla:hi", chatA);                        // the hub hands it back; its own is ignored
+
+                b.Connection.SendBroadcast(BotPacket.Create(0xA0, b, new JObject()));
+                await Until(() => b.BotsList.ContainsName("Ayla"));               // a answered with its character
+                a.Connection.SendBroadcast(BotPacket.Create(0xA3, a, new JObject { ["Leader"] = "Ayla", ["Follow"] = true }));
+                await Until(() => FollowModeService.GetLeader(b) == "Ayla" && b.timerFollow.Enabled);
+                a.Connection.SendBroadcast(BotPacket.Create(0xA3, a, new JObject { ["Leader"] = "Ayla", ["Follow"] = false }));
+                await Until(() => FollowModeService.GetLeader(b) == null && !b.timerFollow.Enabled);
+
+                // Another program on this machine: a datagram from another port to the hub's port. The hub
+                // binds only while an account broadcasts, so it is sent until it arrives.
+                byte[] body = BotPacket.Create(0xA1, new AccountRuntime(), new JObject { ["Sender"] = "Far", ["Text"] = "far" }).Data;
+                byte[] frame = new byte[] { (byte)(body.Length + 2), 0 }.Concat(body).ToArray();
+                using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                {
+                    for (var end = DateTime.UtcNow + Wait; !chatB.Contains("Far:far") && DateTime.UtcNow < end; await Task.Delay(200))
+                        udp.Send(frame, frame.Length, new IPEndPoint(IPAddress.Loopback, Connect.BROADCAST_PORT));
+                }
+                Assert.Contains("Far:far", chatB);
+                await service.CloseAsync(a.UniqueId);
+                await service.CloseAsync(b.UniqueId);
             }
-            Assert.Contains("Far:far", chatB);
-            await service.CloseAsync(a.UniqueId);
-            await service.CloseAsync(b.UniqueId);
+            finally
+            {
+                BroadcastHub.NetworkBroadcastAddress = previous;
+            }
         }
     }
 }

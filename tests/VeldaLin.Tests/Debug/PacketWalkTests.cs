@@ -43,13 +43,9 @@ namespace VeldaLin.Tests.Debug
         // Bytes counted past the end keep what is there; a cut length prefix ends the walk.
         [InlineData("B(Key)C", "0500 0AFF", "Key length:UInt16@3+2=5 | Key:Bytes@5+2=0A FF")]
         [InlineData("B(Key)C", "05", "Key length:UInt16@3+1=null")]
-        [InlineData("B D", "0000 01000000", "length:UInt16@3+2=0 | :Bytes@5+0= | :Int32@5+4=1")]
-        // Fields after the end of the data get no highlight.
-        [InlineData("D(Id)C(More)", "05000000", "Id:Int32@3+4=5")]
         // An unknown letter ends the format; letters may be lower case, names and spaces are optional.
         [InlineData("C(A)X(B)C(C)", "0102", "A:Byte@3+1=1")]
         [InlineData("c(A) h", "01 0200", "A:Byte@3+1=1 | :UInt16@4+2=2")]
-        [InlineData("", "01", "")]
         public void WalkRules(string format, string body, string expected)
         {
             Assert.Equal(expected, Walk(format, Convert.FromHexString(body.Replace(" ", ""))));

@@ -1,5 +1,6 @@
 /*
- * Part of the hex editor stand-in (see HexEditor.cs).
+ * The hex editor's theme: the project's own logic, which the packet debugger and HexEditThemeBridge
+ * call; the stand-in's view (HexEditor.cs) draws with it.
  * Holds the hex editor's current colours. The application hands a full theme to Apply whenever its
  * own theme changes; until then Current is the light default.
  */

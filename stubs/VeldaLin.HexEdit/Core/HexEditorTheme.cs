@@ -1,5 +1,6 @@
 /*
- * Part of the hex editor stand-in (see HexEditor.cs).
+ * The hex editor's theme: the project's own logic, which the packet debugger and HexEditThemeBridge
+ * call; the stand-in's view (HexEditor.cs) draws with it.
  * One full set of hex editor colours. The application builds one per theme change (see
  * HexEditThemeManager.Apply); a new instance holds light defaults for the brushes the stand-in
  * view draws with. The view draws offsets, hex bytes, text, selection, caret, border and packet

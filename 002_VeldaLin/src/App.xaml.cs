@@ -47,6 +47,9 @@ namespace VeldaLin
         /// </summary>
         public static IAccountRouter Router { get; set; }
 
+        /// <summary>Checks, downloads and rolls back the program's updates; null in an update copy.</summary>
+        internal static AppUpdateService Updates { get; private set; }
+
         /// <summary>Checks the game data and the 3D viewer for updates; null in an update copy.</summary>
         internal static ContentUpdateService ContentUpdates { get; private set; }
 
@@ -54,7 +57,6 @@ namespace VeldaLin
         private static readonly TimeSpan LoginTimeout = TimeSpan.FromMinutes(1);
 
         private UpdateArguments _updateArguments;
-        private AppUpdateService _updates;
         private MainWindow _mainWindow;
         private McpServer _mcp;
 
@@ -89,8 +91,8 @@ namespace VeldaLin
             AccountManager.Instance = new AccountManager(registry, Dispatcher);
             Accounts = new AccountService(registry, new WpfAccountHost(), EventBus);
 
-            _updates = new AppUpdateService(Dispatcher);
-            _updates.Start(_updateArguments);
+            Updates = new AppUpdateService(Dispatcher);
+            Updates.Start(_updateArguments);
             ContentUpdates = new ContentUpdateService(Dispatcher);
             ContentUpdates.Start();
 
@@ -187,13 +189,13 @@ namespace VeldaLin
 
         protected override void OnExit(ExitEventArgs e)
         {
-            if (_updates != null)
+            if (Updates != null)
             {
                 // A downloaded update or a requested rollback is installed by an update copy once
                 // this process has ended (AppUpdateStartup).
-                if (_updates.Status.State == AppUpdateState.Ready)
+                if (Updates.Status.State == AppUpdateState.Ready)
                     StartProgram(_updateArguments.ForApply(Environment.ProcessId));
-                _updates.Dispose();
+                Updates.Dispose();
                 ContentUpdates.Dispose();
             }
             _mcp?.Dispose();

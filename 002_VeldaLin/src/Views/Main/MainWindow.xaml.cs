@@ -2,8 +2,10 @@
  * The main window: the list of loaded accounts, which follows the account registry, and a tool bar
  * that loads an account config file and starts, stops or closes the selected account through the
  * account service, and opens the selected account's options window. The status bar shows the
- * selected account's state as the service publishes it, or the error of the last action. A tray
- * icon stands for the program, shows balloon notices and brings the window back on a double click.
+ * selected account's state as the service publishes it, or the error of the last action, and the
+ * program's update status; the Updates menu offers the update services' actions that their status
+ * allows. A tray icon stands for the program (ShowBaloonTip shows a notice there) and brings the
+ * window back on a double click.
  * "Packets..." opens the selected account's packet debugger. The statics tell the account host
  * whose config a file is and whether that account is already loaded.
  */
@@ -15,7 +17,10 @@ using System.Windows;
 using System.Xml;
 using System.Xml.Linq;
 using Microsoft.Win32;
+using VeldaLin.Controls.World3D.Godot;
 using VeldaLin.Events;
+using VeldaLin.Infrastructure;
+using VeldaLin.Packages;
 using VeldaLin.Platform;
 using VeldaLin.Services;
 using VeldaLin.Views.Dialogs;
@@ -44,6 +49,9 @@ namespace VeldaLin.Views.Main
                 WindowState = WindowState.Normal;
                 Activate();
             };
+            App.Updates.Changed += ShowUpdates;
+            App.ContentUpdates.Changed += ShowUpdates;
+            ShowUpdates();
         }
 
         private AccountContext Selected => AccountList.SelectedItem as AccountContext;
@@ -143,8 +151,74 @@ namespace VeldaLin.Views.Main
             StatusText.Text = account == null ? "" : account.LoginName + ": " + App.Accounts.GetState(account.UniqueId);
         }
 
+        /// <summary>The program's update status, with the notice of an update restart, and the actions it allows.</summary>
+        private void ShowUpdates()
+        {
+            AppUpdateService updates = App.Updates;
+            AppUpdateStatus status = updates.Status;
+            UpdateStatusText.Text = (updates.UpdatedFrom != null ? updates.UpdatedNotice + " " : "") + status;
+            CheckUpdateItem.IsEnabled = status.CanCheck;
+            DownloadUpdateItem.IsEnabled = status.CanDownload;
+            PauseUpdateItem.IsEnabled = status.CanPause;
+            RetryUpdateItem.IsEnabled = status.CanRetry;
+            DiscardUpdateItem.IsEnabled = status.CanDiscard;
+            RollbackItem.IsEnabled = status.CanRollback;
+            RollbackItem.Header = "Roll back to " + status.PreviousVersion;
+            CancelRollbackItem.IsEnabled = status.CanCancelRollback;
+            GameDataItem.IsEnabled = App.ContentUpdates.HasUpdates;
+            Map3DItem.IsEnabled = !GodotRuntime.AnyInstalled;
+        }
+
+        private async void CheckUpdate_Click(object sender, RoutedEventArgs e)
+        {
+            await Run(App.Updates.CheckAsync);
+        }
+
+        private async void DownloadUpdate_Click(object sender, RoutedEventArgs e)
+        {
+            await Run(App.Updates.DownloadAsync);
+        }
+
+        private void PauseUpdate_Click(object sender, RoutedEventArgs e)
+        {
+            App.Updates.Pause();
+        }
+
+        private async void RetryUpdate_Click(object sender, RoutedEventArgs e)
+        {
+            await Run(App.Updates.RetryAsync);
+        }
+
+        private void DiscardUpdate_Click(object sender, RoutedEventArgs e)
+        {
+            App.Updates.Discard();
+        }
+
+        private async void Rollback_Click(object sender, RoutedEventArgs e)
+        {
+            await Run(App.Updates.RequestRollbackAsync);
+        }
+
+        private void CancelRollback_Click(object sender, RoutedEventArgs e)
+        {
+            App.Updates.CancelRollback();
+        }
+
+        private void GameData_Click(object sender, RoutedEventArgs e)
+        {
+            var ids = App.ContentUpdates.States.Where(s => s.Status == ContentStatus.UpdateAvailable).Select(s => s.Id).ToList();
+            new WinContentDownload(ids) { Owner = this }.ShowDialog();
+        }
+
+        private void Map3D_Click(object sender, RoutedEventArgs e)
+        {
+            new WinContentDownload(new string[0], new[] { "renderer-godot" }) { Owner = this }.ShowDialog();
+        }
+
         private void Window_Closed(object sender, EventArgs e)
         {
+            App.Updates.Changed -= ShowUpdates;
+            App.ContentUpdates.Changed -= ShowUpdates;
             _stateSubscription.Dispose();
             _trayIcon.Dispose();
         }

@@ -175,11 +175,12 @@ namespace VeldaLin.Platform
 
             EventHandler closedHandler = null;
             // The handler unsubscribes itself before removing the entry, so the window's event no
-            // longer refers to this closure.
+            // longer refers to this closure. It removes the entry only while it still holds this
+            // window, so a newer window of the type stays tracked.
             closedHandler = (_, __) =>
             {
                 window.Closed -= closedHandler;
-                _windows.TryRemove(windowType.FullName, out _);
+                _windows.TryRemove(new System.Collections.Generic.KeyValuePair<string, Window>(windowType.FullName, window));
             };
             window.Closed += closedHandler;
 

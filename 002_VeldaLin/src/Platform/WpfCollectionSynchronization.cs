@@ -2,7 +2,7 @@
  * Applies WPF collection synchronization as soon as it can while keeping BindingOperations calls
  * on the UI dispatcher thread. Configure registers EnableFor and DisableFor as callbacks. Route
  * applies a request immediately when there is no application dispatcher or the caller is already
- * on it, and otherwise queues the request. A single background-priority Drain then applies the
+ * on it with nothing queued, and otherwise queues the request. A single background-priority Drain then applies the
  * queued requests, and the _scheduled flag keeps more than one drain from being queued at a time.
  */
 using System;
@@ -54,7 +54,8 @@ namespace VeldaLin.Platform
         {
             Dispatcher dispatcher = System.Windows.Application.Current?.Dispatcher;
 
-            if (dispatcher == null || dispatcher.CheckAccess())
+            // A request on the dispatcher thread queues behind pending ones, so they apply in order.
+            if (dispatcher == null || (dispatcher.CheckAccess() && Pending.IsEmpty))
             {
                 Apply(collection, gate, enable);
                 return;

@@ -32,9 +32,9 @@ namespace VeldaLin.Services
             Dispatcher dispatcher = Application.Current.Dispatcher;
             string path = source.ConfigPath;
             // The path is made absolute before the checks, so the reservation, the events and the
-            // stored ConfigPath all use one full form. A null or empty path creates an account
-            // that loads no configuration.
-            if (!string.IsNullOrWhiteSpace(path)) path = Path.GetFullPath(path.Trim());
+            // stored ConfigPath all use one full form. A null, empty or blank path creates an
+            // account that loads no configuration.
+            path = string.IsNullOrWhiteSpace(path) ? null : Path.GetFullPath(path.Trim());
 
             AccountContext account = null;
             // All construction runs on the dispatcher thread, and an exception thrown inside comes

@@ -265,8 +265,9 @@ namespace VeldaLin.Views.Debug
                 // Control not yet fully initialised: buffer packets for later drain.
                 // This prevents NullReferenceException when Context is accessed before
                 // TryInitializeWithContext sets it (window close / bot shutdown timing).
-                lock (_pendingPackets) { _pendingPackets.Enqueue(packet); }
-                return;
+                // The flag is read again under the lock the drain takes, so a packet is never
+                // queued after the drain.
+                lock (_pendingPackets) { if (!_initializedWithContext) { _pendingPackets.Enqueue(packet); return; } }
             }
 
             // Called from the socket thread; the UI is only updated on the dispatcher.

@@ -29,7 +29,7 @@ namespace VeldaLin.Packages
         /// parts parse as 0, so "1" and "1.0.0" are the same version.
         /// </summary>
         private static readonly Regex Format = new Regex(
-            @"^(0|[1-9]\d{0,8})(?:\.(0|[1-9]\d{0,8}))?(?:\.(0|[1-9]\d{0,8}))?(?:-([0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*))?\z",
+            @"^(0|[1-9][0-9]{0,8})(?:\.(0|[1-9][0-9]{0,8}))?(?:\.(0|[1-9][0-9]{0,8}))?(?:-([0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*))?\z",
             RegexOptions.CultureInvariant);
 
         /// <summary>Accepts 1, 1.2, 1.2.3 and 1.2.3-rc.1.</summary>
@@ -93,10 +93,10 @@ namespace VeldaLin.Packages
         public bool Equals(SemanticVersion other) => other != null && CompareTo(other) == 0;
         public override bool Equals(object obj) => Equals(obj as SemanticVersion);
         /// <summary>
-        /// The hash uses the same fields that CompareTo treats as equal, so equal versions hash
-        /// alike.
+        /// The hash uses the same fields that CompareTo treats as equal, numeric prerelease
+        /// identifiers by value, so equal versions such as rc.1 and rc.01 hash alike.
         /// </summary>
-        public override int GetHashCode() => ((Major * 397 ^ Minor) * 397 ^ Patch) ^ (Prerelease?.GetHashCode() ?? 0);
+        public override int GetHashCode() => ((Major * 397 ^ Minor) * 397 ^ Patch) ^ (Prerelease?.Split('.').Aggregate(0, (hash, part) => hash * 31 ^ (long.TryParse(part, out var number) ? number.GetHashCode() : part.GetHashCode())) ?? 0);
         /// <summary>
         /// This always prints three numbers, so "1.2" round-trips as "1.2.0".
         /// </summary>

@@ -141,7 +141,9 @@ namespace VeldaLin.Packages
             // length.
             string part = ready + (file.Packed == "gzip" ? ".gz.part" : ".part");
             var errors = new List<string>();
-            long counted = 0;
+            // Bytes a part file already holds count as received but were not transferred now.
+            long counted = File.Exists(part) ? new FileInfo(part).Length : 0;
+            tracker.Add(counted, false);
             // FetchBlobAsync reports running totals; this turns them into deltas. When a restart
             // reports a smaller total, the delta is negative and takes the earlier bytes back out.
             Action<long> count = total => { tracker.Add(total - counted, true); counted = total; };

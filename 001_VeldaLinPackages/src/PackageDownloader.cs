@@ -258,10 +258,12 @@ namespace VeldaLin.Packages
             // resumed as an unpacked one.
             var part = ready + (file.Packed == "gzip" ? ".gz.part" : ".part");
             var errors = new List<string>();
-            long counted = 0;
+            // A part left by an earlier session counts towards Received but not towards speed.
+            long counted = File.Exists(part) ? new FileInfo(part).Length : 0;
+            tracker.Add(counted, false);
             // Turns the absolute positions reported by FetchBlobAsync into deltas for the shared
-            // tracker. Example: a resumed part of 300 bytes gives count(300), which adds 300; 100
-            // more bytes give count(400), which adds 100; if a later attempt restarts at 0,
+            // tracker. Example: a resumed part of 300 bytes was added above, so count(300) adds 0;
+            // 100 more bytes give count(400), which adds 100; if a later attempt restarts at 0,
             // count(0) adds -400, so Received falls back instead of counting bytes twice.
             Action<long> count = total =>
             {

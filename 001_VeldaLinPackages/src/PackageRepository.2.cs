@@ -91,7 +91,7 @@ namespace VeldaLin.Packages
                     // Whatever keys remain afterwards were in the old version only.
                     old.Remove(key);
                 }
-                result.Removed.AddRange(old.Keys);
+                result.Removed.AddRange(previous.Files.Where(f => old.ContainsKey(relative(previous, f))).Select(f => f.Path));
                 // Publishing an identical file set is refused unless the same version is being
                 // replaced.
                 if (!replacing && result.Added.Count + result.Changed.Count + result.Removed.Count == 0)

@@ -44,14 +44,14 @@ public sealed class PackageRepository {
    var previous=ReadManifest(history[0]);result.PreviousVersion=previous.Version;
    // Strips the prefix that holds the version, so the same file matches across versions.
    string RelPath(PackageManifest m,PackageFile f)=>f.Path.Substring(PackagePaths.InstallPrefix(m.Type,m.Id,m.Version).Length);
-   // Whatever is left in this map after the loop is reported as removed, by its relative path.
+   // Whatever is left in this map after the loop is reported as removed, by its full path in the previous version.
    var old=previous.Files.ToDictionary(f=>RelPath(previous,f),f=>f.Sha256,StringComparer.OrdinalIgnoreCase);
    foreach(var file in manifest.Files){
     if(!old.TryGetValue(RelPath(manifest,file),out var before))result.Added.Add(file.Path);
     else if(before!=file.Sha256)result.Changed.Add(file.Path);
     old.Remove(RelPath(manifest,file));
    }
-   result.Removed.AddRange(old.Keys);
+   result.Removed.AddRange(previous.Files.Where(f=>old.ContainsKey(RelPath(previous,f))).Select(f=>f.Path));
    // A new version must contain something - duplicates are an error. Re-publishing a
    // version (replaceExisting) is allowed even when nothing changed.
    var sameMetadata=previous.Title==manifest.Title&&previous.Description==manifest.Description&&previous.Author==manifest.Author&&

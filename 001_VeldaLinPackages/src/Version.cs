@@ -12,7 +12,7 @@ public sealed class SemanticVersion:IComparable<SemanticVersion>,IEquatable<Sema
  /// Each number allows at most nine digits and no leading zero, so int.Parse never overflows. Minor
  /// and patch may be left out.
  /// </summary>
- static readonly Regex Format=new Regex(@"^(0|[1-9]\d{0,8})(?:\.(0|[1-9]\d{0,8}))?(?:\.(0|[1-9]\d{0,8}))?(?:-([0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*))?\z",RegexOptions.CultureInvariant);
+ static readonly Regex Format=new Regex(@"^(0|[1-9][0-9]{0,8})(?:\.(0|[1-9][0-9]{0,8}))?(?:\.(0|[1-9][0-9]{0,8}))?(?:-([0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*))?\z",RegexOptions.CultureInvariant);
  public int Major{get;}public int Minor{get;}public int Patch{get;}public string Prerelease{get;}
  SemanticVersion(int major,int minor,int patch,string prerelease){Major=major;Minor=minor;Patch=patch;Prerelease=prerelease;}
  public static bool TryParse(string text,out SemanticVersion version)
@@ -52,7 +52,8 @@ public sealed class SemanticVersion:IComparable<SemanticVersion>,IEquatable<Sema
  /// </summary>
  public bool Equals(SemanticVersion other)=>other!=null&&CompareTo(other)==0;
  public override bool Equals(object obj)=>Equals(obj as SemanticVersion);
- public override int GetHashCode()=>(Major*397^Minor)*397^Patch^(Prerelease?.GetHashCode()??0);
+ // Numeric pre-release identifiers hash by value, as CompareTo compares them, so rc.1 and rc.01 hash alike.
+ public override int GetHashCode()=>(Major*397^Minor)*397^Patch^(Prerelease?.Split('.').Aggregate(0,(hash,part)=>hash*31^(long.TryParse(part,out var number)?number.GetHashCode():part.GetHashCode()))??0);
  public override string ToString()=>$"{Major}.{Minor}.{Patch}{(Prerelease==null?"":"-"+Prerelease)}";
 }
 

@@ -76,6 +76,8 @@ namespace VeldaLin.Lineage.Controls
         private Grid headerGrid;
         private Grid bodyGrid;
         private Image closeImage;
+        // Set by a left press on the close image and cleared when the pointer leaves it.
+        private bool closePressed;
         private Label titleLabel;
         private Thumb resizeThumb;
         private Border minifyButton;
@@ -261,6 +263,7 @@ namespace VeldaLin.Lineage.Controls
                 closeImage.MouseEnter += CloseImage_MouseEnter;
                 closeImage.MouseLeave += CloseImage_MouseLeave;
                 closeImage.MouseUp += CloseImage_MouseUp;
+                closeImage.MouseLeftButtonDown += delegate { closePressed = true; };
             }
 
             if (titleLabel != null)
@@ -591,13 +594,17 @@ namespace VeldaLin.Lineage.Controls
 
         private void CloseImage_MouseLeave(object sender, MouseEventArgs e)
         {
+            closePressed = false;
             SetCloseImage(false);
         }
 
+        /// <summary>
+        /// Only a left click that began on the close image closes the window.
+        /// </summary>
         private void CloseImage_MouseUp(object sender, MouseButtonEventArgs e)
         {
             Window owner = Window.GetWindow(this);
-            if (owner != null)
+            if (owner != null && e.ChangedButton == MouseButton.Left && closePressed)
             {
                 owner.Close();
             }

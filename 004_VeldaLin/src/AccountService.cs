@@ -512,18 +512,21 @@ namespace VeldaLin
 		/// <summary>
 		/// Event-driven changes are dropped once the entry is Stopping or Closed, so handlers
 		/// cannot revive an account being shut down. The check and the set take the lock
-		/// separately.
+		/// together, and the change is published after it, as in SetState.
 		/// </summary>
 		private void TrySetState(AccountEntry state, AccountState next)
 		{
+			AccountState accountState;
 			lock (state.StateLock)
 			{
-				if (state.State == AccountState.Stopping || state.State == AccountState.Closed)
+				accountState = state.State;
+				if (accountState == AccountState.Stopping || accountState == AccountState.Closed || accountState == next)
 				{
 					return;
 				}
+				state.State = next;
 			}
-			SetState(state, next);
+			events.Publish(new AccountStateChanged(state.Account.UniqueId, accountState, next));
 		}
 
 		/// <summary>

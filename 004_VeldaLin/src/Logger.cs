@@ -882,6 +882,10 @@ namespace VeldaLin
             /// Serializes the writer thread with ERROR writes made on caller threads.
             /// </summary>
             private readonly object _gate = new object();
+            /// <summary>
+            /// Set by Dispose under the gate; a disposed sink writes nothing and never reopens.
+            /// </summary>
+            private bool _disposed;
 
             public FileSink(string path, string directory)
             {
@@ -893,7 +897,11 @@ namespace VeldaLin
 
             public void Dispose()
             {
-                Close();
+                lock (_gate)
+                {
+                    _disposed = true;
+                    Close();
+                }
             }
 
             public void Write(LogEntry entry)
@@ -903,6 +911,8 @@ namespace VeldaLin
                 string text = Redact(Format(entry));
                 lock (_gate)
                 {
+                    if (_disposed)
+                        return;
                     try
                     {
                         EnsureOpen();

@@ -2,8 +2,9 @@
  * Applies WPF collection synchronization as soon as it can while keeping BindingOperations calls
  * on the UI dispatcher thread. Configure registers EnableFor and DisableFor as callbacks. Route
  * applies a request immediately when there is no application dispatcher or the caller is already
- * on it with nothing queued, and otherwise queues the request. A single background-priority Drain then applies the
- * queued requests, and the _scheduled flag keeps more than one drain from being queued at a time.
+ * on it with nothing queued, and otherwise queues the request. A single background-priority Drain
+ * then applies the queued requests, and the _scheduled flag keeps more than one drain from being
+ * queued at a time.
  */
 using System;
 using System.Collections;

@@ -209,7 +209,7 @@ namespace VeldaLin.Packages
             // by hash alone; two entries with the same Sha256 would otherwise race on the same
             // .part file.
             var unique = files.GroupBy(f => f.Sha256).Select(g => g.First()).ToList();
-            var state = new Tracker(unique, progress);
+            var tracker = new Tracker(unique, progress);
             // A parallel value of zero or less still allows one download at a time.
             using (var slots = new SemaphoreSlim(Math.Max(1, parallel)))
                 await Task.WhenAll(unique.Select(async file =>
@@ -220,10 +220,10 @@ namespace VeldaLin.Packages
                     try
                     {
                         await DownloadFileAsync(
-                            file, stagingFolder, state, cancel, started).ConfigureAwait(false);
+                            file, stagingFolder, tracker, cancel, started).ConfigureAwait(false);
                         // Counted only after the file is staged and verified, so a failing file
                         // never raises FilesDone.
-                        state.FileDone();
+                        tracker.FileDone();
                     }
                     finally
                     {
@@ -408,7 +408,7 @@ namespace VeldaLin.Packages
             var unpacked = ready + ".unpack";
             using (var packed = File.OpenRead(part))
             using (var zip = new GZipStream(packed, CompressionMode.Decompress))
-            using (var file2 = File.Create(unpacked))
+            using (var output = File.Create(unpacked))
             {
                 var buffer = new byte[81920];
                 long written = 0;
@@ -420,7 +420,7 @@ namespace VeldaLin.Packages
                     // when a body decompresses far larger than expected.
                     if (written > file.Size) throw new InvalidDataException(
                         "Unpacked file is larger than the manifest says.");
-                    file2.Write(buffer, 0, n);
+                    output.Write(buffer, 0, n);
                 }
             }
             // Both the length and the hash must match the manifest's uncompressed values.

@@ -130,13 +130,13 @@ public sealed class PackageRepository {
  // Re-validates every manifest and checks every blob is present and intact.
  public List<string> Verify()
  {
-  var problems=new List<string>();var manifests=new Dictionary<string,PackageFile>();
+  var problems=new List<string>();var blobs=new Dictionary<string,PackageFile>();
   // Errors are caught per entry, so the scan goes on. Blobs are keyed by path, so a blob shared
   // between versions is checked once, against the last manifest that lists it.
-  foreach(var entry in LoadCatalog().Packages){try{var m=ReadManifest(entry);m.Validate();VerifyArtwork(entry.Artwork);foreach(var file in m.Files)manifests[file.BlobPath]=file;}catch(Exception e){problems.Add($"{entry.Id} {entry.Version}: {e.Message}");}}
+  foreach(var entry in LoadCatalog().Packages){try{var m=ReadManifest(entry);m.Validate();VerifyArtwork(entry.Artwork);foreach(var file in m.Files)blobs[file.BlobPath]=file;}catch(Exception e){problems.Add($"{entry.Id} {entry.Version}: {e.Message}");}}
   // The length is checked against the download size. Gzip blobs are unpacked before hashing, so
   // the result matches the unpacked hash in the manifest.
-  foreach(var blob in manifests){try{var path=PackagePaths.Resolve(_folder,blob.Key);if(!File.Exists(path))throw new IOException("missing");if(new FileInfo(path).Length!=blob.Value.DownloadSize)throw new IOException("wrong size");using(var file=File.OpenRead(path))using(var stream=blob.Value.Packed=="gzip"?new GZipStream(file,CompressionMode.Decompress):(Stream)file)if(Hashing.Sha256(stream)!=blob.Value.Sha256)throw new IOException("wrong hash");}catch(Exception e){problems.Add($"{blob.Key}: {e.Message}");}}
+  foreach(var blob in blobs){try{var path=PackagePaths.Resolve(_folder,blob.Key);if(!File.Exists(path))throw new IOException("missing");if(new FileInfo(path).Length!=blob.Value.DownloadSize)throw new IOException("wrong size");using(var file=File.OpenRead(path))using(var stream=blob.Value.Packed=="gzip"?new GZipStream(file,CompressionMode.Decompress):(Stream)file)if(Hashing.Sha256(stream)!=blob.Value.Sha256)throw new IOException("wrong hash");}catch(Exception e){problems.Add($"{blob.Key}: {e.Message}");}}
   return problems;
  }
  // Artwork is stored content-addressed like package files, but never packed.

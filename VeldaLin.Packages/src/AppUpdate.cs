@@ -179,7 +179,7 @@ namespace VeldaLin.Packages {
             {
                 // A recorded 0.0.0 is kept as it is, and so is a record that agrees with the
                 // running application: adopting it anyway would mean downloading everything again.
-                if (record.Version == "0.0.0" || SemanticVersion.Parse(record.Version).Equals(local))
+                if (record.Version == InstalledPackage.UnknownVersion || SemanticVersion.Parse(record.Version).Equals(local))
                     return;
             }
 

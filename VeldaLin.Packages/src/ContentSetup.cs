@@ -115,7 +115,7 @@ namespace VeldaLin.Packages
         public string InstalledVersion(string id)
         {
             string version = _installer.LoadState().Find(id)?.Version;
-            return version == "0.0.0" ? null : version;
+            return version == InstalledPackage.UnknownVersion ? null : version;
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace VeldaLin.Packages
                         // matches nothing, the record is null and the status becomes Unrecognized,
                         // unless latest is also null.
                         InstalledPackage record = _installer.LoadState().Find(id) ?? await AdoptAsync(catalog, id, cancel).ConfigureAwait(false);
-                        state.InstalledVersion = record?.Version == "0.0.0" ? null : record?.Version;
+                        state.InstalledVersion = record?.Version == InstalledPackage.UnknownVersion ? null : record?.Version;
                         // Unavailable takes precedence over everything, then Unrecognized. For
                         // example, installed 1.2.0 with latest 1.3.0 gives UpdateAvailable, and
                         // latest 1.2.0 gives UpToDate.

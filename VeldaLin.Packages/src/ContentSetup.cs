@@ -103,7 +103,7 @@ namespace VeldaLin.Packages
         {
             // Ids without a compatible stable entry are dropped, so the list can be shorter than
             // the request.
-            Catalog catalog = (await FetchCatalogAsync(cancel).ConfigureAwait(false));
+            Catalog catalog = await FetchCatalogAsync(cancel).ConfigureAwait(false);
             return ids.Select(id => catalog.NewestCompatible(id, environment, "stable"))
                 .Where(entry => entry != null).ToList();
         }

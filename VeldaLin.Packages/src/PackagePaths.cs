@@ -87,7 +87,7 @@ namespace VeldaLin.Packages
             CheckRelative(relative);
             // The trailing separator keeps a sibling such as "App2" from passing the prefix test
             // for "App".
-            string home = Path.GetFullPath(root).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
+            string home = Path.GetFullPath(root).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             string absolute = Path.GetFullPath(home + relative.Replace('/', Path.DirectorySeparatorChar));
             // Resolving and then checking the prefix rejects any path that still leaves the root
             // after normalization.

@@ -405,7 +405,7 @@ namespace VeldaLin.Views.Debug
             {
                 SelectedPacket = packet.Packet;
                 // Defer the hex refresh so the stream swap does not trigger synchronous refreshes
-                using ((hxEditor.DeferRefresh()))
+                using (hxEditor.DeferRefresh())
                 {
                     // MemoryStream(byte[]) wraps Data without copying, so anything written through
                     // this stream changes the selected packet's own bytes; the setter disposes the
@@ -419,7 +419,7 @@ namespace VeldaLin.Views.Debug
                 SelectedPacket = null;
                 FieldPills.Clear();
                 _currentHighlights.Clear();
-                using ((hxEditor.DeferRefresh()))
+                using (hxEditor.DeferRefresh())
                 {
                     PacketStream = null;
                     hxEditor.ClearPacketHighlighting();
@@ -593,11 +593,11 @@ namespace VeldaLin.Views.Debug
                 colorIndex++;
                 // For a bot-to-bot packet, a field named "Json" is decoded straight from its bytes
                 // as UTF-8, uncut, for both preview and copy.
-                var isBase64JsonField = (SelectedPacket?.IsBotToBotPacket ?? false) && h.Name == "Json";
-                Func<string?> readFullValue = isBase64JsonField
+                var isJsonField = (SelectedPacket?.IsBotToBotPacket ?? false) && h.Name == "Json";
+                Func<string?> readFullValue = isJsonField
                     ? (() => System.Text.Encoding.UTF8.GetString(data, (int)h.Offset, (int)h.Length))
                     : (() => PacketFieldValue.Read(data, h));
-                var value = isBase64JsonField
+                var value = isJsonField
                     ? readFullValue()
                     : ReadPillValue(data, h);
 
@@ -748,7 +748,7 @@ namespace VeldaLin.Views.Debug
                 DefaultExt = ".txt",
                 Filter = "Text files (.txt)|*.txt"
             };
-            if (WindowFocusHelper.ShowDialog(dlg, Context?.win).GetValueOrDefault())
+            if (WindowFocusHelper.ShowDialog(dlg, Context?.OwnerWindow).GetValueOrDefault())
             {
                 try
                 {
@@ -765,10 +765,10 @@ namespace VeldaLin.Views.Debug
                         var p = packets[i];
                         // Bot-to-bot packets are tagged "BOT", everything else "Server
                         // connection", followed by Received or Sent.
-                        var direction = p.IsBotToBotPacket ? "BOT " : "Server connection ";
-                        var direction2 = p is IncomingPacket ? "Received" : "Sent";
+                        var channel = p.IsBotToBotPacket ? "BOT " : "Server connection ";
+                        var direction = p is IncomingPacket ? "Received" : "Sent";
                         var hex = ToHexUpper(p.Data);
-                        sb.AppendLine($"#{i + 1} [{p.Time:HH:mm:ss.ffffff}] {direction}{direction2}");
+                        sb.AppendLine($"#{i + 1} [{p.Time:HH:mm:ss.ffffff}] {channel}{direction}");
                         sb.AppendLine($"  {p.Label}");
                         sb.AppendLine($"  {hex}");
                         sb.AppendLine();
@@ -799,15 +799,15 @@ namespace VeldaLin.Views.Debug
                 DefaultExt = ".pcap",
                 Filter = "PCAP files (.pcap)|*.pcap"
             };
-            if (!WindowFocusHelper.ShowDialog(dlg, Context?.win).GetValueOrDefault()) return;
+            if (!WindowFocusHelper.ShowDialog(dlg, Context?.OwnerWindow).GetValueOrDefault()) return;
 
             try
             {
                 using var fs = new FileStream(dlg.FileName, FileMode.Create, FileAccess.Write);
-                using var bw = new BinaryWriter(fs);
+                using var writer = new BinaryWriter(fs);
 
                 // Global header (24 bytes, little-endian)
-                WritePcapGlobalHeader(bw);
+                WritePcapGlobalHeader(writer);
 
                 // Per-packet: DLT_USER0 (147) - pure TCP payload, no fake TCP/IP headers
                 foreach (var entry in entries)
@@ -825,7 +825,7 @@ namespace VeldaLin.Views.Debug
                     uint sec = (uint)elapsed.TotalSeconds;
                     uint usec = (uint)((ulong)(elapsed.TotalMilliseconds * 1000) % 1000000);
 
-                    WritePcapPacket(bw, sec, usec, data);
+                    WritePcapPacket(writer, sec, usec, data);
                 }
             }
             catch (Exception ex)
@@ -850,13 +850,13 @@ namespace VeldaLin.Views.Debug
                 DefaultExt = ".pcapng",
                 Filter = "PCAPNG files (.pcapng)|*.pcapng"
             };
-            if (!WindowFocusHelper.ShowDialog(dlg, Context?.win).GetValueOrDefault()) return;
+            if (!WindowFocusHelper.ShowDialog(dlg, Context?.OwnerWindow).GetValueOrDefault()) return;
 
             try
             {
                 using var fs = new FileStream(dlg.FileName, FileMode.Create, FileAccess.Write);
-                using var bw = new BinaryWriter(fs);
-                WritePcapng(bw, entries);
+                using var writer = new BinaryWriter(fs);
+                WritePcapng(writer, entries);
             }
             catch (Exception ex)
             {
@@ -866,22 +866,22 @@ namespace VeldaLin.Views.Debug
 
         /// <summary>
         /// Writes 24 bytes, little-endian as BinaryWriter always is: magic number, version 2.4,
-        /// time zone 0, accuracy 0, snapshot length 65535 and link type 147. Each bw.Write(0)
+        /// time zone 0, accuracy 0, snapshot length 65535 and link type 147. Each writer.Write(0)
         /// writes a four-byte int.
         /// </summary>
-        private static void WritePcapGlobalHeader(BinaryWriter bw)
+        private static void WritePcapGlobalHeader(BinaryWriter writer)
         {
-            bw.Write(0xA1B2C3D4u); bw.Write((ushort)2); bw.Write((ushort)4);
-            bw.Write(0); bw.Write(0); bw.Write(65535u); bw.Write(147);
+            writer.Write(0xA1B2C3D4u); writer.Write((ushort)2); writer.Write((ushort)4);
+            writer.Write(0); writer.Write(0); writer.Write(65535u); writer.Write(147);
         }
 
-        private static void WritePcapPacket(BinaryWriter bw, uint sec, uint usec, byte[] data)
+        private static void WritePcapPacket(BinaryWriter writer, uint sec, uint usec, byte[] data)
         {
             // Record header of seconds, microseconds, and captured and original length, both set
             // to the full data length, followed by the raw bytes.
-            bw.Write(sec); bw.Write(usec);
-            bw.Write((uint)data.Length); bw.Write((uint)data.Length);
-            bw.Write(data);
+            writer.Write(sec); writer.Write(usec);
+            writer.Write((uint)data.Length); writer.Write((uint)data.Length);
+            writer.Write(data);
         }
 
         /// <summary>
@@ -890,12 +890,12 @@ namespace VeldaLin.Views.Debug
         /// type 147 and name and description options, then one packet block per entry. Timestamps
         /// are microseconds since the Unix epoch in UTC, and entries without data are skipped.
         /// </summary>
-        private static void WritePcapng(BinaryWriter bw, List<PacketLogEntry> entries)
+        private static void WritePcapng(BinaryWriter writer, List<PacketLogEntry> entries)
         {
             DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
             // Section Header Block: byte-order magic, version 1.0, section length -1
-            WritePcapngBlock(bw, 0x0A0D0D0A, new byte[] { 0x4D, 0x3C, 0x2B, 0x1A, 0x01, 0x00, 0x00, 0x00, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
+            WritePcapngBlock(writer, 0x0A0D0D0A, new byte[] { 0x4D, 0x3C, 0x2B, 0x1A, 0x01, 0x00, 0x00, 0x00, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
 
             // Interface options: if_name + if_description
             byte[] ifNameVal = Encoding.ASCII.GetBytes("VeldaLin Capture" + '\0');
@@ -913,7 +913,7 @@ namespace VeldaLin.Views.Debug
             idbData.AddRange(BitConverter.GetBytes((ushort)0));
             idbData.AddRange(BitConverter.GetBytes((uint)65536));
             idbData.AddRange(idbOpts);
-            WritePcapngBlock(bw, 0x00000001, idbData.ToArray());
+            WritePcapngBlock(writer, 0x00000001, idbData.ToArray());
 
             // Enhanced Packet Blocks
             foreach (var entry in entries)
@@ -937,7 +937,7 @@ namespace VeldaLin.Views.Debug
                 body.AddRange(BitConverter.GetBytes((uint)data.Length));
                 body.AddRange(data);
                 body = new List<byte>(PadPcapng(body));
-                WritePcapngBlock(bw, 0x00000006, body.ToArray());
+                WritePcapngBlock(writer, 0x00000006, body.ToArray());
             }
         }
 
@@ -946,23 +946,23 @@ namespace VeldaLin.Views.Debug
         /// up to four: a 5-byte body gives 17, rounded to 20, with 3 zero bytes. A null body yields
         /// a bare 12-byte block. The length is written both before and after the body.
         /// </summary>
-        private static void WritePcapngBlock(BinaryWriter bw, uint blockType, byte[]? body)
+        private static void WritePcapngBlock(BinaryWriter writer, uint blockType, byte[]? body)
         {
             if (body == null)
             {
-                bw.Write(blockType);
-                bw.Write((uint)12);
-                bw.Write((uint)12);
+                writer.Write(blockType);
+                writer.Write((uint)12);
+                writer.Write((uint)12);
                 return;
             }
             uint blockLength = (uint)(12 + body.Length);
             blockLength = (blockLength + 3) / 4 * 4;
-            bw.Write(blockType);
-            bw.Write(blockLength);
-            if (body.Length > 0) bw.Write(body);
+            writer.Write(blockType);
+            writer.Write(blockLength);
+            if (body.Length > 0) writer.Write(body);
             int padding = (int)((blockLength - 12) - body.Length);
-            for (int i = 0; i < padding; i++) bw.Write((byte)0);
-            bw.Write(blockLength);
+            for (int i = 0; i < padding; i++) writer.Write((byte)0);
+            writer.Write(blockLength);
         }
 
         /// <summary>

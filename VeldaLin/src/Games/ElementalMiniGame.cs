@@ -254,9 +254,9 @@ namespace VeldaLin.Games
                     // Counts the allowed colours. If the two left cells are both 2 and the two
                     // above are both 4, four colours remain and pick is 0 to 3; when both checks
                     // ban the same colour, it is subtracted only once.
-                    int distinctAvoided = 6 - (avoidedColumn >= 0 ? 1 : 0)
+                    int allowedCount = ElementCount - (avoidedColumn >= 0 ? 1 : 0)
                         - (avoidedRow >= 0 && avoidedRow != avoidedColumn ? 1 : 0);
-                    int pick = random.Next(distinctAvoided);
+                    int pick = random.Next(allowedCount);
                     for (int colour = 0; colour < ElementCount; colour++)
                     {
                         if (colour == avoidedColumn || colour == avoidedRow) continue;

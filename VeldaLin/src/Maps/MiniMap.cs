@@ -94,10 +94,10 @@ namespace VeldaLin.Maps {
             // MaxX 32768, x 16384 gives column 128, and x 32768 gives 256, which is clamped to
             // 255. Parsed rows always have MaxX > MinX, so the divisor is positive.
             var col = (int)Math.Min(MiniMapFloor.ShapeSize - 1, (long)(x - MinX) * MiniMapFloor.ShapeSize / (MaxX - MinX));
-            var row = (int)Math.Min(MiniMapFloor.ShapeSize - 1, (long)(y - MinY) * MiniMapFloor.ShapeSize / (MaxY - MinY))
+            var bit = (int)Math.Min(MiniMapFloor.ShapeSize - 1, (long)(y - MinY) * MiniMapFloor.ShapeSize / (MaxY - MinY))
                 * MiniMapFloor.ShapeSize + col;
             // Bits are read least significant first: index 10 is bit 2 of byte 1.
-            return (shape[row >> 3] & (1 << (row & 7))) != 0;
+            return (shape[bit >> 3] & (1 << (bit & 7))) != 0;
         }
     }
 

@@ -21,11 +21,14 @@ namespace VeldaLin.Core.Utils {
         private const int CellSize = 16;
         private const int RegionCells = 2048;
         /// <summary>
-        /// AddRing subtracts DeltaCol and DeltaRow as region offsets, and DeltaRow also sets the
-        /// number of bisection steps in SimplifyToBudget.
+        /// AddRing subtracts DeltaCol and DeltaRow as region offsets.
         /// </summary>
         private const int DeltaCol = 20;
         private const int DeltaRow = 18;
+        /// <summary>
+        /// The number of halvings of the tolerance bracket in SimplifyToBudget.
+        /// </summary>
+        private const int BisectionSteps = 18;
 
         // The largest walkable ring becomes the outer zone. Every enclosed hole
         // becomes one inner zone until the requested vertex total is used. One
@@ -312,7 +315,7 @@ namespace VeldaLin.Core.Utils {
 
             // 18 halvings shrink the bracket to about 1/262144 of its width; high only ever moves
             // to a midpoint whose result fit.
-            for (var i = 0; i < DeltaRow; i++) {
+            for (var i = 0; i < BisectionSteps; i++) {
                 var midpoint = (low + high) / 2;
                 if (Simplify(ring, midpoint).Count > budget)
                     low = midpoint;

@@ -28,7 +28,7 @@ namespace VeldaLin.Services
         /// The account's own window, owner of the dialogs its views open; null lets them take the
         /// program's active window.
         /// </summary>
-        public Window win { get; set; }
+        public Window OwnerWindow { get; set; }
 
         /// <summary>Who attacked the character and when, changed on the interface thread; the combat code that adds to it is not here.</summary>
         public ObservableCollection<AttackLogEntry> AttackLog { get; } = new ObservableCollection<AttackLogEntry>();
@@ -44,7 +44,7 @@ namespace VeldaLin.Services
                 return;
             var dialog = new WinItemAuctionNext();
             dialog.SetInfo(info);
-            WindowFocusHelper.SetOwnerAndRestoreFocus(dialog, win);
+            WindowFocusHelper.SetOwnerAndRestoreFocus(dialog, OwnerWindow);
             dialog.Show();
         }
     }

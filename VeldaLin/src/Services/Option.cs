@@ -463,13 +463,12 @@ namespace VeldaLin.Services
         public Script cbSelectedScript { get; set; }
 
         /// <summary>
-        /// Reinterprets the base class's context as AccountContext; the cast through object
-        /// compiles whatever the static type of context is, and fails at run time with
-        /// InvalidCastException if the object is some other type.
+        /// Reinterprets the base class's context as AccountContext; the cast fails at run time
+        /// with InvalidCastException if the object is some other type.
         /// </summary>
         private AccountContext Account
         {
-            get { return (AccountContext)(object)context; }
+            get { return (AccountContext)context; }
         }
 
         #region Properties for complex controls
@@ -537,12 +536,13 @@ namespace VeldaLin.Services
         [XmlIgnore]
         public CollectionViewSource VsJsVariables { get; set; } = new CollectionViewSource();
         /// <summary>
-        /// Private views that feed AutoSummonList through _autoSummonList1 and _autoSummonList2.
+        /// Private views that feed AutoSummonList through _summonSkillsContainer and
+        /// _summonItemsContainer.
         /// </summary>
         private readonly CollectionViewSource _vsSummonSkills = new CollectionViewSource();
         private readonly CollectionViewSource _vsSummonItems = new CollectionViewSource();
-        private readonly CollectionContainer _autoSummonList1 = new CollectionContainer();
-        private readonly CollectionContainer _autoSummonList2 = new CollectionContainer();
+        private readonly CollectionContainer _summonSkillsContainer = new CollectionContainer();
+        private readonly CollectionContainer _summonItemsContainer = new CollectionContainer();
         #endregion
 
         /// <summary>
@@ -676,10 +676,10 @@ namespace VeldaLin.Services
 
             // The composite holds the filtered views, not the raw lists, so it shows only what the
             // summon filters accept.
-            _autoSummonList1.Collection = _vsSummonSkills.View;
-            AutoSummonList.Add(_autoSummonList1);
-            _autoSummonList2.Collection = _vsSummonItems.View;
-            AutoSummonList.Add(_autoSummonList2);
+            _summonSkillsContainer.Collection = _vsSummonSkills.View;
+            AutoSummonList.Add(_summonSkillsContainer);
+            _summonItemsContainer.Collection = _vsSummonItems.View;
+            AutoSummonList.Add(_summonItemsContainer);
 
             // Default view of MobSettingsList, which TbMobSearch filters; OnMobSettingsReplaced
             // fetches it again when the list is replaced.
@@ -1401,10 +1401,9 @@ namespace VeldaLin.Services
                 XElement newZoneElement;
                 // The root name CustomCombatZone lets the serialized zone drop straight into the
                 // profile and be found again under the same name.
-                var zoneSerializer = ZoneSerializer;
                 using (var sw = new System.IO.StringWriter())
                 {
-                    zoneSerializer.Serialize(sw, zone);
+                    ZoneSerializer.Serialize(sw, zone);
                     newZoneElement = XElement.Parse(sw.ToString());
                 }
 

@@ -113,7 +113,7 @@ namespace VeldaLin.Views.Dialogs
                 // Presets with Id 0 are dropped and the Custom entry is appended last, so Custom
                 // appears exactly once, at the end of the list.
                 List<ServerConnectionPreset> presets = ServerPresetCatalog.Load()
-                    .Where(p => p.Id != 0).ToList();
+                    .Where(p => p.Id != ServerConnectionPreset.CustomSelectionId).ToList();
                 presets.Add(ServerConnectionPreset.Custom);
                 ServerPicker.ItemsSource = presets;
 
@@ -444,7 +444,7 @@ namespace VeldaLin.Views.Dialogs
             }
 
             // An Id of 0 takes the custom path and needs the host read from l2.ini.
-            if (preset.Id == 0 && string.IsNullOrEmpty(customLoginHost))
+            if (preset.Id == ServerConnectionPreset.CustomSelectionId && string.IsNullOrEmpty(customLoginHost))
             {
                 StatusText.Text = "Select your L2.exe to read the login server.";
                 BrowseClientButton.Focus();
@@ -488,8 +488,8 @@ namespace VeldaLin.Views.Dialogs
 
             // The password is read after the await; the form is disabled during preparation, so it
             // has not changed. Only the custom path carries the exe path, host and port.
-            LoginRequest = preset.Id == 0
-                ? new StartupLoginRequest(0,
+            LoginRequest = preset.Id == ServerConnectionPreset.CustomSelectionId
+                ? new StartupLoginRequest(ServerConnectionPreset.CustomSelectionId,
                     username, PasswordInput.Password, customExePath, customLoginHost, customLoginPort)
                 : new StartupLoginRequest(preset.Id, username, PasswordInput.Password, null, null, 0);
             PasswordInput.Clear();

@@ -273,9 +273,9 @@ public partial class WinContentDownload : FluentWindow
 			bool interrupted = true;
 			try
 			{
-				foreach (ContentItem item2 in chosen)
+				foreach (ContentItem item in chosen)
 				{
-					await InstallAsync(item2, _cancel.Token).ConfigureAwait(continueOnCapturedContext: true);
+					await InstallAsync(item, _cancel.Token).ConfigureAwait(continueOnCapturedContext: true);
 				}
 				interrupted = false;
 				bool data = chosen.Any((ContentItem i) => i.Id != "renderer-godot");
@@ -297,13 +297,13 @@ public partial class WinContentDownload : FluentWindow
 				_cancel.Dispose();
 				_cancel = null;
 				_applying = false;
-				foreach (ContentItem item3 in _items)
+				foreach (ContentItem item in _items)
 				{
-					item3.CanSelect = item3.Entry != null && !item3.IsInstalled;
-					item3.IsIndeterminate = false;
-					if (!item3.IsInstalled)
+					item.CanSelect = item.Entry != null && !item.IsInstalled;
+					item.IsIndeterminate = false;
+					if (!item.IsInstalled)
 					{
-						item3.ProgressVisibility = Visibility.Collapsed;
+						item.ProgressVisibility = Visibility.Collapsed;
 					}
 				}
 				bool any = _items.Any((ContentItem i) => i.Entry != null && !i.IsInstalled);
@@ -389,7 +389,7 @@ public partial class WinContentDownload : FluentWindow
 		if (item != null && !(p == null) && !_applying && p.Total > 0)
 		{
 			item.IsIndeterminate = false;
-			item.Percent = (double)p.Received * 100.0 / (double)p.Total;
+			item.Percent = p.Received * 100.0 / p.Total;
 			item.Status = string.Format("Downloading: {0} of {1}, {2} of {3} files, {4}/s", Size(p.Received), Size(p.Total), p.FilesDone, p.FilesTotal, Size((long)p.BytesPerSecond));
 		}
 	}
@@ -428,8 +428,8 @@ public partial class WinContentDownload : FluentWindow
 	{
 		if (bytes >= 1073741824)
 		{
-			return ((double)bytes / 1073741824.0).ToString("0.00") + " GB";
+			return (bytes / 1073741824.0).ToString("0.00") + " GB";
 		}
-		return ((double)bytes / 1048576.0).ToString("0.0") + " MB";
+		return (bytes / 1048576.0).ToString("0.0") + " MB";
 	}
 }

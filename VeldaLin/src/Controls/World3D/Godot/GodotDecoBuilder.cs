@@ -91,18 +91,18 @@ namespace VeldaLin.Controls.World3D.Godot
                 try
                 {
                     var density = assets.GetTexture(layer.DensityPackage, layer.DensityName);
-                    var argb = density?.Bgra;
+                    var bgra = density?.Bgra;
                     // The pixel buffer must hold four bytes per texel; a shorter buffer skips the
                     // layer instead of reading past its end.
-                    if (argb == null || argb.Length < density!.Width * density.Height * 4) continue;
+                    if (bgra == null || bgra.Length < density!.Width * density.Height * 4) continue;
                     var mesh = assets.GetStaticMesh(layer.MeshPackage, layer.MeshName);
                     if (mesh == null || mesh.Positions == null || mesh.Positions.Length == 0) continue;
 
-                    var li = new LayerInput { Layer = layer, Index = index, Mesh = mesh,
+                    var layerInput = new LayerInput { Layer = layer, Index = index, Mesh = mesh,
                                               DensityWidth = density!.Width, DensityHeight = density.Height };
                     // One byte is kept per texel, so a 256 by 256 density map becomes 65536 bytes.
-                    li.Density = new byte[density.Width * density.Height];
-                    for (int i = 0; i < li.Density.Length; i++) li.Density[i] = argb[i * 4 + 2];  // red channel
+                    layerInput.Density = new byte[density.Width * density.Height];
+                    for (int i = 0; i < layerInput.Density.Length; i++) layerInput.Density[i] = bgra[i * 4 + 2];  // red channel
 
                     foreach (var section in mesh.Sections)
                     {
@@ -114,11 +114,11 @@ namespace VeldaLin.Controls.World3D.Godot
                         try { texture = assets.GetTexture(mesh.Package, mesh.MaterialRefs[section.Material]); }
                         catch (Exception) { texture = null; }
                         if (texture != null && !texture.IsBlack)
-                            li.Sections.Add(new KeyValuePair<ClientStaticMesh.Section, ClientTexture>(section, texture));
+                            layerInput.Sections.Add(new KeyValuePair<ClientStaticMesh.Section, ClientTexture>(section, texture));
                     }
                     // A layer whose sections were all dropped is left out, so every LayerInput in
                     // the result has something to draw.
-                    if (li.Sections.Count > 0) input.Layers.Add(li);
+                    if (layerInput.Sections.Count > 0) input.Layers.Add(layerInput);
                 }
                 catch (Exception)
                 {
@@ -151,9 +151,9 @@ namespace VeldaLin.Controls.World3D.Godot
 
             for (int index = 0; index < input.Layers.Count; index++)
             {
-                var li = input.Layers[index];
-                WriteMesh(header, li);
-                foreach (var section in li.Sections)
+                var layerInput = input.Layers[index];
+                WriteMesh(header, layerInput);
+                foreach (var section in layerInput.Sections)
                 {
                     chunk.SharedTextures.Add(section.Value);
                     // When Glow returns an environment map its mask is always set as well, so both
@@ -172,7 +172,7 @@ namespace VeldaLin.Controls.World3D.Godot
                 int room = Math.Min(MaxPerLayer, MaxPerTile - precap);
                 if (room > 0)
                 {
-                    tile.ScatterDecorations(li.Layer, li.Index, li.Density, li.DensityWidth, li.DensityHeight,
+                    tile.ScatterDecorations(layerInput.Layer, layerInput.Index, layerInput.Density, layerInput.DensityWidth, layerInput.DensityHeight,
                         stride, input.East, input.South, input.SouthEast, DensityScale, scattered, room);
                     // Counts instances before the per-cell cap, so instances later dropped from
                     // full cells still use up tile room.
@@ -274,9 +274,9 @@ namespace VeldaLin.Controls.World3D.Godot
         }
 
         /// <summary>Mesh geometry (Z up swapped to Y up), fade range and sections of one layer.</summary>
-        static void WriteMesh(MsgWriter w, LayerInput li)
+        static void WriteMesh(MsgWriter w, LayerInput layerInput)
         {
-            var mesh = li.Mesh;
+            var mesh = layerInput.Mesh;
             // Positions hold three floats per vertex, so a trailing partial vertex is ignored.
             int vertexCount = mesh.Positions.Length / 3;
             float height = 1f;
@@ -300,10 +300,10 @@ namespace VeldaLin.Controls.World3D.Godot
             }
             // The block is written in this order: fade range, height, vertex count, positions, UVs
             // and section count, then each section's data.
-            w.F32(li.Layer.FadeMin).F32(li.Layer.FadeMax).F32(height).U32((uint)vertexCount);
+            w.F32(layerInput.Layer.FadeMin).F32(layerInput.Layer.FadeMax).F32(height).U32((uint)vertexCount);
             w.Floats(positions, vertexCount * 3).Floats(uvs, vertexCount * 2);
-            w.U8(li.Sections.Count);
-            foreach (var section in li.Sections)
+            w.U8(layerInput.Sections.Count);
+            foreach (var section in layerInput.Sections)
             {
                 var texture = section.Value;
                 int[] indices = section.Key.Indices;

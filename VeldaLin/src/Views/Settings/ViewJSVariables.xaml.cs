@@ -29,8 +29,8 @@ namespace VeldaLin.Views.Settings
         /// </summary>
         private void NumberValidationTextBox(object sender, TextCompositionEventArgs e)
         {
-            System.Text.RegularExpressions.Regex rEg = new System.Text.RegularExpressions.Regex("[^0-9]+");
-            e.Handled = rEg.IsMatch(e.Text);
+            System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("[^0-9]+");
+            e.Handled = regex.IsMatch(e.Text);
         }
 
         private void addButton_Click(object sender, RoutedEventArgs e)

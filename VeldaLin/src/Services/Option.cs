@@ -1344,7 +1344,7 @@ namespace VeldaLin.Services
                     }
                 }
 
-                e.Accepted = Enum.IsDefined(typeof(SummonItems), (item).Id);
+                e.Accepted = Enum.IsDefined(typeof(SummonItems), item.Id);
             }
             else
             {

@@ -816,9 +816,8 @@ namespace VeldaLin.Views.Debug
                     var data = p.Data;
                     if (data == null || data.Length == 0) continue;
 
-                    DateTime time = p.Time;
                     var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                    TimeSpan elapsed = time.ToUniversalTime() - epoch;
+                    TimeSpan elapsed = p.Time.ToUniversalTime() - epoch;
                     // Whole seconds since the Unix epoch in UTC, truncated to 32 bits. The
                     // microsecond part is total microseconds modulo 1,000,000, so a time 0.25 s
                     // past a second gives 250000.
@@ -922,8 +921,7 @@ namespace VeldaLin.Views.Debug
                 var data = p.Data;
                 if (data == null || data.Length == 0) continue;
 
-                DateTime time = p.Time;
-                TimeSpan ts = time.ToUniversalTime() - epoch;
+                TimeSpan ts = p.Time.ToUniversalTime() - epoch;
                 ulong usec = (ulong)ts.Ticks / 10;
 
                 // Packet block body: interface 0, the 64-bit microsecond timestamp as its high and

@@ -134,10 +134,10 @@ namespace VeldaLin.Platform
                     && ctorArgs != null && ctorArgs.Length > 0
                     && ctorArgs[0] is string html)
                     npcDialog.SetHtml(html);
-                if (existing is VeldaLin.Views.Dialogs.WinCommunityBoard cbDialog
+                if (existing is VeldaLin.Views.Dialogs.WinCommunityBoard boardDialog
                     && ctorArgs != null && ctorArgs.Length > 0
-                    && ctorArgs[0] is string cbHtml)
-                    cbDialog.SetHtml(cbHtml);
+                    && ctorArgs[0] is string boardHtml)
+                    boardDialog.SetHtml(boardHtml);
                 if (existing is VeldaLin.Views.Dialogs.WinSkillTrainer trainerDialog
                     && ctorArgs != null && ctorArgs.Length > 0
                     && ctorArgs[0] is SkillTrainingListReceived trainingList)

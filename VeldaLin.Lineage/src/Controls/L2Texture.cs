@@ -1,5 +1,4 @@
 using VeldaLin.Lineage.Textures;
-using VeldaLin.Htm.Core.Handlers;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;

@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using VeldaLin.Htm.Core.Handlers;
 using VeldaLin.Lineage.Textures;
 
 namespace VeldaLin.Lineage.Controls

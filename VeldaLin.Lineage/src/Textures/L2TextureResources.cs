@@ -52,7 +52,7 @@ namespace VeldaLin.Lineage.Textures
                 // OnLoad reads all pixels before the stream is disposed at the end of the using
                 // block.
                 var frame = BitmapFrame.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-                return VeldaLin.Htm.Core.Handlers.BitmapHelper.ToDecodedBitmapSource(frame);
+                return BitmapHelper.ToDecodedBitmapSource(frame);
             }
         }
     }

@@ -546,11 +546,11 @@ namespace VeldaLin.Services
                 : RenderMode.SoftwareOnly;
 
             // Only flush the shared image cache on an actual acceleration change.
-            bool changed = Htm.Core.Handlers.BitmapHelper.UseHardwareAcceleration != useGpuAcceleration;
+            bool changed = Lineage.Textures.BitmapHelper.UseHardwareAcceleration != useGpuAcceleration;
             // changed was read before the helper's flag is written below; reading it afterwards
             // would always give false.
             RenderOptions.ProcessRenderMode = mode;
-            Htm.Core.Handlers.BitmapHelper.UseHardwareAcceleration = useGpuAcceleration;
+            Lineage.Textures.BitmapHelper.UseHardwareAcceleration = useGpuAcceleration;
             L2GeoPathInterop.UseGpuAcceleration = useGpuAcceleration;
             // Without this, cached images would keep rendering at the old setting.
             if (changed)

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-namespace VeldaLin.Htm.Core.Handlers
+namespace VeldaLin.Lineage.Textures
 {
     /// <summary>
     /// Prepares game textures for drawing: decoded copies of loaded files and images scaled to a

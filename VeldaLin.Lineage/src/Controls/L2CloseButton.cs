@@ -37,8 +37,7 @@ namespace VeldaLin.Lineage.Controls
             // Any provider failure leaves the button blank instead of breaking the window.
             try
             {
-                var provider = Textures.L2TextureResources.Provider;
-                Source = provider.Load(isOver ? "L2UI_CT1.frames_df_btn_close_over" : "L2UI_CT1.frames_df_btn_close");
+                Source = Textures.L2TextureResources.Provider.Load(isOver ? "L2UI_CT1.frames_df_btn_close_over" : "L2UI_CT1.frames_df_btn_close");
             }
             catch
             {

@@ -13,7 +13,7 @@ namespace VeldaLin.Lineage.Controls
         /// </summary>
         private static readonly string[] TextureNames = { "Gludio", "Dion", "Giran", "Oren", "Aden", "Innadril", "Godard", "Rune", "Schuttgart" };
         public static readonly DependencyProperty TerritoryIdProperty = DependencyProperty.Register(
-            nameof(TerritoryId), typeof(int), typeof(L2TerritoryEmblem), new PropertyMetadata(0, Changed));
+            nameof(TerritoryId), typeof(int), typeof(L2TerritoryEmblem), new PropertyMetadata(0, TerritoryIdChanged));
 
         private readonly L2Texture skin = new L2Texture();
 
@@ -26,7 +26,7 @@ namespace VeldaLin.Lineage.Controls
             Children.Add(skin);
         }
 
-        private static void Changed(DependencyObject sender, DependencyPropertyChangedEventArgs args)
+        private static void TerritoryIdChanged(DependencyObject sender, DependencyPropertyChangedEventArgs args)
         {
             var emblem = (L2TerritoryEmblem)sender;
             // Ids outside 81..89 clear the texture and use the unknown label.

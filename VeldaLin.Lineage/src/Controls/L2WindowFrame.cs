@@ -499,15 +499,15 @@ namespace VeldaLin.Lineage.Controls
         /// Returns null when the texture cannot be loaded, which leaves the target image empty. The
         /// width and height arguments are used only when stretching.
         /// </summary>
-        private ImageSource MakeImage(string image, int width, int height, bool useUtxStretch)
+        private ImageSource MakeImage(string texture, int width, int height, bool stretch)
         {
-            BitmapSource source = L2TextureResources.Provider.Load(image);
+            BitmapSource source = L2TextureResources.Provider.Load(texture);
             if (source == null)
             {
                 return null;
             }
 
-            if (!useUtxStretch)
+            if (!stretch)
             {
                 return source;
             }

@@ -1,6 +1,4 @@
-using System.CodeDom.Compiler;
 using System.Windows;
-using System.Windows.Markup;
 using VeldaLin.Lineage.Textures;
 
 namespace VeldaLin.Lineage

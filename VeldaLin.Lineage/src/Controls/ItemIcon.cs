@@ -1,7 +1,6 @@
 using VeldaLin.Lineage.Converters;
 using System;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;

@@ -42,28 +42,22 @@ namespace VeldaLin.Network
         /// Applied in ConfigureSocket as the blocking send and receive timeout of each socket, not
         /// as the connect timeout.
         /// </summary>
-        private const int CONNECT_ATTEMPT_TIMEOUT_MS = 10000;
+        private const int SOCKET_IO_TIMEOUT_MS = 10000;
         /// <summary>
         /// The three keep-alive values are packed in this order into the 12-byte block passed to
         /// IOControl on Windows: the on flag, the idle time before the first probe, then the
         /// interval between probes.
         /// </summary>
         private const uint SOCKET_KEEP_ALIVE_ENABLED = 1;
-        private const uint SOCKET_KEEP_ALIVE_INTERVAL_MS = 30000;
+        private const uint SOCKET_KEEP_ALIVE_IDLE_MS = 30000;
         private const uint SOCKET_KEEP_ALIVE_RETRANSMIT_MS = 10000;
-        /// <summary>
-        /// These aliases are passed with SocketOptionLevel.Tcp only on non-Windows hosts, with the
-        /// values 30 and 10 respectively.
-        /// </summary>
-        private const SocketOptionName TCP_KEEP_ALIVE_INTERVAL = SocketOptionName.TypeOfService;
-        private const SocketOptionName TCP_KEEP_ALIVE_RETRANSMISSION_COUNT = SocketOptionName.BlockSource;
 
         /// <summary>
-        /// Bounds DNS resolution of both server hosts, while DisconnectJoinTimeout is the limit
+        /// Bounds DNS resolution of both server hosts, while ConnectTimeout is the limit
         /// handed to the TCP connect itself.
         /// </summary>
-        private static readonly TimeSpan ConnectJoinTimeout = TimeSpan.FromSeconds(10);
-        private static readonly TimeSpan DisconnectJoinTimeout = TimeSpan.FromSeconds(15);
+        private static readonly TimeSpan ResolveTimeout = TimeSpan.FromSeconds(10);
+        private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(15);
 
         /// <summary>
         /// Guards every read and write of _activeCts, so preparing, finishing and cancelling a
@@ -367,9 +361,9 @@ namespace VeldaLin.Network
                     }
                 }
 
-                // Resolution is bounded by ConnectJoinTimeout and honours the token. A cancel here
+                // Resolution is bounded by ResolveTimeout and honours the token. A cancel here
                 // surfaces as OperationCanceledException to the catches below.
-                IPAddress gameAddress = NetworkConnectHelper.ResolveIp(gameIp, ConnectJoinTimeout, token);
+                IPAddress gameAddress = NetworkConnectHelper.ResolveIp(gameIp, ResolveTimeout, token);
                 context.EventBus?.Publish(new ChatMessageReceived($"[1] Conectando Game Server: {gameIp}:{gamePort}."));
                 IPEndPoint GameServerEndPoint = new IPEndPoint(gameAddress, gamePort);
 
@@ -384,7 +378,7 @@ namespace VeldaLin.Network
                 NetworkConnectHelper.ConnectSocketToEndPoint(
                     context.gsSock,
                     GameServerEndPoint,
-                    DisconnectJoinTimeout,
+                    ConnectTimeout,
                     token,
                     false);
 
@@ -909,13 +903,13 @@ namespace VeldaLin.Network
                 string loginIp = string.IsNullOrWhiteSpace(preset.LoginHost)
                     ? context.options.LoginServerIP
                     : preset.LoginHost;
-                int loginPort = preset.Id == 0
+                int loginPort = preset.Id == ServerConnectionPreset.CustomSelectionId
                     ? context.options.LoginServerPort
                     : preset.LoginPort;
                 context.EventBus?.Publish(new AccountConnecting(username, "Login Server"));
                 context.EventBus?.Publish(new ChatMessageReceived($"[0] Conectando Login Server: {loginIp}:{loginPort}."));
 
-                IPAddress loginAddress = NetworkConnectHelper.ResolveIp(loginIp, ConnectJoinTimeout, cancellationToken);
+                IPAddress loginAddress = NetworkConnectHelper.ResolveIp(loginIp, ResolveTimeout, cancellationToken);
                 IPEndPoint LoginServerEndPoint = new IPEndPoint(loginAddress, loginPort);
 
                 Logger.Info($"Criando socket LoginServer: {loginAddress}:{loginPort}...");
@@ -927,7 +921,7 @@ namespace VeldaLin.Network
                 NetworkConnectHelper.ConnectSocketToEndPoint(
                     context.lsSock,
                     LoginServerEndPoint,
-                    DisconnectJoinTimeout,
+                    ConnectTimeout,
                     cancellationToken,
                     true);
 
@@ -1087,8 +1081,8 @@ namespace VeldaLin.Network
             // NoDelay sends small packets at once, and the 10-second timeouts apply to blocking
             // send and receive calls.
             sock.NoDelay = true;
-            sock.ReceiveTimeout = CONNECT_ATTEMPT_TIMEOUT_MS;
-            sock.SendTimeout = CONNECT_ATTEMPT_TIMEOUT_MS;
+            sock.ReceiveTimeout = SOCKET_IO_TIMEOUT_MS;
+            sock.SendTimeout = SOCKET_IO_TIMEOUT_MS;
             sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
 
             try
@@ -1099,15 +1093,16 @@ namespace VeldaLin.Network
                     // first probe, and 10000 ms between probes.
                     byte[] keepAliveValues = new byte[12];
                     BitConverter.GetBytes(SOCKET_KEEP_ALIVE_ENABLED).CopyTo(keepAliveValues, 0);
-                    BitConverter.GetBytes(SOCKET_KEEP_ALIVE_INTERVAL_MS).CopyTo(keepAliveValues, 4);
+                    BitConverter.GetBytes(SOCKET_KEEP_ALIVE_IDLE_MS).CopyTo(keepAliveValues, 4);
                     BitConverter.GetBytes(SOCKET_KEEP_ALIVE_RETRANSMIT_MS).CopyTo(keepAliveValues, 8);
                     sock.IOControl(IOControlCode.KeepAliveValues, keepAliveValues, null);
                 }
                 else
                 {
-                    // Other hosts get the aliased TCP-level options with the values 30 and 10.
-                    sock.SetSocketOption(SocketOptionLevel.Tcp, TCP_KEEP_ALIVE_INTERVAL, 30);
-                    sock.SetSocketOption(SocketOptionLevel.Tcp, TCP_KEEP_ALIVE_RETRANSMISSION_COUNT, 10);
+                    // Other hosts get the same idle time and probe interval, in seconds, as
+                    // TCP-level options.
+                    sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, 30);
+                    sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, 10);
                 }
             }
             catch (Exception ex)

@@ -65,8 +65,8 @@ namespace VeldaLin
 			this.events = events;
 			// Handlers are attached before the snapshot is read, so an account added in between
 			// reaches OnAccountAdded twice; its ContainsKey check drops the second call.
-			Accounts.Added += new Action<IAccountContext>(OnAccountAdded);
-			Accounts.Removed += new Action<IAccountContext>(OnAccountRemoved);
+			Accounts.Added += OnAccountAdded;
+			Accounts.Removed += OnAccountRemoved;
 			foreach (IAccountContext item in Accounts.Snapshot())
 			{
 				OnAccountAdded(item);
@@ -116,17 +116,17 @@ namespace VeldaLin
 				{
 					throw new InvalidOperationException(baa.bkn.avS());
 				}
-				AccountRuntime account2 = await host.CreateAsync(source).ConfigureAwait(continueOnCapturedContext: false);
+				AccountRuntime runtime = await host.CreateAsync(source).ConfigureAwait(continueOnCapturedContext: false);
 				// The password is masked in the log, under the account's log scope, until the account closes.
-				LogRedactor.AddSecret(account2.UniqueId, account2.options?.Password);
+				LogRedactor.AddSecret(runtime.UniqueId, runtime.options?.Password);
 				try
 				{
-					await host.InvokeAsync(account2, delegate
+					await host.InvokeAsync(runtime, delegate
 					{
-						Accounts.Add(account2);
-						host.Registered(account2);
+						Accounts.Add(runtime);
+						host.Registered(runtime);
 					}).ConfigureAwait(continueOnCapturedContext: false);
-					return account2;
+					return runtime;
 				}
 				catch (Exception)
 				{
@@ -134,11 +134,11 @@ namespace VeldaLin
 					// when none was created Close returns false and ReleaseAccount runs directly,
 					// so the runtime is logged out, disposed and released either way before the
 					// exception is rethrown.
-					await host.InvokeAsync(account2, delegate
+					await host.InvokeAsync(runtime, delegate
 					{
-						if (!Close(account2.UniqueId))
+						if (!Close(runtime.UniqueId))
 						{
-							ReleaseAccount(account2);
+							ReleaseAccount(runtime);
 						}
 					}).ConfigureAwait(continueOnCapturedContext: false);
 					throw;
@@ -190,19 +190,19 @@ namespace VeldaLin
 			TaskCompletionSource<LoginResult> completion = new TaskCompletionSource<LoginResult>(TaskCreationOptions.RunContinuationsAsynchronously);
 			// Handlers are attached before StartAsync so an outcome raised while the login starts
 			// is not missed.
-			IDisposable disposable = account.EventBus.Subscribe<AccountEnteredWorld>(delegate
+			IDisposable enteredWorld = account.EventBus.Subscribe<AccountEnteredWorld>(delegate
 			{
 				completion.TrySetResult(LoginResult.Success);
 			});
 			try
 			{
-				IDisposable disposable2 = account.EventBus.Subscribe(delegate(LoginRejected received)
+				IDisposable rejected = account.EventBus.Subscribe(delegate(LoginRejected received)
 				{
 					completion.TrySetResult(LoginResult.Failed(received.Kind, received.Reason, received.Retryable));
 				});
 				try
 				{
-					IDisposable disposable3 = account.EventBus.Subscribe<AccountLoggedOut>(delegate
+					IDisposable loggedOut = account.EventBus.Subscribe<AccountLoggedOut>(delegate
 					{
 						// A manual logout counts as Cancelled; otherwise ConnectionLost, retryable
 						// only when the reconnect timer exists and is enabled.
@@ -216,7 +216,7 @@ namespace VeldaLin
 						// host dispatch is not counted. The message embeds whole seconds: 45.9 s
 						// shows as 45.
 						linkedToken.CancelAfter(timeout);
-						using (System.Threading.CancellationTokenRegistration registration = linkedToken.Token.Register(delegate
+						using (CancellationTokenRegistration registration = linkedToken.Token.Register(delegate
 						{
 							// The linked token fires for both caller cancellation and timeout;
 							// checking the caller's own token tells them apart, and only a timeout
@@ -229,17 +229,17 @@ namespace VeldaLin
 					}
 					finally
 					{
-						disposable3.Dispose();
+						loggedOut.Dispose();
 					}
 				}
 				finally
 				{
-					disposable2.Dispose();
+					rejected.Dispose();
 				}
 			}
 			finally
 			{
-				disposable.Dispose();
+				enteredWorld.Dispose();
 			}
 		}
 
@@ -249,20 +249,20 @@ namespace VeldaLin
 		/// </summary>
 		public Task StartAsync(string uniqueId, bool manual = false)
 		{
-			AccountEntry targetState = GetEntry(uniqueId);
-			return host.InvokeAsync(targetState.Account, delegate
+			AccountEntry entry = GetEntry(uniqueId);
+			return host.InvokeAsync(entry.Account, delegate
 			{
-				lock (targetState.SyncRoot)
+				lock (entry.SyncRoot)
 				{
-					AccountRuntime runtime = targetState.Account;
-					if (!targetState.IsClosed && !runtime.IsDisposed && !runtime.isInGame && !runtime.isGSConnected)
+					AccountRuntime runtime = entry.Account;
+					if (!entry.IsClosed && !runtime.IsDisposed && !runtime.isInGame && !runtime.isGSConnected)
 					{
 						runtime.isLoginManual = manual;
 						// State moves to Connecting only when credentials exist; LSLogin is called
 						// regardless.
 						if (runtime.HasLoginCredentials)
 						{
-							SetState(targetState, AccountState.Connecting);
+							SetState(entry, AccountState.Connecting);
 						}
 						runtime.options?.StartEnabledScripts();
 						runtime.Connection.LSLogin(runtime.LoginName, runtime.DecryptedPassword);
@@ -278,23 +278,23 @@ namespace VeldaLin
 		/// </summary>
 		public Task StopAsync(string uniqueId)
 		{
-			AccountEntry closingState = GetEntry(uniqueId);
-			return host.InvokeAsync(closingState.Account, delegate
+			AccountEntry entry = GetEntry(uniqueId);
+			return host.InvokeAsync(entry.Account, delegate
 			{
-				lock (closingState.SyncRoot)
+				lock (entry.SyncRoot)
 				{
-					if (!closingState.IsClosed && !closingState.Account.IsDisposed)
+					if (!entry.IsClosed && !entry.Account.IsDisposed)
 					{
-						SetState(closingState, AccountState.Stopping);
+						SetState(entry, AccountState.Stopping);
 						try
 						{
-							closingState.Account.Logout();
+							entry.Account.Logout();
 							return;
 						}
 						finally
 						{
-							StopScripts(closingState.Account);
-							SetState(closingState, AccountState.Loaded);
+							StopScripts(entry.Account);
+							SetState(entry, AccountState.Loaded);
 						}
 					}
 				}
@@ -307,13 +307,13 @@ namespace VeldaLin
 		/// </summary>
 		public async Task<bool> CloseAsync(string uniqueId)
 		{
-			AccountEntry account = FindEntry(uniqueId);
-			if (account == null)
+			AccountEntry entry = FindEntry(uniqueId);
+			if (entry == null)
 			{
 				return false;
 			}
 			bool closed = false;
-			await host.InvokeAsync(account.Account, delegate
+			await host.InvokeAsync(entry.Account, delegate
 			{
 				closed = Close(uniqueId);
 			}).ConfigureAwait(continueOnCapturedContext: false);
@@ -351,8 +351,8 @@ namespace VeldaLin
 		/// </summary>
 		public void Dispose()
 		{
-			Accounts.Added -= new Action<IAccountContext>(OnAccountAdded);
-			Accounts.Removed -= new Action<IAccountContext>(OnAccountRemoved);
+			Accounts.Added -= OnAccountAdded;
+			Accounts.Removed -= OnAccountRemoved;
 			lock (entries)
 			{
 				foreach (AccountEntry value in entries.Values)
@@ -492,21 +492,20 @@ namespace VeldaLin
 		private void OnAccountLoggedOut(AccountEntry state)
 		{
 			AccountRuntime runtime = state.Account;
-			AccountState state2;
+			AccountState next;
 			if (runtime.isLogutManual)
 			{
-				state2 = AccountState.Loaded;
+				next = AccountState.Loaded;
 			}
 			else if (runtime.isGSConnected)
 			{
-				state2 = AccountState.Connecting;
+				next = AccountState.Connecting;
 			}
 			else
 			{
-				bool? enabled = runtime.timerReconnect?.Enabled;
-				state2 = ((enabled.GetValueOrDefault()) ? AccountState.Reconnecting : AccountState.Recoverable);
+				next = (runtime.timerReconnect?.Enabled ?? false) ? AccountState.Reconnecting : AccountState.Recoverable;
 			}
-			TrySetState(state, state2);
+			TrySetState(state, next);
 		}
 
 		/// <summary>

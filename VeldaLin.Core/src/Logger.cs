@@ -260,7 +260,7 @@ namespace VeldaLin
 
         /// <summary>Returns whether <paramref name="level"/> passes the current minimum filter.</summary>
         public static bool IsEnabled(LogLevel level)
-            => (int)level >= (int)MinimumLevel;
+            => level >= MinimumLevel;
 
         /// <summary>Subscribes <paramref name="handler"/> to the **structured** output stream (the monitoring bridge path). This
         /// forwards entries that passed the minimum level filter (including flood notices) as <see cref="LogRecord"/>.
@@ -349,7 +349,7 @@ namespace VeldaLin
         private static void Enqueue(LogLevel level, string text, Exception error, string member, string file, int line)
         {
             // The level test comes first, so filtered-out entries spend no flood budget.
-            if ((int)level < (int)MinimumLevel)
+            if (level < MinimumLevel)
                 return;
 
             // Per-account flood — an account scope that exhausted its budget is suppressed; the next accepted entry
@@ -739,7 +739,7 @@ namespace VeldaLin
                     // When the queue is full, ERROR and FATAL are written on the calling thread.
                     // They are not lost, but the caller waits for the I/O, and the line can appear
                     // before older queued lines.
-                    if ((int)entry.Level >= (int)LogLevel.ERROR)
+                    if (entry.Level >= LogLevel.ERROR)
                     {
                         Write(entry);
                         return;
@@ -798,7 +798,7 @@ namespace VeldaLin
             {
                 // The total feeds DroppedEntries; the split counters feed the notice.
                 Interlocked.Increment(ref _dropped);
-                if ((int)level >= (int)LogLevel.WARNING)
+                if (level >= LogLevel.WARNING)
                 {
                     Interlocked.Increment(ref _droppedHigh);
                     return;

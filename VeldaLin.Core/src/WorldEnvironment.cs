@@ -45,7 +45,7 @@ namespace VeldaLin
             lock (gate)
             {
                 // Wraps any value into 0..1439: -30 becomes 1410 and 1500 becomes 60.
-                baseMinutes = ((minutes % 1440) + 1440) % 1440;
+                baseMinutes = ((minutes % DayMinutes) + DayMinutes) % DayMinutes;
                 baseSeconds = elapsed.Elapsed.TotalSeconds;
                 // A zero or negative speed falls back to 6.
                 this.clockSpeed = clockSpeed > 0 ? clockSpeed : ClientSpeed;

@@ -13,7 +13,7 @@ namespace VeldaLin.Core.Logging
 
         public static bool Accepts(LogLevel level, int queueDepth)
         {
-            if ((int)level >= (int)LogLevel.WARNING)
+            if (level >= LogLevel.WARNING)
                 return true;
             return queueDepth < (level == LogLevel.INFO ? InfoLimit : DetailLimit);
         }

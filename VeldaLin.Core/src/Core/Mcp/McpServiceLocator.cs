@@ -32,10 +32,9 @@ namespace VeldaLin.Core.Mcp
             GetAccounts = () => registry.Snapshot().Where(c => !c.IsDisposed).ToArray();
             FindAccount = c =>
             {
-                string detail;
                 // The name is wrapped in a one-entry argument dictionary so the resolver's normal
                 // lookup is reused, and its detail text is discarded.
-                return McpAccountResolver.Resolve(new Dictionary<string, object> { [Tw.D(7022, 29790)] = c }, out detail);
+                return McpAccountResolver.Resolve(new Dictionary<string, object> { [Tw.D(7022, 29790)] = c }, out _);
             };
         }
     }

@@ -111,10 +111,9 @@ namespace VeldaLin.Core.Mcp.Tools
                 return McpToolHelpers.ErrorContent(Tw.D(7057, 23801));
             }
 
-            Dictionary<string, object> resolveError;
             IAccountContext account;
             // On failure, the resolver's ready-made error content is returned unchanged.
-            resolveError = McpAccountResolver.ResolveOrError(args, out account);
+            Dictionary<string, object> resolveError = McpAccountResolver.ResolveOrError(args, out account);
             if (resolveError != null)
             {
                 return resolveError;

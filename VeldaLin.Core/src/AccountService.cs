@@ -386,18 +386,18 @@ namespace VeldaLin
 			{
 				account.Dispose();
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Logger.Error(baa.bkn.abZ() + ex2, baa.bkn.abY(), baa.bkn.aby(), 276);
+				Logger.Error(baa.bkn.abZ() + ex, baa.bkn.abY(), baa.bkn.aby(), 276);
 			}
 			Accounts.Remove(account.UniqueId);
 			try
 			{
 				host.Release(account);
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				Logger.Error(baa.bkn.abz() + ex3, baa.bkn.abY(), baa.bkn.aby(), 287);
+				Logger.Error(baa.bkn.abz() + ex, baa.bkn.abY(), baa.bkn.aby(), 287);
 			}
 		}
 

@@ -84,9 +84,9 @@ namespace VeldaLin
             if (string.IsNullOrEmpty(name))
                 return false;
             lock (_gate)
-                foreach (var fl in _friends.Values)
-                    if (string.Equals(fl.Name, name, StringComparison.OrdinalIgnoreCase))
-                        return !fl.IsOnline;
+                foreach (var friend in _friends.Values)
+                    if (string.Equals(friend.Name, name, StringComparison.OrdinalIgnoreCase))
+                        return !friend.IsOnline;
             return false;
         }
 

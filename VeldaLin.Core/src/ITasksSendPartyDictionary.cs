@@ -6,7 +6,7 @@ namespace VeldaLin
 {
     public interface ITasksSendPartyDictionary
     {
-        void Add(string name, object tsp);
+        void Add(string name, object thread);
         void Clear();
     }
 }

@@ -12,11 +12,11 @@ namespace VeldaLin
     public class TasksSendPartyDictionary : Dictionary<string, ThreadSendParty>, ITasksSendPartyDictionary
     {
         private readonly object _lock = new object();
-        void ITasksSendPartyDictionary.Add(string name, object tsp)
+        void ITasksSendPartyDictionary.Add(string name, object thread)
         {
             // Overload resolution picks the locking Add declared below; an argument that is not a
             // ThreadSendParty throws InvalidCastException.
-            Add(name, (ThreadSendParty)tsp);
+            Add(name, (ThreadSendParty)thread);
         }
 
         /// <summary>
